@@ -20,7 +20,7 @@ namespace Ambulance.BaseClasses
         public void MakeSvod_2015(int m1, int y1, int m2, int y2)
         {
             //запускаем сервер
-            Application oXL = (Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Application oXL = new Application();
             //добавляем книгу
             Microsoft.Office.Interop.Excel.Workbook oWB = oXL.Workbooks.Add(Environment.CurrentDirectory + "\\Templates\\свод в т.ч. с МЭК.xls");
             Worksheet oSheet = oWB.Worksheets[1];

@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using Ambulance.Domain_Model.DBF_tables;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -32,9 +31,7 @@ namespace Ambulance.BaseClasses
         {
             int MOCode = mo.Code;
 
-            // Starts a new Excel instance through its COM class id. The instance stays hidden
-            // until the sheet is filled, then is handed to the user unsaved.
-            Excel._Application excel = (Excel._Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
             // The template path is relative to the process working directory, so launching from
             // another folder makes Workbooks.Add fail.
@@ -192,7 +189,7 @@ namespace Ambulance.BaseClasses
         {
             int MOCode = mo.Code;
 
-            Excel._Application excel = (Excel._Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
             owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
@@ -322,7 +319,7 @@ namespace Ambulance.BaseClasses
         /// </summary>
         public void MakeForm14MO2015(int m1, int y1, int m2, int y2, int mocode = 0)
         {
-            Excel._Application excel = (Excel._Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
             owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
@@ -437,7 +434,7 @@ namespace Ambulance.BaseClasses
         /// </summary>
         public void MakeForm14MO2016(int m1, int y1, int m2, int y2, int mocode = 0)
         {
-            Excel._Application excel = (Excel._Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
             owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);

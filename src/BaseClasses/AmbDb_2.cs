@@ -17,9 +17,7 @@ namespace Ambulance.BaseClasses
         /// </summary>
         public void MakeSvod2015SMO(int m1, int y1, int m2, int y2)
         {
-            // Starts the spreadsheet application through its COM class id, so no project reference
-            // to a specific version is needed at run time.
-            Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Excel.Application excel = new Excel.Application();
             // Workbooks.Add opens a new workbook based on the template, so the template file
             // itself is never overwritten; it is resolved against the current directory, not the
             // executable's folder.
