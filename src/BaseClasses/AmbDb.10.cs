@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Dapper;
-using Ambulance.VModels;
 using Microsoft.Office.Interop.Excel;
 
 namespace Ambulance.BaseClasses

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Data;
-using Ambulance.Modules;
 using System.Windows;
 using Microsoft.Office.Interop.Excel;
 using System.Data.Common;

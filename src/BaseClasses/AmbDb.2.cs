@@ -13,16 +13,8 @@ using System.Collections;
 using System.IO;
 using System.Xml.Linq;
 using System.Globalization;
-using Ambulance.Views;
-using Ambulance.Tasks.ExportOrder79;
 using System.Windows.Controls;
-using Ambulance.Dialogs;
-using Ambulance.Views.Product;
-using Ambulance.Views.ReportViews;
-using Ambulance.Views.Documents;
 using Ambulance.BaseClasses.Interop;
-using Ambulance.Views.DialogViews;
-using Ambulance.Views.TaskViews;
 using Dapper;
 
 namespace Ambulance.BaseClasses

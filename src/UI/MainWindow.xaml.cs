@@ -92,13 +92,13 @@ namespace Ambulance.UI
 						copy.SqlRowsCopied += (o , r) => Dispatcher.Invoke(updProgress, DispatcherPriority.Background, new Object[] { RangeBase.ValueProperty, ++value });
 						// Source columns 0 to 6 map to the same positions in polis, so the
 						// reader's column order must match the table's.
-						copy.ColumnMappings.Add(0, 0);//id
-						copy.ColumnMappings.Add(1, 1);//f
-						copy.ColumnMappings.Add(2, 2);//i
-						copy.ColumnMappings.Add(3, 3);//o
-						copy.ColumnMappings.Add(4, 4);    //dr
-						copy.ColumnMappings.Add(5, 5);//pol_type
-						copy.ColumnMappings.Add(6, 6);//pol_num
+						copy.ColumnMappings.Add(0, 0);//SN
+						copy.ColumnMappings.Add(1, 1);//FAMILY
+						copy.ColumnMappings.Add(2, 2);//NAME
+						copy.ColumnMappings.Add(3, 3);//FATHER
+						copy.ColumnMappings.Add(4, 4);    //SEX
+						copy.ColumnMappings.Add(5, 5);//BIRTHDAY
+						copy.ColumnMappings.Add(6, 6);//ADRES
 						copy.DestinationTableName = "polis";
 						// Rows are sent in batches of 12000.
 						copy.BatchSize = 12000;
@@ -268,7 +268,7 @@ namespace Ambulance.UI
 
 						// Doctor data from the archive is loaded only after sp_del_sank has run
 						// for this report id.
-						rdr.ReadDoct(report.MOCode, id);
+						rdr.ReadDoctors(report.MOCode, id);
 	
 						MessageBox.Show("Отчет загружен");
 						var vm = (MainWindowViewBase)this.DataContext;

@@ -2,7 +2,6 @@ using System.Windows.Input;
 using System.Windows;
 using Ambulance.BaseClasses;
 using Dapper;
-using Ambulance.Properties;
 
 namespace Ambulance.UI
 {
@@ -24,7 +23,7 @@ namespace Ambulance.UI
                 var q = m.Cases.Include<PersonalData>().Include<Doctor>().Where(Filter, null);
                 // The window type depends on the logged-in organisation: medical organisations get
                 // RegistryWindowMO, everyone else RegistryWindow.
-                if (ProgramContext.Current.Company.OrgType == OrganizationType.MedicalOrganization)
+                if (ProgramContext.Current.Company.OrgType == OrgTypes.MO)
                 {
                     start = new RegistryWindowMO();
                     start.DataContext = new RegistryViewMO(q);

@@ -6,7 +6,6 @@ namespace Ambulance.BaseClasses.Interop {
 	using System.Linq;
 	using System.Linq.Expressions;
 	using System.Xml.Schema;
-	using Ambulance.BaseClasses.Interop.ZL;
 	using Dapper;
 	using System.Xml.Linq;
 	using System.IO;
@@ -82,7 +81,7 @@ namespace Ambulance.BaseClasses.Interop {
 		/// First letter selects the registry, the rest is the numeric code; for 'T' the digits are
 		/// ignored and the single TFOMS instance is returned.
 		/// </summary>
-		private OMSCompany ParseCompany(string s) {
+		internal static OMSCompany ParseCompany(string s) {
 			var t = s[0];
 			var code = Convert.ToInt32(s.Substring(1));
 

@@ -1,0 +1,4 @@
+namespace Ambulance.UI
+{
+    internal delegate void ReportUpdatedEventHandler(ReportView sender);
+}
