@@ -317,7 +317,7 @@ namespace Ambulance.BaseClasses
                 // ids run from 1 with no gaps.
                 for (int i = 0; i < res; i++)
                 {
-                    cmd.CommandText = string.Format(@"SELECT Id,Kod,Code,nfpMultiplier,FineMultiplier,Description,Type
+                    cmd.CommandText = string.Format(@"SELECT Id,Kod,Code,nfpMultiplier,FineMultiplier,Description,Type,DSsank,DEsank
                                                     FROM Sanctions
                                                     WHERE id={0}", i + 1);
                     DbDataReader reader = cmd.ExecuteReader();
@@ -325,7 +325,8 @@ namespace Ambulance.BaseClasses
 
                     XElement m = new XElement("SANCTION", new XElement("Kod", reader["Kod"]), new XElement("Code", reader["Code"]),
                                                        new XElement("nfpMultiplier", reader["nfpMultiplier"]), new XElement("FineMultiplier", reader["FineMultiplier"]),
-                                                       new XElement("Description", reader["Description"]),new XElement("Type", reader["Type"]));
+                                                       new XElement("Description", reader["Description"]),new XElement("Type", reader["Type"]),
+                                                       new XElement("DSsank", reader["DSsank"]), new XElement("DEsank", reader["DEsank"]));
                     reader.Close();
                     xDok.Root.Add(m);
                 }
@@ -476,17 +477,16 @@ namespace Ambulance.BaseClasses
                     }
                     // The date is built by parsing a "year-month-day" string, so the day count
                     // chosen above must be valid for that month; date2 is the last day of month i
-                    // and has to equal the stored DateEnd exactly.
+                    // and is written as DATEEND.
                     DateTime date1 = Convert.ToDateTime(year + "-" + i + "-01");
                     DateTime date2 = Convert.ToDateTime(year + "-" + i + "-" + count);
                     for (int j = 0; j < mass.Count(); j++)
                     {
-                        // The filter matches whole periods by DateBeg and DateEnd instead of by
-                        // year and month, so a row stored with any other range for that month is
-                        // not found and Read() returns false.
+                        // The norm is looked up by year and month, as every writer of SpPodushNorm
+                        // stores it.
                         cmd.CommandText = string.Format(@"select year,month,podushNorm,kolvo_Astra,kolvo_RGS,MOcode 
                                             from SpPodushNorm 
-                                            where DateBeg='{0}' and DateEnd='{1}' and MOcode='{2}'", date1,date2,mass[j]);
+                                            where year={0} and month={1} and MOcode='{2}'", year,i,mass[j]);
                         DbDataReader reader = cmd.ExecuteReader();
                         reader.Read();
 

@@ -264,7 +264,7 @@ namespace Ambulance.BaseClasses
                 // result filter.
                 command.CommandText = string.Format(@"SELECT count(*)
                                                   FROM Cases
-                                                  where YEAR(StartDate)={0} and MONTH(StartDate)={1} and IsTromb=1", y, m);
+                                                  where YEAR(StartDate)={0} and MONTH(StartDate)={1} and Trombolisis=1", y, m);
                 int COUNT = Convert.ToInt32(command.ExecuteScalar());
                 // m must be 1 to 12, otherwise the month name lookup throws.
                 string[] mes = new string[] { "январь", "февраль", "март", "апрель", "май", "июнь", "июль", "август", "сентябрь", "октябрь", "ноябрь", "декабрь" };
