@@ -69,6 +69,9 @@ namespace Ambulance.UI
 
         private void button2_Click(object sender, RoutedEventArgs e)
         {
+            var dialog = new System.Windows.Controls.PrintDialog();
+            if (dialog.ShowDialog() == true)
+                dialog.PrintVisual(dataGridControl1, Title);
         }
 
         private void button20_Click(object sender, RoutedEventArgs e)

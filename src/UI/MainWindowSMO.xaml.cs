@@ -5,7 +5,6 @@ using System.Windows;
 using System.Xml;
 using Ambulance.BaseClasses.Interop;
 using Dapper;
-using Ambulance.BaseClasses.XmlSpec;
 
 
 namespace Ambulance.UI
@@ -27,6 +26,11 @@ namespace Ambulance.UI
 
         private void DictClick(object sender, RoutedEventArgs e)
         {
+            var window = new ViewWindow()
+            {
+                DataContext = new DoctorsView(),
+            };
+            window.ShowDialog();
         }
 
         /// <summary>
@@ -52,7 +56,7 @@ namespace Ambulance.UI
                 App.Current.config["CSTR"] = AmbDb.Current.ConnectionString;
                 App.Current.config.Save();
 
-                MainWindowTFOMSView vm = (MainWindowTFOMSView)DataContext;
+                MainWindowViewBase vm = (MainWindowViewBase)DataContext;
                 vm.Refresh();
             }
         }
@@ -69,7 +73,7 @@ namespace Ambulance.UI
                 App.Current.config["actsconstr"] = sank.Current.ConnectionString;
                 App.Current.config.Save();
 
-                MainWindowTFOMSView vm = (MainWindowTFOMSView)DataContext;
+                MainWindowViewBase vm = (MainWindowViewBase)DataContext;
                 vm.Refresh();
             }
         }

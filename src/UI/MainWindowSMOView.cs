@@ -17,6 +17,7 @@ namespace Ambulance.UI
         public ICommand MakeOrder146Command { get { return new ParameterlessCommand(MakeOrder146); } }
         public ICommand MakeForm14Command { get { return new ParameterlessCommand(MakeForm14MO); } }
         public ICommand MakePlanSMOCommand { get { return new ParameterlessCommand(MakePlanSMO); } }
+        public ICommand MakePlanCommand { get { return new ParameterlessCommand(MakePlan); } }
         public ICommand MakeSvodCommand2014 { get { return new ParameterlessCommand(MakeSvod2014); } }
         public ICommand MakeSvodCommand2015 { get { return new ParameterlessCommand(MakeSvod2015SMO); } }
         public ICommand MakeLoadSanctionsCommand { get { return new ParameterlessCommand(LoadSanctions); } }

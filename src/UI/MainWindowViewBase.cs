@@ -40,6 +40,8 @@ namespace Ambulance.UI
 			}
 		}
 
+		public LPUViewModelBase CurrentLPUView { get; set; }
+
 		public string Title
 		{
 			get { return "Скорая помощь - " + ProgramContext.Current.Company.ShortName; }
@@ -139,6 +141,13 @@ namespace Ambulance.UI
 				AmbDb.Current.MakeSvod2015(w.SelectedMonthLow, w.SelectedYearLow, w.SelectedMonthHigh, w.SelectedYearHigh);
 		}
 
+		public void MakeSvod2015TF()
+		{
+			var w = new SelectMonthRangeView(Month, Year, Month, Year);
+			if (w.OpenWindow())
+				AmbDb.Current.MakeSvod_2015TF(w.SelectedMonthLow, w.SelectedYearLow, w.SelectedMonthHigh, w.SelectedYearHigh);
+		}
+
 		public void MakeSVED_PR_GS()
 		{
 			// The single-month dialog starts at the current month and year.
@@ -158,7 +167,7 @@ namespace Ambulance.UI
 		{
 			var w = new SelectMonthRangeView(Month, Year, Month, Year);
 			if (w.OpenWindow())
-				AmbDb.Current.MakeSvod2015(w.SelectedMonthLow, w.SelectedYearLow, w.SelectedMonthHigh, w.SelectedYearHigh);
+				AmbDb.Current.MakeSvod2015SMO(w.SelectedMonthLow, w.SelectedYearLow, w.SelectedMonthHigh, w.SelectedYearHigh);
 		}
 
 		public void LoadPlan()
@@ -259,6 +268,11 @@ namespace Ambulance.UI
 			AmbDb.Current.X3();
 		}
 
+		public void X31()
+		{
+			AmbDb.Current.X31();
+		}
+
 
 		public void LoadSanctions()
 		{
@@ -269,7 +283,7 @@ namespace Ambulance.UI
 		{
 			var w = new SelectMonthRangeView(Month, Year);
 			if (w.OpenWindow())
-				AmbDb.Current.MakeOrder146TF(w.SelectedMonth, w.SelectedYear, 0);
+				AmbDb.Current.MakeOrder146(w.SelectedMonth, w.SelectedYear, 0);
 		}
 
 		public void MakeOrder146TF()

@@ -108,6 +108,14 @@ namespace Ambulance.UI
             }
         }
 
+        public ICommand MakeSvodCommand2015TF
+        {
+            get
+            {
+                return new ParameterlessCommand(MakeSvod2015TF);
+            }
+        }
+
         public ICommand MakeSVED_PR_GSCommand
         {
             get
@@ -177,6 +185,14 @@ namespace Ambulance.UI
             get
             {
                 return new ParameterlessCommand(X3);
+            }
+        }
+
+        public ICommand MakeX31Command
+        {
+            get
+            {
+                return new ParameterlessCommand(X31);
             }
         }
 

@@ -175,6 +175,30 @@ namespace Ambulance.UI
             dv.ToKV(dataGridControl1.SelectedItems.OfType<CaseRegistryView>());
         }
 
+        private void ToEKMP_Click(object sender, RoutedEventArgs e)
+        {
+            var dv = (RegistryViewBase)dataGridControl1.DataContext;
+            dv.ToEKMP(dataGridControl1.SelectedItems.OfType<CaseRegistryView>());
+        }
+
+        private void OutEKMP_Click(object sender, RoutedEventArgs e)
+        {
+            var dv = (RegistryViewBase)dataGridControl1.DataContext;
+            dv.OutEKMP(dataGridControl1.SelectedItems.OfType<CaseRegistryView>());
+        }
+
+        private void ToMEE_Click(object sender, RoutedEventArgs e)
+        {
+            var dv = (RegistryViewBase)dataGridControl1.DataContext;
+            dv.ToMEE(dataGridControl1.SelectedItems.OfType<CaseRegistryView>());
+        }
+
+        private void OutMEE_Click(object sender, RoutedEventArgs e)
+        {
+            var dv = (RegistryViewBase)dataGridControl1.DataContext;
+            dv.OutMEE(dataGridControl1.SelectedItems.OfType<CaseRegistryView>());
+        }
+
         /// <summary>
         /// The menu item's Tag holds the expertise id. Unlike the dialogs, this path writes each
         /// case to the Cases table straight away.

@@ -2,14 +2,12 @@ using System.Windows.Input;
 using System.Windows;
 using Ambulance.BaseClasses;
 using Dapper;
-using Ambulance.Properties;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using Ambulance.BaseClasses.Interop;
-using Ambulance.Model;
 using System.Xml.Linq;
 
 namespace Ambulance.UI
@@ -33,6 +31,10 @@ namespace Ambulance.UI
         public ICommand LoadSanctionsCommand { get { return new ParameterlessCommand(LoadSanctions); } }
         public ICommand MakeOrder146Command { get { return new ParameterlessCommand(MakeOrder146); } }
         public ICommand MakeForm14MOCommand { get { return new ParameterlessCommand(MakeForm14MO); } }
+        public ICommand MakeForm14Command { get { return new ParameterlessCommand(MakeForm14); } }
+        public ICommand aktMEKzipCommand { get { return new ParameterlessCommand(aktMEKzip); } }
+        public ICommand OpenReportFolderCommand { get { return new ParameterlessCommand(OpenReportFolder); } }
+        public ICommand RegistryTFCommand { get { return new ParameterlessCommand(RegistryTF); } }
 
         public LPUViewModelBase(MainWindowViewBase mwv, MO lpu, IEnumerable<ReportView> reportViews)
         {
@@ -62,6 +64,20 @@ namespace Ambulance.UI
         public void aktMEK()
         {
             AmbDb.Current.aktMEK(_mwv.Month, _mwv.Year, _lpu.Code);
+        }
+        /// <summary>
+        /// Writes акт.xls of the month into this organisation's folder of the registry export.
+        /// </summary>
+        public void aktMEKzip()
+        {
+            string path = @"Выгрузка - реестры\" + _lpu.ShortName.Replace('\"', ' ');
+            if (!Directory.Exists(path)) { Directory.CreateDirectory(path); }
+            AmbDb.Current.aktMEKzip(path, _mwv.Year, _mwv.Month, _lpu);
+            MessageBox.Show("Выгрузка завершена.");
+        }
+        public void MakeForm14()
+        {
+            AmbDb.Current.MakeForm14(_mwv.Month, _mwv.Year, _lpu);
         }
         
 
@@ -198,9 +214,21 @@ namespace Ambulance.UI
         /// Selects cases by start month and year of the main window for this organisation only.
         /// </summary>
         protected override string Filter => "month(StartDate)=" + MainWindowView.Month + " and year(StartDate)=" + MainWindowView.Year + " and Cases.MOCode=" + MO.Code;
+        public ICommand MakeStatFormMOCommand { get { return new ParameterlessCommand(MakeStatFormMO); } }
         public LPUViewModelMO(MainWindowViewBase mwv, MO lpu, IEnumerable<ReportView> reportViews):base(mwv, lpu, reportViews)
         {
 
+        }
+        /// <summary>
+        /// The statistical form of the organisation's own database, over a month range.
+        /// </summary>
+        public void MakeStatFormMO()
+        {
+            SelectMonthRangeView d = new SelectMonthRangeView(MainWindowView.Month, MainWindowView.Year, MainWindowView.Month, MainWindowView.Year);
+            if (d.OpenWindow())
+            {
+                AmbDb.Current.MakeStatFormMO(d.SelectedMonthLow, d.SelectedYearLow, d.SelectedMonthHigh, d.SelectedYearHigh, MO.Code);
+            }
         }
     }
     class LPUViewModelTFOMS : LPUViewModelBase
