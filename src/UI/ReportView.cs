@@ -384,20 +384,6 @@ namespace Ambulance.UI
             return hssfwb;
         }
 
-        public System.Windows.Input.ICommand SaveExcelRegistryCommand { get { return new ParameterlessCommand(SaveExcelRegistry); } }
-        /// <summary>
-        /// Saves the case list of GenerateUselessExcelRegistry where the user chooses.
-        /// </summary>
-        public void SaveExcelRegistry()
-        {
-            var d = new Microsoft.Win32.SaveFileDialog();
-            d.Filter = "Excel (*.xls)|*.xls";
-            d.FileName = "реестр.xls";
-            if (d.ShowDialog() == true)
-                using (var fs = File.Create(d.FileName))
-                    GenerateUselessExcelRegistry().Write(fs);
-        }
-
         public HSSFWorkbook schet()
         {
             // This workbook is replaced on the next line, so its stream is only opened and read.

@@ -146,12 +146,16 @@ namespace Ambulance.BaseClasses.Interop {
 		}
 
 		/// <summary>
-		/// Writes the archive's doctors and cases into the database, the cases under report
-		/// reportId; a doctor whose code already exists for moCode is reused.
+		/// Writes the archive's doctors, cases and sanctions (SANK) into the database, the cases
+		/// under report reportId; a doctor whose code already exists for moCode is reused, and so
+		/// is a case of the report with the same history number and start, which only takes the
+		/// sanction sums (the MO loading the insurer's control results for its own report).
 		/// </summary>
 		public void ReadDoctors(int moCode, int reportId) {
 			var doctors = ReadDoctorList();
 			var cases = ReadCases(doctors).ToList();
+			var sanctions = XDocument.Load(HFile()).Root.Elements("ZAP").Select(z => z.Element("SLUCH"))
+				.ToDictionary(s => (int)s.Element("IDCASE"), s => s.Elements("SANK").ToList());
 
 			using (var worker = new AmbWorker()) {
 				foreach (var doctor in doctors.Values) {
@@ -162,12 +166,35 @@ namespace Ambulance.BaseClasses.Interop {
 					}
 				}
 				foreach (var c in cases) {
+					var sank = sanctions[c.Id];
+					c.SANK_MEK = SanctionSum(sank, 1);
+					c.SANK_MEE = SanctionSum(sank, 2);
+					c.SANK_EKMP = SanctionSum(sank, 3);
 					c.ReportId = reportId;
 					c.DoctId = c.Doctor.Id;
-					c.PatientId = worker.PersonalData.AddPersonalData(c.PersonalData);
-					c.Id = worker.Cases.Insert(c);
+					c.Id = worker.Connection.Query<int>("select Id from Cases where ReportId=@ReportId and HistoryNumber=@HistoryNumber and StartDate=@StartDate", new { c.ReportId, c.HistoryNumber, c.StartDate }).FirstOrDefault();
+					if (c.Id == 0) {
+						c.PatientId = worker.PersonalData.AddPersonalData(c.PersonalData);
+						c.Id = worker.Cases.Insert(c);
+					}
+					else {
+						worker.Connection.Execute("update Cases set SANK_MEK=@SANK_MEK, SANK_MEE=@SANK_MEE, SANK_EKMP=@SANK_EKMP where Id=@Id", new { c.SANK_MEK, c.SANK_MEE, c.SANK_EKMP, c.Id });
+					}
+					foreach (var s in sank) {
+						worker.Connection.Execute("insert sank (IDCASE, USL_OK, ID_REPORT, MCOD, SMO, S_SUM, S_TIP, S_OSN, S_COM, S_IST) values (@IDCASE, 4, @ID_REPORT, @MCOD, @SMO, @S_SUM, @S_TIP, @S_OSN, @S_COM, @S_IST)",
+							new { IDCASE = c.Id, ID_REPORT = reportId, MCOD = moCode, SMO = c.SMOCode, S_SUM = (decimal)s.Element("S_SUM"), S_TIP = (int)s.Element("S_TIP"), S_OSN = (int)s.Element("S_OSN"), S_COM = s.Element("S_COM").Value, S_IST = (int)s.Element("S_IST") });
+					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// The sum of the case's sanctions of one type (S_TIP 1 MEK, 2 MEE, 3 EKMP); null when
+		/// there are none.
+		/// </summary>
+		private static decimal? SanctionSum(IEnumerable<XElement> sank, int type) {
+			var sums = sank.Where(s => (int)s.Element("S_TIP") == type).Select(s => (decimal)s.Element("S_SUM")).ToList();
+			return sums.Count == 0 ? (decimal?)null : sums.Sum();
 		}
 
 		private static string NullIfEmpty(string s) {
