@@ -32,7 +32,7 @@ namespace Ambulance.BaseClasses
 
 
             OpenFileDialog dlg4 = new OpenFileDialog();
-            dlg4.Filter = "{XLS Files (*.xls)|*.xls";
+            dlg4.Filter = "XLS Files (*.xls)|*.xls";
             if (dlg4.ShowDialog() == true)
             {
                 Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();

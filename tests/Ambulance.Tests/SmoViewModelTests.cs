@@ -1,37 +1,22 @@
-using System;
-using System.Reflection;
+using System.Linq;
 using Ambulance.BaseClasses;
+using Ambulance.UI;
 using Xunit;
 
 namespace Ambulance.Tests
 {
     /// <summary>
-    /// Rows of the insurer's and the fund's main windows. The row classes are internal, so they are
-    /// reached through reflection. SearchAllRegistryViewModel (the criteria of the control and search
-    /// windows) cannot be built here: its base holds a DataGridCollectionView, a WPF collection view.
+    /// Rows of the insurer's and the fund's main windows. SearchAllRegistryViewModel (the criteria
+    /// of the control and search windows) cannot be built here: its base holds a
+    /// DataGridCollectionView, a WPF collection view.
     /// </summary>
     public class SmoViewModelTests
     {
         private static readonly MO Station = new MO { Code = 45001, ShortName = "ГБУ ССМП" };
-        private static readonly Type ReportViewType = typeof(MO).Assembly.GetType("Ambulance.UI.ReportView");
 
-        private static object Create(string typeName, params object[] args)
+        private static LPUViewModelTFOMS TfomsRow(params int[] states)
         {
-            return Activator.CreateInstance(typeof(MO).Assembly.GetType("Ambulance.UI." + typeName),
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
-        }
-
-        private static object Get(object row, string property)
-        {
-            return row.GetType().GetProperty(property).GetValue(row, null);
-        }
-
-        private static object TfomsRow(params int[] states)
-        {
-            var reportViews = Array.CreateInstance(ReportViewType, states.Length);
-            for (int i = 0; i < states.Length; i++)
-                reportViews.SetValue(Create("ReportView", new Report { MOCode = Station.Code, State = states[i] }), i);
-            return Create("LPUViewModelTFOMS", null, Station, reportViews);
+            return new LPUViewModelTFOMS(null, Station, states.Select(s => new ReportView(new Report { MOCode = Station.Code, State = s })).ToArray());
         }
 
         /// <summary>J31/J04: a locked MO (State 3) still counts as accepted; one without reports is open and not accepted.</summary>
@@ -39,36 +24,36 @@ namespace Ambulance.Tests
         public void TfomsRowShowsLockAndAcceptanceFromReportState()
         {
             var closed = TfomsRow(3);
-            Assert.Equal(true, Get(closed, "IsProcessingClosed"));
-            Assert.Equal("Запрещен", Get(closed, "StatusString"));
-            Assert.Equal("ОК", Get(closed, "OK"));
+            Assert.True(closed.IsProcessingClosed);
+            Assert.Equal("Запрещен", closed.StatusString);
+            Assert.Equal("ОК", closed.OK);
 
             var completed = TfomsRow(2);
-            Assert.Equal(false, Get(completed, "IsProcessingClosed"));
-            Assert.Equal("Разрешен", Get(completed, "StatusString"));
-            Assert.Equal(true, Get(completed, "IsFinished"));
+            Assert.False(completed.IsProcessingClosed);
+            Assert.Equal("Разрешен", completed.StatusString);
+            Assert.True(completed.IsFinished);
 
             var empty = TfomsRow();
-            Assert.Equal(false, Get(empty, "IsProcessingClosed"));
-            Assert.Equal("Разрешен", Get(empty, "StatusString"));
-            Assert.Equal("", Get(empty, "OK"));
-            Assert.Equal(false, Get(empty, "IsFinished"));
+            Assert.False(empty.IsProcessingClosed);
+            Assert.Equal("Разрешен", empty.StatusString);
+            Assert.Equal("", empty.OK);
+            Assert.False(empty.IsFinished);
         }
 
         /// <summary>J04/J42: an MO with no report of the month gets an empty SMO row, and opening its registry does nothing.</summary>
         [Fact]
         public void SmoRowOfAnMOWithoutReportIsEmpty()
         {
-            var row = Create("LPUViewModelSMO", null, Station, null);
-            Assert.Equal("", Get(row, "Number"));
-            Assert.Equal(0m, Get(row, "Sum"));
-            Assert.Equal(0, Get(row, "Count"));
-            row.GetType().GetMethod("OpenRegistry").Invoke(row, null);
+            var row = new LPUViewModelSMO(null, Station, null);
+            Assert.Equal("", row.Number);
+            Assert.Equal(0m, row.Sum);
+            Assert.Equal(0, row.Count);
+            row.OpenRegistry();
 
-            var filled = Create("LPUViewModelSMO", null, Station, Create("ReportView", new Report { Number = "12", Sum = 150.5m, Count = 3 }));
-            Assert.Equal("12", Get(filled, "Number"));
-            Assert.Equal(150.5m, Get(filled, "Sum"));
-            Assert.Equal(3, Get(filled, "Count"));
+            var filled = new LPUViewModelSMO(null, Station, new ReportView(new Report { Number = "12", Sum = 150.5m, Count = 3 }));
+            Assert.Equal("12", filled.Number);
+            Assert.Equal(150.5m, filled.Sum);
+            Assert.Equal(3, filled.Count);
         }
     }
 }
