@@ -728,8 +728,9 @@ namespace Ambulance
                 {
                     cmd.CommandText = string.Format(@"select c1.Id,HistoryNumber,StartDate,DiagCode,Diags.Name,IDRMP,IDIZ,PatientId,DoctId,HType,ReportId,
                                                     SMOCode,c1.MOCode,ArrivalDate,EndDate,IsRemoved,c1.Sum,PolSN,LastName,FirstName,SecondName,BirthDate,
-                                                    AdHistoryNumber,FullName,Spec,S_SUM,S_TIP,Sanctions.Code+' '+Sanctions.Description ct,S_COM,ID_AKT,S_PENALTY,S_IST,S_CODE
+                                                    AdHistoryNumber,FullName,Spec,S_SUM,S_TIP,Sanctions.Code+' '+Sanctions.Description ct,S_COM,ID_AKT,S_PENALTY,S_IST,S_CODE,Payer
                                                     from Cases c1
+                                                    join Reports r on c1.ReportId=r.Id
                                                     join PersonalData on c1.PatientId=PersonalData.Id
                                                     join Diags on Diags.Code=c1.DiagCode join Doctors on Doctors.Id=c1.DoctId
                                                     join sank s1 on s1.IDCASE=c1.Id

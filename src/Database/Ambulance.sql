@@ -1,7 +1,7 @@
 -- Основная база данных программы (строка подключения CSTR в config.xml).
 -- sqlcmd -S localhost -E -i Ambulance.sql
 
-create database Ambulance
+create database Ambulance collate Cyrillic_General_CI_AS
 go
 use Ambulance
 go
@@ -128,8 +128,9 @@ create table SpPodushNorm (
     Year int not null,
     Month int not null,
     PodushNorm decimal(18,2) not null,
-    kolvo_Astra decimal(18,2) not null default 0,
-    kolvo_RGS decimal(18,2) not null default 0,
+    -- insured headcounts: whole numbers, read with GetDecimal and passed through Norm_*.xml as text
+    kolvo_Astra decimal(18,0) not null default 0,
+    kolvo_RGS decimal(18,0) not null default 0,
     MOCode int not null
 )
 go

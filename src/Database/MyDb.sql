@@ -2,7 +2,7 @@
 -- и по имени MyDb.
 -- sqlcmd -S localhost -E -i MyDb.sql
 
-create database MyDb
+create database MyDb collate Cyrillic_General_CI_AS
 go
 use MyDb
 go

@@ -57,7 +57,7 @@ namespace Ambulance.UI
         {
             using (var wrk = new DbWorker(AmbDb.Current))
             {
-                _reports = wrk.Connection.Query<Report>("select Id,Month,Payer,Year,Number,MOCode,(select count(1) from Cases where IsRemoved=0 and ReportId=Reports.Id) as csCount from Reports where Month=@Month and Year=@Year and MOCode=@MOCode", new { Month, Year, MOCode = ProgramContext.Current.Company.Code }).ToList();
+                _reports = wrk.Connection.Query<Report>("select Id,Month,Payer,Year,Number,MOCode,Sum,State,InteropCount,(select count(1) from Cases where IsRemoved=0 and ReportId=Reports.Id) as csCount from Reports where Month=@Month and Year=@Year and MOCode=@MOCode", new { Month, Year, MOCode = ProgramContext.Current.Company.Code }).ToList();
                 // Reports whose Count is zero are dropped, and the rest are ordered by payer.
                 _reportViews = _reports.OrderBy(r => r.Payer).Where(r => r.Count > 0).Select(r =>
                 {

@@ -146,10 +146,12 @@ namespace Ambulance.BaseClasses.Interop {
 		}
 
 		/// <summary>
-		/// Writes the archive's doctors, cases and sanctions (SANK) into the database, the cases
-		/// under report reportId; a doctor whose code already exists for moCode is reused, and so
-		/// is a case of the report with the same history number and start, which only takes the
-		/// sanction sums (the MO loading the insurer's control results for its own report).
+		/// Writes the archive's cases and sanctions (SANK) into the database, the cases under
+		/// report reportId; a case of the report with the same history number and start is reused
+		/// and only takes the sanction sums (the MO loading the insurer's control results for its
+		/// own report). A case added gets its doctor by code for moCode, added when missing. The
+		/// sanctions go where sp_del_sank cleared them: the main database for an MO, the acts
+		/// database (sank.Current) for an SMO or TFOMS.
 		/// </summary>
 		public void ReadDoctors(int moCode, int reportId) {
 			var doctors = ReadDoctorList();
@@ -157,31 +159,33 @@ namespace Ambulance.BaseClasses.Interop {
 			var sanctions = XDocument.Load(HFile()).Root.Elements("ZAP").Select(z => z.Element("SLUCH"))
 				.ToDictionary(s => (int)s.Element("IDCASE"), s => s.Elements("SANK").ToList());
 
-			using (var worker = new AmbWorker()) {
-				foreach (var doctor in doctors.Values) {
-					doctor.MOCode = moCode;
-					doctor.Id = worker.Connection.Query<int>("select Id from Doctors where MOCode=@MOCode and Code=@Code", new { doctor.MOCode, doctor.Code }).FirstOrDefault();
-					if (doctor.Id == 0) {
-						doctor.Id = worker.Doctors.Insert(doctor);
-					}
-				}
+			using (var worker = new AmbWorker())
+			using (var sankWorker = ProgramContext.Current.Company.OrgType == OrgTypes.MO ? worker : new DbWorker(sank.Current)) {
 				foreach (var c in cases) {
-					var sank = sanctions[c.Id];
-					c.SANK_MEK = SanctionSum(sank, 1);
-					c.SANK_MEE = SanctionSum(sank, 2);
-					c.SANK_EKMP = SanctionSum(sank, 3);
+					var caseSanctions = sanctions[c.Id];
+					c.SANK_MEK = SanctionSum(caseSanctions, 1);
+					c.SANK_MEE = SanctionSum(caseSanctions, 2);
+					c.SANK_EKMP = SanctionSum(caseSanctions, 3);
 					c.ReportId = reportId;
-					c.DoctId = c.Doctor.Id;
 					c.Id = worker.Connection.Query<int>("select Id from Cases where ReportId=@ReportId and HistoryNumber=@HistoryNumber and StartDate=@StartDate", new { c.ReportId, c.HistoryNumber, c.StartDate }).FirstOrDefault();
 					if (c.Id == 0) {
+						var doctor = c.Doctor;
+						if (doctor.Id == 0) {
+							doctor.MOCode = moCode;
+							doctor.Id = worker.Connection.Query<int>("select Id from Doctors where MOCode=@MOCode and Code=@Code", new { doctor.MOCode, doctor.Code }).FirstOrDefault();
+							if (doctor.Id == 0) {
+								doctor.Id = worker.Doctors.Insert(doctor);
+							}
+						}
+						c.DoctId = doctor.Id;
 						c.PatientId = worker.PersonalData.AddPersonalData(c.PersonalData);
 						c.Id = worker.Cases.Insert(c);
 					}
 					else {
 						worker.Connection.Execute("update Cases set SANK_MEK=@SANK_MEK, SANK_MEE=@SANK_MEE, SANK_EKMP=@SANK_EKMP where Id=@Id", new { c.SANK_MEK, c.SANK_MEE, c.SANK_EKMP, c.Id });
 					}
-					foreach (var s in sank) {
-						worker.Connection.Execute("insert sank (IDCASE, USL_OK, ID_REPORT, MCOD, SMO, S_SUM, S_TIP, S_OSN, S_COM, S_IST) values (@IDCASE, 4, @ID_REPORT, @MCOD, @SMO, @S_SUM, @S_TIP, @S_OSN, @S_COM, @S_IST)",
+					foreach (var s in caseSanctions) {
+						sankWorker.Connection.Execute("insert sank (IDCASE, USL_OK, ID_REPORT, MCOD, SMO, S_SUM, S_TIP, S_OSN, S_COM, S_IST) values (@IDCASE, 4, @ID_REPORT, @MCOD, @SMO, @S_SUM, @S_TIP, @S_OSN, @S_COM, @S_IST)",
 							new { IDCASE = c.Id, ID_REPORT = reportId, MCOD = moCode, SMO = c.SMOCode, S_SUM = (decimal)s.Element("S_SUM"), S_TIP = (int)s.Element("S_TIP"), S_OSN = (int)s.Element("S_OSN"), S_COM = s.Element("S_COM").Value, S_IST = (int)s.Element("S_IST") });
 					}
 				}
