@@ -72,11 +72,11 @@ namespace Ambulance.BaseClasses
                             // ExecuteScalar returns null when no plan row matches, so an int id
                             // means the row exists and is updated.
                             if (scalar is int)
-                                cmd.CommandText = (string.Format(@"update PlanG set summ=" + Convert.ToDecimal(summData.Text).ToString().Replace(separator, ".") + ",ncalls=" + Convert.ToDecimal(nCallsData.Text) + @" 
+                                cmd.CommandText = (string.Format(@"update PlanG set summ=" + Convert.ToDecimal(summData.Text).ToString().Replace(separator, ".") + ",ncalls=" + Convert.ToDecimal(nCallsData.Text).ToString().Replace(separator, ".") + @" 
                             where year=" + y + "  and month=" + m + " and MOcode=@mocode"));
                             else
                                 cmd.CommandText = (string.Format(@"insert into Plang (MOcode,NCalls,Summ,month,year) 
-                            values (@mocode," + Convert.ToDecimal(nCallsData.Text) + "," + Convert.ToDecimal(summData.Text).ToString().Replace(separator, ".") + "," + m + "," + y + ")"));
+                            values (@mocode," + Convert.ToDecimal(nCallsData.Text).ToString().Replace(separator, ".") + "," + Convert.ToDecimal(summData.Text).ToString().Replace(separator, ".") + "," + m + "," + y + ")"));
 
                             cmd.ExecuteNonQuery();
                         }

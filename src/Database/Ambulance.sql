@@ -294,7 +294,7 @@ begin
     set nocount on
     declare @ident table (Id int primary key, SMOCode int null)
     insert @ident (Id, SMOCode)
-    select z.value('(SLUCH/IDCASE)[1]', 'int'), cast(nullif(z.value('(PACIENT/SMO)[1]', 'nvarchar(10)'), '') as int)
+    select z.value('(SLUCH/IDCASE)[1]', 'int'), isnull(cast(nullif(z.value('(PACIENT/SMO)[1]', 'nvarchar(10)'), '') as int), 0)
     from @h.nodes('/ZL_LIST/ZAP') as x(z)
 
     update Cases set SMOCode = i.SMOCode from Cases join @ident i on i.Id = Cases.Id

@@ -70,6 +70,11 @@ create table ParamGroups (
     FullName nvarchar(200) not null
 )
 go
+-- Группа 0 - та, с которой программа записывает санкции (PARAM_GROUP по умолчанию).
+set identity_insert ParamGroups on
+insert into ParamGroups (ID, FullName) values (0, N'Без группы')
+set identity_insert ParamGroups off
+go
 
 create procedure sp_set_sank
     @usl_ok int,
@@ -117,7 +122,7 @@ as
 begin
     set nocount on
     update sank set S_SUM = @s_sum
-    where S_CODE = (select min(S_CODE) from sank where IDCASE = @idcase and USL_OK = @usl_ok)
-        and not exists (select * from sank where IDCASE = @idcase and USL_OK = @usl_ok and S_SUM <> 0)
+    where S_CODE = (select min(S_CODE) from sank where IDCASE = @idcase and USL_OK = @usl_ok and S_TIP = 1)
+        and not exists (select * from sank where IDCASE = @idcase and USL_OK = @usl_ok and S_TIP = 1 and S_SUM <> 0)
 end
 go

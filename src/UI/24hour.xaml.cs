@@ -132,25 +132,26 @@ namespace Ambulance.UI
             range.Cells[6, 5].Value2 = st.ToShortDateString();
 
             range.Cells[10, 1].Value2 = st.ToShortDateString() + " " + st.ToShortTimeString();
-            // ArrivalDate, EndDate and BirthDate are read with .Value, which throws
-            // InvalidOperationException when any of them is null.
-            range.Cells[10, 4].Value2 = arr.Value.ToShortDateString() + " " + arr.Value.ToShortTimeString();
+            range.Cells[10, 4].Value2 = (arr == null) ? "" : arr.Value.ToShortDateString() + " " + arr.Value.ToShortTimeString();
 
-            range.Cells[10, 7].Value2 = end.Value.ToShortDateString() + " " + end.Value.ToShortTimeString();
+            range.Cells[10, 7].Value2 = (end == null) ? "" : end.Value.ToShortDateString() + " " + end.Value.ToShortTimeString();
             range.Cells[13, 3].Value2 = ln;
             range.Cells[14, 3].Value2 = fn;
             range.Cells[15, 3].Value2 = mn;
             //дата рождения
             //возраст
-            DateTime birthDate = bd.Value;
-            // This is the age in whole 365-day years at the call's start. For example, 10000 days
-            // gives (10000 - 10000 % 365) / 365 = 27. Leap days are not counted, so close to a
-            // birthday the age can be one year high.
-            range.Cells[16, 3].Value2 = (((st - birthDate).TotalDays
-                                - ((st - birthDate).TotalDays % 365)) / 365);
+            if (bd != null)
+            {
+                DateTime birthDate = bd.Value;
+                // This is the age in whole 365-day years at the call's start. For example, 10000 days
+                // gives (10000 - 10000 % 365) / 365 = 27. Leap days are not counted, so close to a
+                // birthday the age can be one year high.
+                range.Cells[16, 3].Value2 = (((st - birthDate).TotalDays
+                                    - ((st - birthDate).TotalDays % 365)) / 365);
 
-            range.Cells[16, 4].Value2 =
-                                        "(" + bd.Value.ToShortDateString() + ")";
+                range.Cells[16, 4].Value2 =
+                                            "(" + bd.Value.ToShortDateString() + ")";
+            }
 
             // The sex mark goes in column 3 for male and column 5 for female; only one of the two
             // is ever set.
@@ -242,7 +243,7 @@ namespace Ambulance.UI
                 DateTime dd = Convert.ToDateTime(row.StartDate.Year + "-" + row.StartDate.Month + "-" + days);
                 Exp b = new Exp(Convert.ToInt32(row.ReportId), dd, row.MOCode, row.IDCase, row.Sum,
                                                         (row.LastName + " " + row.FirstName + " " + row.SecondName), row.SMOCode);
-                b.Show();
+                b.ShowDialog();
             }
         }
 

@@ -530,16 +530,19 @@ namespace Ambulance.UI {
           range.Cells[5, 8].Value2 = HistoryNumber;
           range.Cells[6, 5].Value2 = StartDate.ToShortDateString();
           range.Cells[10, 1].Value2 = StartDate.ToShortDateString() + " " + StartDate.ToShortTimeString();
-          range.Cells[10, 4].Value2 = ArrivalDate.Value.ToShortDateString() + " " + ArrivalDate.Value.ToShortTimeString();
-          range.Cells[10, 7].Value2 = EndDate.Value.ToShortDateString() + " " + EndDate.Value.ToShortTimeString();
+          range.Cells[10, 4].Value2 = (ArrivalDate == null) ? "" : ArrivalDate.Value.ToShortDateString() + " " + ArrivalDate.Value.ToShortTimeString();
+          range.Cells[10, 7].Value2 = (EndDate == null) ? "" : EndDate.Value.ToShortDateString() + " " + EndDate.Value.ToShortTimeString();
           range.Cells[13, 3].Value2 = LastName;
           range.Cells[14, 3].Value2 = FirstName;
           range.Cells[15, 3].Value2 = SecondName;
           // Age in whole years as days/365 with the remainder dropped. For example, 3660 days
           // gives (3660-10)/365 = 10.
-          double days = (StartDate - (DateTime)BirthDate).TotalDays;
-          range.Cells[16, 3].Value2 = (days - days % 365) / 365;
-          range.Cells[16, 4].Value2 = "(" + ((DateTime)BirthDate).ToShortDateString() + ")";
+          if (BirthDate != null)
+          {
+            double days = (StartDate - (DateTime)BirthDate).TotalDays;
+            range.Cells[16, 3].Value2 = (days - days % 365) / 365;
+            range.Cells[16, 4].Value2 = "(" + ((DateTime)BirthDate).ToShortDateString() + ")";
+          }
           // Sex is marked with a "V" in one of two template cells: column 3 for male, column 5
           // otherwise.
           if (SEX == true){range.Cells[17, 3].Value2 = "V";}
@@ -642,7 +645,7 @@ namespace Ambulance.UI {
             // The date is built from "year-month-day" text and parsed with Convert.ToDateTime.
             DateTime d1 = Convert.ToDateTime(item.StartDate.Year + "-" + item.StartDate.Month + "-" + Chisl);
             Exp exp = new Exp(Convert.ToInt32(item.ReportId), d1, item.MOCode, item.IDCase, item.Sum, item.LastName + " " + item.FirstName + " " + item.SecondName, item.SMOCode);
-            exp.Show();
+            exp.ShowDialog();
         }
         }
     }

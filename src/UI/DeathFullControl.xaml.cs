@@ -74,7 +74,7 @@ namespace Ambulance.UI
             {
                 DateTime d1 = new DateTime(item.StartDate.Year, item.StartDate.Month, DateTime.DaysInMonth(item.StartDate.Year, item.StartDate.Month));
                 Exp exp = new Exp(Convert.ToInt32(item.Case.ReportId), d1, item.Case.MOCode, item.Case.Id, item.Sum, item.LastName + " " + item.FirstName + " " + item.SecondName, item.SMOCode);
-                exp.Show();
+                exp.ShowDialog();
             }
         }
     }

@@ -105,6 +105,7 @@ namespace Ambulance.UI
 			// New doctors start with the first specialty; this throws if AmbDb.Current.Specs is
 			// empty.
 			_doctor.Spec = AmbDb.Current.Specs.First().Key;
+			_doctor.MOCode = ProgramContext.Current.Company.Code;
 			_editMode = EditModes.AddNew;
 		}
 

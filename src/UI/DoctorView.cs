@@ -87,6 +87,7 @@ namespace Ambulance.UI
 				{
 					Id = _doctor.Id,
 					Code = _doctor.Code,
+					MOCode = _doctor.MOCode,
 					FullName = _doctor.FullName, 
 					Spec = _doctor.Spec, 
 					RemoveDate = _doctor.RemoveDate

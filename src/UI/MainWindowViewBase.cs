@@ -89,6 +89,8 @@ namespace Ambulance.UI
 				_month++;
 			OnPropertyChanged("Month");
 			OnPropertyChanged("Year");
+			OnPropertyChanged("IncMonthCommand");
+			OnPropertyChanged("DecMonthCommand");
 			Refresh();
 		}
 
@@ -113,6 +115,8 @@ namespace Ambulance.UI
 				_month--;
 			OnPropertyChanged("Month");
 			OnPropertyChanged("Year");
+			OnPropertyChanged("IncMonthCommand");
+			OnPropertyChanged("DecMonthCommand");
 			Refresh();
 		}
 

@@ -390,17 +390,18 @@ namespace Ambulance.UI
                 oRng.Cells[5, 8].Value2 = HistoryNumber;
                 oRng.Cells[6, 5].Value2 = Date.ToShortDateString();
                 oRng.Cells[10, 1].Value2 = Date.ToShortDateString()+" "+Date.ToShortTimeString();
-                // ArrivalDate, EndDate and BirthDate are read with .Value, so a card for a case
-                // where any of these is null throws InvalidOperationException.
-                oRng.Cells[10, 4].Value2 = ArrivalDate.Value.ToShortDateString() + " " + ArrivalDate.Value.ToShortTimeString();
-                oRng.Cells[10, 7].Value2 = EndDate.Value.ToShortDateString() + " " + EndDate.Value.ToShortTimeString();
+                oRng.Cells[10, 4].Value2 = (ArrivalDate == null) ? "" : ArrivalDate.Value.ToShortDateString() + " " + ArrivalDate.Value.ToShortTimeString();
+                oRng.Cells[10, 7].Value2 = (EndDate == null) ? "" : EndDate.Value.ToShortDateString() + " " + EndDate.Value.ToShortTimeString();
                 oRng.Cells[13, 3].Value2 = LastName;
                 oRng.Cells[14, 3].Value2 = FirstName;
                 oRng.Cells[15, 3].Value2 = SecondName;
                 // Age uses the same whole-year calculation as the deceased list: days minus days
                 // mod 365, divided by 365.
-                oRng.Cells[16, 3].Value2 = ((Date - BirthDate.Value).TotalDays - (Date - BirthDate.Value).TotalDays % 365) / 365;
-                oRng.Cells[16, 4].Value2 = "(" + BirthDate.Value.ToShortDateString() + ")";
+                if (BirthDate != null)
+                {
+                    oRng.Cells[16, 3].Value2 = ((Date - BirthDate.Value).TotalDays - (Date - BirthDate.Value).TotalDays % 365) / 365;
+                    oRng.Cells[16, 4].Value2 = "(" + BirthDate.Value.ToShortDateString() + ")";
+                }
                 if (male == true)
                     oRng.Cells[17, 3].Value2 = "V";
                 else

@@ -104,7 +104,7 @@ namespace Ambulance.UI
                 // One review window opens per selected case, so selecting several cases opens
                 // several windows.
                 Exp window = new Exp(Convert.ToInt32(cRegBase.Case.ReportId), dateExp, cRegBase.Case.MOCode, cRegBase.Case.Id, cRegBase.Sum, cRegBase.LastName + " " + cRegBase.FirstName + " " + cRegBase.SecondName, cRegBase.Case.SMOCode);
-                window.Show();
+                window.ShowDialog();
             }
         }
         /// <summary>
@@ -130,7 +130,7 @@ namespace Ambulance.UI
                 }
                 dateExp = Convert.ToDateTime(cRegBase.Case.StartDate.Year + "-" + cRegBase.Case.StartDate.Month + "-" + lastDayOfMonth);
                 Exp window = new Exp(Convert.ToInt32(cRegBase.Case.ReportId), dateExp, cRegBase.Case.MOCode, cRegBase.Case.Id, cRegBase.Sum, cRegBase.LastName + " " + cRegBase.FirstName + " " + cRegBase.SecondName, cRegBase.Case.SMOCode);
-                window.Show();
+                window.ShowDialog();
             }
         }
     }

@@ -55,6 +55,7 @@ namespace Ambulance.UI
                 // Payer code 45 maps to TFOMS.Current, shown as out-of-town cases rather than an
                 // SMO name.
                 if (Payer == TFOMS.Current) return "Иногородние";
+                if (Payer == TFOMS.Zero) return "Неидентифицированные";
                 return App.CurrentDb.SMO[_report.Payer.Value].ShortName;
             }
         }

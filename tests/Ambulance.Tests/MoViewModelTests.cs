@@ -39,12 +39,16 @@ namespace Ambulance.Tests
             return doctor;
         }
 
-        /// <summary>J04: the month switch rolls December over to January of the next year and back, reloading once per step.</summary>
+        /// <summary>J04: the month switch rolls December over to January of the next year and back, reloading once per step and announcing both arrows anew.</summary>
         [Fact]
         public void MonthSwitchCrossesYearBoundary()
         {
             var view = new PeriodView(12, 2014);
+            var changed = new List<string>();
+            view.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             view.IncMonthCommand.Execute(null);
+            Assert.Contains("IncMonthCommand", changed);
+            Assert.Contains("DecMonthCommand", changed);
             Assert.Equal(1, view.Month);
             Assert.Equal(2015, view.Year);
             view.DecMonthCommand.Execute(null);
