@@ -74,8 +74,6 @@ namespace Ambulance.BaseClasses
             {
                 parameters.Add(property.Name, property.GetValue(item));
             }
-            var key = SqlMapper.GetKey(typeof(T));
-            parameters.Add(key.Name, key.GetValue(item));
             return parameters;
         }
     }

@@ -79,15 +79,14 @@ namespace Ambulance.BaseClasses.Interop {
 		}
 
 		public IEnumerable<Case> ReadCases() {
-			return ReadCases(ReadDoctorList());
+			return ReadCases(XDocument.Load(HFile()).Root, ReadDoctorList());
 		}
 
 		/// <summary>
 		/// Doctors from doctors.xml by code; a code missing there is added from the case's
 		/// IDDOKT and PRVS.
 		/// </summary>
-		private IEnumerable<Case> ReadCases(IDictionary<int, Doctor> doctors) {
-			var h = XDocument.Load(HFile()).Root;
+		private IEnumerable<Case> ReadCases(XElement h, IDictionary<int, Doctor> doctors) {
 			var persons = XDocument.Load(PFile()).Root.Elements("PERS").ToDictionary(p => (int)p.Element("ID_PAC"));
 			int moCode = (int)h.Element("SCHET").Element("CODE_MO");
 
@@ -154,9 +153,9 @@ namespace Ambulance.BaseClasses.Interop {
 		/// database (sank.Current) for an SMO or TFOMS.
 		/// </summary>
 		public void ReadDoctors(int moCode, int reportId) {
-			var doctors = ReadDoctorList();
-			var cases = ReadCases(doctors).ToList();
-			var sanctions = XDocument.Load(HFile()).Root.Elements("ZAP").Select(z => z.Element("SLUCH"))
+			var h = XDocument.Load(HFile()).Root;
+			var cases = ReadCases(h, ReadDoctorList()).ToList();
+			var sanctions = h.Elements("ZAP").Select(z => z.Element("SLUCH"))
 				.ToDictionary(s => (int)s.Element("IDCASE"), s => s.Elements("SANK").ToList());
 
 			using (var worker = new AmbWorker())
