@@ -322,9 +322,6 @@ namespace Ambulance.UI
             Microsoft.Office.Interop.Excel.Range oRng;
 
             oXL = new Microsoft.Office.Interop.Excel.Application();
-            oWB = oXL.Workbooks.Add(Environment.CurrentDirectory + "\\Templates\\карта вызова.xls");
-            oSheet = (Worksheet)oWB.Worksheets[1];
-            oRng = oSheet.UsedRange;
 
             int HistoryNumber;
             string enough;
@@ -352,11 +349,13 @@ namespace Ambulance.UI
             bool male;
             string doc;
 
-            // Every item is written into the same cells of one sheet. With several items, only the
-            // last item's values remain, apart from check marks ("V"), which earlier items set and
-            // later items do not clear.
+            // Every item gets its own book from the template.
             foreach (CaseRegistryView item in items)
             {
+                oWB = oXL.Workbooks.Add(Environment.CurrentDirectory + "\\Templates\\карта вызова.xls");
+                oSheet = (Worksheet)oWB.Worksheets[1];
+                oRng = oSheet.UsedRange;
+
                 HistoryNumber = item.HistoryNumber;
                 enough = item.WaitingPeriod;
                 Date = item.StartDate;
