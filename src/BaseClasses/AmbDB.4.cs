@@ -58,7 +58,7 @@ namespace Ambulance.BaseClasses
                                                 where {3}", mocode==0?"":" and MOCode="+mocode.ToString(), year, month, smoCodeFilter[j],eqSign[i]);
                         // Returns one row where column 0 is sA and column 1 is sR. The reads below
                         // use j-1 as the index, so j=1 takes sA and j=2 takes sR.
-                        var query2 = String.Format(@"select SUM(sA) sA, SUM(sR) sR
+                        var query2 = String.Format(@"select isnull(SUM(sA), 0) sA, isnull(SUM(sR), 0) sR
                                                         from
                                                         (SELECT mocode,PodushNorm*kolvo_Astra as sA,kolvo_RGS*PodushNorm as sR
 	                                                        FROM SpPodushNorm

@@ -111,13 +111,13 @@ namespace Ambulance.BaseClasses
                 // insert. An existing id leads to an update of that row.
                 if (res is int)
                 {
-                    // The decimal is turned back to a dot separator because SQL literals need a
+                    // The decimals are written with a dot separator because SQL literals need a
                     // dot whatever the current culture is.
-                    command.CommandText = String.Format("update SpPodushNorm set podushNorm={0},kolvo_Astra={1},kolvo_RGS={2} \r\n                                                    where year=" + year + " and month=" + month + " and MOcode=" + mocode + "", norm.ToString().Replace(decsym, "."), i_kolvo_Astra, i_kolvo_RGS);
+                    command.CommandText = String.Format("update SpPodushNorm set podushNorm={0},kolvo_Astra={1},kolvo_RGS={2} \r\n                                                    where year=" + year + " and month=" + month + " and MOcode=" + mocode + "", norm.ToString().Replace(decsym, "."), i_kolvo_Astra.ToString(CultureInfo.InvariantCulture), i_kolvo_RGS.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    command.CommandText = "insert into SpPodushNorm (year,month,podushNorm,kolvo_Astra,kolvo_RGS,MOcode) values (" + i_year + "," + i_month + "," + norm.ToString().Replace(decsym, ".") + "," + i_kolvo_Astra + "," + i_kolvo_RGS + "," + i_MOcode + ")";
+                    command.CommandText = "insert into SpPodushNorm (year,month,podushNorm,kolvo_Astra,kolvo_RGS,MOcode) values (" + i_year + "," + i_month + "," + norm.ToString().Replace(decsym, ".") + "," + i_kolvo_Astra.ToString(CultureInfo.InvariantCulture) + "," + i_kolvo_RGS.ToString(CultureInfo.InvariantCulture) + "," + i_MOcode + ")";
                 }
                 command.ExecuteNonQuery();
                 MessageBox.Show("Загрузка завершена");
@@ -304,12 +304,12 @@ namespace Ambulance.BaseClasses
                 {
                     // For 2015 only type-2 sanctions are used, and this branch needs a non-null
                     // DEsank. When s_tip is 1, ids from 118 upward are also required.
-                    s_date = "type=2 and id>=118 and DSsank<='" + date.Date + "' and DEsank>='" + date.Date + "'";
+                    s_date = "type=2 and id>=118 and DSsank<='" + FormatDate(date) + "' and DEsank>='" + FormatDate(date) + "'";
                     
                 }
                 else
                 {
-                    s_date = "type=2 and DSsank<='" + date.Date + "' and DEsank>='" + date.Date + "'";
+                    s_date = "type=2 and DSsank<='" + FormatDate(date) + "' and DEsank>='" + FormatDate(date) + "'";
                 }
             }
             else 
@@ -318,11 +318,11 @@ namespace Ambulance.BaseClasses
                 {
                     // For other years, s_tip 1 limits the set to Kod 50 through 75. A NULL end
                     // date counts as open-ended.
-                    s_date = "kod>=50 and kod<=75 and DSsank<='" + date.Date + "' and (DEsank>='" + date.Date + "' or DEsank is null)";
+                    s_date = "kod>=50 and kod<=75 and DSsank<='" + FormatDate(date) + "' and (DEsank>='" + FormatDate(date) + "' or DEsank is null)";
                 }
                 else
                 {
-                    s_date = "DSsank<='" + date.Date + "' and (DEsank>='" + date.Date + "' or DEsank is null)";
+                    s_date = "DSsank<='" + FormatDate(date) + "' and (DEsank>='" + FormatDate(date) + "' or DEsank is null)";
                 }
             }
 
@@ -342,7 +342,8 @@ namespace Ambulance.BaseClasses
                     Sanction = i.DapperReadNext<Sanction>().ToDictionary(d => d.Id);
                 }
             }
-            DiagsDictionary = Diags.ToDictionary(r => r.Item1, r => r.Item2);
+            // Diags may list a code once for each year; such a code keeps the first name read.
+            DiagsDictionary = Diags.GroupBy(r => r.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
         }
 
         public void UpdateDb(string filename)

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 
 using Dapper;
 
@@ -97,7 +98,7 @@ namespace Ambulance.BaseClasses
                                                 year, month, call[ts], comparison[tt]);//для ЕРСЛ
                         //---------начало подсчетов для сумм
 
-                        string cs1 = String.Format(@"select SUM(sA) sA, SUM(sR) sR
+                        string cs1 = String.Format(@"select isnull(SUM(sA), 0) sA, isnull(SUM(sR), 0) sR
                                                 from
                                                 (SELECT mocode,PodushNorm*kolvo_Astra as sA,kolvo_RGS*PodushNorm as sR
 	                                                FROM SpPodushNorm
@@ -141,7 +142,7 @@ namespace Ambulance.BaseClasses
                                                 year, month, call[ts], comparison[tt]);//для ЕРСЛ
 
                         //---------начало подсчетов для сумм
-                        string cs3 = String.Format(@"select SUM(sA) sA, SUM(sR) sR
+                        string cs3 = String.Format(@"select isnull(SUM(sA), 0) sA, isnull(SUM(sR), 0) sR
                                                 from
                                                 (SELECT mocode,PodushNorm*kolvo_Astra as sA,kolvo_RGS*PodushNorm as sR
 	                                                FROM SpPodushNorm
@@ -452,8 +453,12 @@ namespace Ambulance.BaseClasses
                                                 from Cases join Reports on ReportId=Reports.Id
                                                  where year={0} and month{4}{1} {2} and Payer={3} and prNov=0
                                                  group by Payer", year, month, mocode != 0 ? " and Cases.mocode=" + mocode : "", kod[ts], comparison[tt]);//для смо
+                        string sqlComand2 = String.Format(@"select a.Payer,count(1) 
+                                                from _Persons a 
+                                                where year=@Year and month{0}@Month {1} and Payer=@Payer
+                                                group by a.Payer", comparison[tt], mocode != 0 ? " and mocode=@MOCode" : "");//для медостраха
                         //---------начало подсчетов для сумм
-                        string cs1 = String.Format(@"select SUM(sA) sA, SUM(sR) sR
+                        string cs1 = String.Format(@"select isnull(SUM(sA), 0) sA, isnull(SUM(sR), 0) sR
                                                 from
                                                 (SELECT mocode,PodushNorm*kolvo_Astra as sA,kolvo_RGS*PodushNorm as sR
 	                                                FROM SpPodushNorm
@@ -465,9 +470,21 @@ namespace Ambulance.BaseClasses
                                                 from Cases join Reports on ReportId=Reports.Id
                                                  where year={0} and month{4}{1} {2} and Payer={3} and ((SANK_MEK is null and prNov=0) or prNov=1)
                                                  group by Payer", year, month, mocode != 0 ? " and Cases.mocode=" + mocode : "", kod[ts], comparison[tt]);//для смо
+                        string sqlComand6 = String.Format(@"select a.Payer,count(1) 
+                                                from _Persons a 
+                                                join (select LastName,FirstName,SecondName,BirthDate,Payer,cases.MOCode,Month,Year,IsMale
+                                                FROM Cases join MO on MO.Code=Cases.MOCode join PersonalData on PersonalData.Id=Cases.PatientId join Reports on ReportId=Reports.Id
+                                                where year=@Year and month{0}@Month {1} and Payer=@Payer and ((SANK_MEK is null and prNov=0) or prNov=1)
+                                                group by LastName,FirstName,SecondName,BirthDate,Payer,cases.MOCode,Month,Year,IsMale)as q 
+                                                on q.LastName=a.LastName and a.FirstName=q.FirstName and a.SecondName=q.SecondName and a.BirthDate=q.BirthDate and a.Payer = q.Payer
+                                                and q.MOCode=a.MOCode and q.Month=a.Month and a.Year=q.Year and a.IsMale=q.IsMale
+                                                where a.year=@Year and a.month{0}@Month {2} and a.Payer=@Payer
+                                                group by a.Payer", comparison[tt], mocode != 0 ? " and Cases.mocode=@MOCode" : "", mocode != 0 ? " and a.mocode=@MOCode" : "");//для медостраха
+                        // A parameter belongs to one command, so each person query gets a new set.
+                        Func<DbParameter[]> personParams = () => new DbParameter[] { new SqlParameter("@Year", year), new SqlParameter("@Month", month), new SqlParameter("@Payer", kod[ts]), new SqlParameter("@MOCode", mocode) };
                         
                         //---------начало подсчетов для сумм
-                        string cs3 = String.Format(@"select SUM(sA) sA, SUM(sR) sR
+                        string cs3 = String.Format(@"select isnull(SUM(sA), 0) sA, isnull(SUM(sR), 0) sR
                                                 from
                                                 (SELECT mocode,PodushNorm*kolvo_Astra as sA,kolvo_RGS*PodushNorm as sR
 	                                                FROM SpPodushNorm
@@ -514,7 +531,7 @@ namespace Ambulance.BaseClasses
                                     }
                                 }
                             }
-                            foreach (IDataRecord record in db.Select(sqlComand1))//для медстраха
+                            foreach (IDataRecord record in db.Select(sqlComand2, personParams()))//для медстраха
                             {
                                 if (tt == 0)
                                 {
@@ -594,7 +611,7 @@ namespace Ambulance.BaseClasses
                                     }
                                 }
                             }
-                            foreach (IDataRecord record in db.Select(sqlComand5))//для медстраха
+                            foreach (IDataRecord record in db.Select(sqlComand6, personParams()))//для медстраха
                             {
                                 if (tt == 0)
                                 {

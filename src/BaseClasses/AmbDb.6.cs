@@ -146,19 +146,19 @@ namespace Ambulance.BaseClasses
                 // u is the per-capita total plus the other-insurer amount. Rows 16 and 17
                 // apportion u by the share of visits in each age group, rounded to kopecks. For
                 // example, with u=1000, v2=40 and v3=12: 1000/40*12 = 300, which becomes 30000 and
-                // then 300.00. Convert.ToInt64 rounds halves to even. If v2 is 0, the division
-                // throws DivideByZeroException.
+                // then 300.00. Convert.ToInt64 rounds halves to even. If v2 is 0 (no visits), rows
+                // 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
                     var u = a + PodushkaAr;
                     osheet.Cells[15, 5] = u;
-                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
 
                     osheet.Cells[15, 6] = u;
-                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
                 }
 
                 // Rows 11-14 take the patient-day counts from query3, one row per MO.
@@ -274,12 +274,12 @@ namespace Ambulance.BaseClasses
                     var a = rec.GetDecimal(1);
                     var u = a + PodushkaAr;
                     osheet.Cells[15, 5] = u;
-                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
 
                     osheet.Cells[15, 6] = u;
-                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
                 }
 
                 // The first query runs a second time. Rows 11-14 receive total visits and the
@@ -397,18 +397,18 @@ namespace Ambulance.BaseClasses
                     v4 = rec.GetInt32(5);
                 }
                 // Apportions the per-capita total the same way as the single-month form. If the
-                // first query returned no row, v2 is 0 and the division throws.
+                // first query returned no row, v2 is 0 and rows 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
                     var u = a + PodushkaAr;
                     osheet.Cells[15, 5] = u;
-                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
 
                     osheet.Cells[15, 6] = u;
-                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
                 }
 
                 foreach (var rec in db.Select(query3))
@@ -497,12 +497,12 @@ namespace Ambulance.BaseClasses
                     var a = rec.GetDecimal(1);
                     var u = a + PodushkaAr;
                     osheet.Cells[15, 5] = u;
-                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
 
                     osheet.Cells[15, 6] = u;
-                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v3 * 100)) / 100;
-                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(u / v2 * v4 * 100)) / 100;
+                    osheet.Cells[16, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
+                    osheet.Cells[17, 6] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
                 }
 
                 // Re-reads the first query so that rows 11-14 get total visits and the three group
