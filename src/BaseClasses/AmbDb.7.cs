@@ -3,6 +3,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -40,10 +41,8 @@ namespace Ambulance.BaseClasses
             #region SELECTS
             using (var db = new DbWorker(this))
             {
-                // Totals the case count and sum per report for the current company as payer. The
-                // filter is month<=month, so every earlier month of the year is included. Each
-                // month gives its own row, and the loop below keeps the values of the last row
-                // read.
+                // Totals the case count and sum per report of the given month for the current
+                // company as payer. The loop below keeps the values of the last row read.
                 string selectDoc = @"  select Payer,ShortName,Number,cast(Month as smallint) as month,Year,sum(csCount) Count,sum(csSum) Sum
                                     from (  
                                         select  Payer,
@@ -51,7 +50,7 @@ namespace Ambulance.BaseClasses
                                                 (select count(1) from Cases where ReportId=Reports.Id) csCount,
                                                 (select isnull(sum(sum), 0) from Cases where ReportId=Reports.Id) csSum
                                         from Reports join MO on Reports.MOCode=MO.Code
-                                        where year=" + year + " and month<=" + month + " and mocode=" + mocode + " and Payer=" + ProgramContext.Current.Company.Code + @" and Payer<>0) as t
+                                        where year=" + year + " and month=" + month + " and mocode=" + mocode + " and Payer=" + ProgramContext.Current.Company.Code + @" and Payer<>0) as t
                                     group by Payer,Month,MOCode,Number,ShortName,Year";
                 // Year*12+Month gives a single month index for comparing periods. For example,
                 // March 2016 becomes 2016*12+3 = 24195.
@@ -132,8 +131,8 @@ namespace Ambulance.BaseClasses
         }
 
         /// <summary>
-        /// NPOI version of aktMEK. It writes "акт.xls" into dir without starting Excel. It uses
-        /// only the given month (month=), not the months up to it, and takes the MO code from _mo.
+        /// NPOI version of aktMEK. It writes "акт.xls" into dir without starting Excel, and takes
+        /// the MO code from _mo.
         /// </summary>
         public void aktMEKzip(string dir,  int year, int month, MO _mo)
         {
@@ -141,6 +140,7 @@ namespace Ambulance.BaseClasses
             // output goes to a separate file.
             var fs1 = new FileStream(Environment.CurrentDirectory + @"\Templates\akt СМП.xls", FileMode.Open, FileAccess.Read);
             var hssfworkbook1 = new HSSFWorkbook(fs1);
+            fs1.Close();
             var sheet1 = hssfworkbook1.GetSheetAt(0);
             // NPOI indexes are 0-based. Row 20, cell 0 is the same cell as usedRange[21, 2] in
             // aktMEK.
@@ -432,6 +432,7 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {1} and {2} and smocode!=0 and prnov=0", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
             if (mocode == 0)
                 qSelectTalon += " group by cases.mocode";
+            else qSelectTalon += " and cases.mocode=@mocode group by cases.mocode";
             // The {0} argument is not used in this text. Only {1} and {2}, the month indexes of
             // the period, are filled in.
             var qSelectCost = string.Format(@"select MOcode,SUM(sAR)
@@ -441,6 +442,7 @@ namespace Ambulance.BaseClasses
 
             if (mocode == 0)
                 qSelectCost += " group by mocode";
+            else qSelectCost += " where mocode=@mocode group by mocode";
             
             //Из стат талонов с учетом отказов
             var qS1elect = string.Format(@"  select  {0},
@@ -457,6 +459,7 @@ namespace Ambulance.BaseClasses
             
             if (mocode == 0)
                 qS1elect += " group by cases.mocode";
+            else qS1elect += " and cases.mocode=@mocode group by cases.mocode";
             
             var qS2elect = string.Format(@"select MOcode,SUM(sAR)
 		        from(SELECT mocode,PodushNorm*kolvo_Astra +kolvo_RGS*PodushNorm as sAR
@@ -465,6 +468,7 @@ namespace Ambulance.BaseClasses
 
             if (mocode == 0)
                 qS2elect += " group by mocode";         
+            else qS2elect += " where mocode=@mocode group by mocode";
 
             using (var db = new DbWorker(this))
             {
@@ -478,11 +482,12 @@ namespace Ambulance.BaseClasses
                 // Columns 8-11 get the total, under-18, older-age and out-of-region counts. Column
                 // 19 gets the out-of-region sum. The arrays keep values per row for the cost pass
                 // that follows.
-                foreach (IDataRecord r in db.Select(qSelectTalon)) //Талоны
+                foreach (IDataRecord r in db.Select(qSelectTalon, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
                 {
                     int k = 0;
                     // Overwrites the mocode parameter. All queries were built before this point,
-                    // so the overwrite does not change them.
+                    // so the overwrite does not change them, and a filtered query returns only
+                    // rows of that code.
                     mocode = r.GetInt32(0);
                     while (armoid[k, 0] != mocode) { k++; }
                     int xc = armoid[k, 1] + 11;
@@ -500,7 +505,7 @@ namespace Ambulance.BaseClasses
 
                 // Must run after the talon loop, because it reads cst, gv, vizit014 and vizitIno
                 // filled there. For an MO with no talons the arrays stay 0, so the shares are 0.
-                foreach (IDataRecord r1 in db.Select(qSelectCost)) //Стоимость
+                foreach (IDataRecord r1 in db.Select(qSelectCost, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                 {
                     int k = 0;
                     mocode = r1.GetInt32(0);
@@ -517,7 +522,7 @@ namespace Ambulance.BaseClasses
                 }
 
                 // Runs qSelectTalon a second time and writes the same counts to columns 12-15.
-                foreach (IDataRecord r2 in db.Select(qSelectTalon)) //Талоны У
+                foreach (IDataRecord r2 in db.Select(qSelectTalon, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
                 {
                     int k = 0;
                     mocode = r2.GetInt32(0);
@@ -542,7 +547,7 @@ namespace Ambulance.BaseClasses
                     var vizit014 = new decimal[75];
                     var vizitIno = new decimal[75];
 
-                    foreach (IDataRecord r in db.Select(qS1elect)) //Талоны
+                    foreach (IDataRecord r in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
                     {
                         int k = 0;
                         mocode = r.GetInt32(0);
@@ -560,7 +565,7 @@ namespace Ambulance.BaseClasses
                         vizitIno[xc] = r.GetInt32(5);
                     }
 
-                    foreach (IDataRecord r1 in db.Select(qS2elect)) //Стоимость
+                    foreach (IDataRecord r1 in db.Select(qS2elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                     {
                         int k = 0;
                         mocode = r1.GetInt32(0);
@@ -573,7 +578,7 @@ namespace Ambulance.BaseClasses
                         worksheet0.Cells[xc, 18] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizitIno[xc] * 100)) / 100);
                     }
 
-                    foreach (IDataRecord r2 in db.Select(qS1elect)) //Талоны У
+                    foreach (IDataRecord r2 in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
                     {
                         int k = 0;
                         mocode = r2.GetInt32(0);

@@ -20,8 +20,8 @@ namespace Ambulance.BaseClasses
         /// <summary>
         /// Fills a copy of the statistics template for months m1/y1 through m2/y2. Sheet 1 holds
         /// cases with prNov=0. Sheet 2 holds the broader "vo" set. The workbook is shown to the
-        /// user and not saved. When mocode is non-zero, every query selects that code as a literal
-        /// and has no grouping, so each sheet gets a single row for it.
+        /// user and not saved. When mocode is non-zero, every query is filtered to that code, so
+        /// each sheet gets at most one row, for it.
         /// </summary>
         public void MakeStatFormTF_2015(int m1, int y1, int m2, int y2, int mocode = 0)
         {
@@ -98,6 +98,7 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {y1 * 12 + m1} and {y2 * 12 + m2} and smocode!=0 and prnov=0";
             if (mocode == 0)
                 sqlText1 += " group by cases.mocode";
+            else sqlText1 += " and cases.mocode=@mocode group by cases.mocode";
             // Per-capita amount per organisation, summed over the same month range. It is later
             // added to the out-of-region sum from sqlText1.
             string sqlText11 = $@"select MOcode,SUM(sAR)
@@ -106,6 +107,7 @@ namespace Ambulance.BaseClasses
 		        where   year*12+month between {y1 * 12 + m1} and {y2 * 12 + m2} )as qqq";
             if (mocode == 0)
                 sqlText11 += " group by mocode";
+            else sqlText11 += " where mocode=@mocode group by mocode";
 
 
             // The inner query collapses cases to one row per patient, organisation, insurer and
@@ -124,6 +126,7 @@ namespace Ambulance.BaseClasses
                     group by MOCode,ShortName,SMOCode,PatientId,LastName,FirstName,SecondName,BirthDate,PolSN,cast(StartDate as date),IsMale
                     ) as lo on lo.ShortName=MO.ShortName";
             if (mocode == 0) sqlText2 += "  group by pos1,MO.Code";
+            else sqlText2 += " where MO.Code=@mocode group by pos1,MO.Code";
             //и вообще
             string sqlText1vo = $@"  select  {(mocode == 0 ? "cases.mocode" : mocode.ToString())},
                 count(1)Vvis,
@@ -138,12 +141,14 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {y1 * 12 + m1} and {y2 * 12 + m2} and smocode!=0 and ((SANK_MEK is null and prNov=0) or prNov=1)";
             if (mocode == 0)
                 sqlText1vo += " group by cases.mocode";
+            else sqlText1vo += " and cases.mocode=@mocode group by cases.mocode";
             string sqlText11vo = $@"select MOcode,SUM(sAR)
 		        from(SELECT mocode,PodushNorm*kolvo_Astra +kolvo_RGS*PodushNorm as sAR
 		        FROM SpPodushNorm
 		        where   year*12+month between {y1 * 12 + m1} and {y2 * 12 + m2} )as qqq";
             if (mocode == 0)
                 sqlText11vo += " group by mocode";
+            else sqlText11vo += " where mocode=@mocode group by mocode";
 
 
             // Patient-day counts for sheet 2, using the same case filter as sqlText1vo.
@@ -160,6 +165,7 @@ namespace Ambulance.BaseClasses
                     group by MOCode,ShortName,SMOCode,PatientId,LastName,FirstName,SecondName,BirthDate,PolSN,cast(StartDate as date),IsMale
                     ) as lo on lo.ShortName=MO.ShortName";
             if (mocode == 0) sqlText2vo += "  group by pos1,MO.Code";
+            else sqlText2vo += " where MO.Code=@mocode group by pos1,MO.Code";
 
 
             using (DbWorker dw = new DbWorker(this))
@@ -172,11 +178,11 @@ namespace Ambulance.BaseClasses
                     terr = new decimal[75],
                     staj = new decimal[75],
                     medp = new decimal[75];
-                foreach (var rec in dw.Select(sqlText1))
+                foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     // Overwrites the mocode parameter. The SQL strings were built earlier, so this
-                    // does not change them.
+                    // does not change them, and a filtered query returns only rows of that code.
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
@@ -193,7 +199,7 @@ namespace Ambulance.BaseClasses
                     medp[ii] = rec.GetInt32(5);
 
                 }
-                foreach (var rec in dw.Select(sqlText11))
+                foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -213,7 +219,7 @@ namespace Ambulance.BaseClasses
                     // Same split using the 55/60-plus share of visits.
                     sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
                 }
-                foreach (var rec in dw.Select(sqlText2))
+                foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -239,7 +245,7 @@ namespace Ambulance.BaseClasses
                     terr = new decimal[75],
                     staj = new decimal[75],
                     medp = new decimal[75];
-                foreach (var rec in dw.Select(sqlText1vo))
+                foreach (var rec in dw.Select(sqlText1vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -257,7 +263,7 @@ namespace Ambulance.BaseClasses
                     medp[ii] = rec.GetInt32(5);
 
                 }
-                foreach (var rec in dw.Select(sqlText11vo))
+                foreach (var rec in dw.Select(sqlText11vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -270,7 +276,7 @@ namespace Ambulance.BaseClasses
                     sheet2.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
                     sheet2.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
                 }
-                foreach (var rec in dw.Select(sqlText2vo))
+                foreach (var rec in dw.Select(sqlText2vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -368,12 +374,14 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {y1 * 12 + m1} and {y2 * 12 + m2} and smocode!=0";
             if (mocode == 0)
                 sqlText1 += " group by cases.mocode";
+            else sqlText1 += " and cases.mocode=@mocode group by cases.mocode";
             string sqlText11 = $@"select MOcode,SUM(sAR)
 		        from(SELECT mocode,PodushNorm*kolvo_Astra +kolvo_RGS*PodushNorm as sAR
 		        FROM SpPodushNorm
 		        where   year*12+month between {y1 * 12 + m1} and {y2 * 12 + m2} )as qqq";
             if (mocode == 0)
                 sqlText11 += " group by mocode";
+            else sqlText11 += " where mocode=@mocode group by mocode";
 
 
 
@@ -392,6 +400,7 @@ namespace Ambulance.BaseClasses
                     group by MOCode,ShortName,SMOCode,PatientId,LastName,FirstName,SecondName,BirthDate,PolSN,cast(StartDate as date),IsMale
                     ) as lo on lo.ShortName=MO.ShortName";
             if (mocode == 0) sqlText2 += "  group by pos1,MO.Code";
+            else sqlText2 += " where MO.Code=@mocode group by pos1,MO.Code";
 
 
 
@@ -407,7 +416,7 @@ namespace Ambulance.BaseClasses
                     terr = new decimal[75],
                     staj = new decimal[75],
                     medp = new decimal[75];
-                foreach (var rec in dw.Select(sqlText1))
+                foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -424,7 +433,7 @@ namespace Ambulance.BaseClasses
                     medp[ii] = rec.GetInt32(5);
 
                 }
-                foreach (var rec in dw.Select(sqlText11))
+                foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);
@@ -437,7 +446,7 @@ namespace Ambulance.BaseClasses
                     sheet.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
                     sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
                 }
-                foreach (var rec in dw.Select(sqlText2))
+                foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
                     mocode = rec.GetInt32(0);

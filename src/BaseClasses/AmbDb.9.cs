@@ -2,6 +2,7 @@ namespace Ambulance.BaseClasses
 {
     using System.Data;
     using System.Data.Common;
+    using System.Data.SqlClient;
     using Dapper;
     using System;
     using System.Linq;
@@ -82,13 +83,13 @@ namespace Ambulance.BaseClasses
                 sum(case when (SMOCode!=0 and SMOCode!=45001 and SMOCode!=45002) then sum else 0 end)as sIng
                 from    Cases join PersonalData on Cases.PatientId = PersonalData.Id
                 where   year(StartDate)*12+month(StartDate) between {1} and {2}", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
-            // With a single organisation the first column is a constant and the aggregates cover
-            // all its rows, so no grouping is needed; with mocode 0 the query gives one row per
-            // organisation.
+            // With a single organisation the first column is a constant and the rows are
+            // filtered to it; with mocode 0 the query gives one row per organisation.
             if (mocode == 0)
             {
                 sql += " group by cases.mocode";
             }
+            else sql += " and cases.mocode=@mocode group by cases.mocode";
 
             // The inner query collapses cases to one row per patient, per day, per MO and SMO, so
             // c1 counts patient-days, not individual calls. Rows with the four listed IDRMP values
@@ -111,6 +112,7 @@ namespace Ambulance.BaseClasses
             {
                 sql2 += "  group by pos1,MO.Code";
             }
+            else sql2 += " where MO.Code=@mocode group by pos1,MO.Code";
 
 
 
@@ -118,7 +120,7 @@ namespace Ambulance.BaseClasses
             {
 
 
-                foreach (var r in db.Select(sql))
+                foreach (var r in db.Select(sql, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     // Reassigns the mocode parameter. When a single organisation was requested,
                     // this column is that literal code, so the lookup below still finds its row.
@@ -149,7 +151,7 @@ namespace Ambulance.BaseClasses
                 }
                 // Runs after the first query on the same DbWorker, so a row the first query left
                 // out still gets columns 12-15 here.
-                foreach (var r in db.Select(sql2))
+                foreach (var r in db.Select(sql2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     mocode = r.GetInt32(0);
                     int j;
@@ -252,6 +254,7 @@ namespace Ambulance.BaseClasses
             {
                 sql += " group by cases.mocode";
             }
+            else sql += " and cases.mocode=@mocode group by cases.mocode";
 
             // Here the region test is on payer: children and pensioners are counted where payer
             // differs from 45, and the last column counts rows where payer equals 45.
@@ -268,6 +271,7 @@ namespace Ambulance.BaseClasses
             {
                 sql2 += " group by a.mocode";
             }
+            else sql2 += " and a.mocode=@mocode group by a.mocode";
 
 
 
@@ -275,7 +279,7 @@ namespace Ambulance.BaseClasses
             {
 
 
-                foreach (var r in db.Select(sql))
+                foreach (var r in db.Select(sql, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     mocode = r.GetInt32(0);
                     int j;
@@ -297,7 +301,7 @@ namespace Ambulance.BaseClasses
                     worksheet.Cells[ii, 19] = r.GetDecimal(8);
 
                 }
-                foreach (var r in db.Select(sql2))
+                foreach (var r in db.Select(sql2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     mocode = r.GetInt32(0);
                     int j;
