@@ -120,11 +120,11 @@ namespace Ambulance.BaseClasses
                     usedRange.Cells[row, 12].Value2 =
                         f.Sum(d => (int) d[0] == 0 ? (int) d[2] : 0);
                 }
-                // Here the row is pos1 + 6, one lower than the other blocks, which use 5 + pos1.
+                // The row is 5 + pos1, as in the other blocks, so the count lands on its own MO.
                 foreach (IDataRecord row1 in dbw.Select(pat))
                 {
                     m = row1.GetInt32(0);
-                    var mr = m + 6;
+                    var mr = m + 5;
                     wsheet.Cells[mr, 17] = row1.GetInt32(2);
                 }
             }

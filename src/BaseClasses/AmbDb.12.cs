@@ -172,12 +172,11 @@ namespace Ambulance.BaseClasses
                     gm.Cells[xr, 9].Value2 = ro.Sum(d => (int)d[0] == 45 ? (int)d[2] : 0);
                     gm.Cells[xr, 12].Value2 = ro.Sum(d => (int)d[0] == 0 ? (int)d[2] : 0);
                 }
-                // This block writes through oSheet.Cells with row pos1+6, one lower than the
-                // pos1+5 used above, to match this column's layout in the template.
+                // This block writes through oSheet.Cells with row pos1+5, the MO's row used above.
                 foreach (var ro in w.Select(trs))
                 {
                     k = ro.GetInt32(0);
-                    xr = k + 6;
+                    xr = k + 5;
                     // Every group is written with a direct assignment, so a later row for the same
                     // pos1 overwrites the earlier one.
                     oSheet.Cells[xr, 17] = ro.GetInt32(2);
@@ -215,7 +214,7 @@ namespace Ambulance.BaseClasses
                 foreach (var ro in w.Select(Snyatie4))
                 {
                     k = ro.GetInt32(0);
-                    xr = k + 6;
+                    xr = k + 5;
                     oSheet.Cells[xr, 17] = ro.GetInt32(2);
                 }
 
@@ -259,7 +258,7 @@ namespace Ambulance.BaseClasses
                 foreach (var ro in w.Select(trs))
                 {
                     k = ro.GetInt32(0);
-                    xr = k + 6;
+                    xr = k + 5;
                     oSheet.Cells[xr, 21] = ro.GetInt32(2);
                 }
 

@@ -140,12 +140,11 @@ namespace Ambulance.BaseClasses
                     range.Cells[rowind, 9].Value2 = mc.Sum(d => (int)d[0] == 45 ? (int)d[2] : 0);
                     range.Cells[rowind, 12].Value2 = mc.Sum(d => (int)d[0] == 0 ? (int)d[2] : 0);
                 }
-                // q31 rows are placed at pos1+6, one row lower than pos1+5 used by the loops
-                // above.
+                // q31 rows are placed at pos1+5, the MO's row used by the loops above.
                 foreach (var rc1 in worker.Select(q31))
                 {
                     j = rc1.GetInt32(0);
-                    int rowind1 = j + 6;
+                    int rowind1 = j + 5;
                     ws.Cells[rowind1, 17] = rc1.GetInt32(2);
                 }
                 // Sheet 2 repeats the sheet 1 figures in a different column layout, adding the
@@ -187,7 +186,7 @@ namespace Ambulance.BaseClasses
                 foreach (var rc1 in worker.Select(q31))
                 {
                     j = rc1.GetInt32(0);
-                    int rowind1 = j + 6;
+                    int rowind1 = j + 5;
                     ws.Cells[rowind1, 21] = rc1.GetInt32(2);
                 }
                 ws = (Microsoft.Office.Interop.Excel.Worksheet)wb.Worksheets[3];

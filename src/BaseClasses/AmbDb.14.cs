@@ -36,15 +36,15 @@ namespace Ambulance.BaseClasses
             if (dlg4.ShowDialog() == true)
             {
                 Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
-                Workbook myBook = excel.Workbooks.Open(dlg4.FileName, 0, false, 5, "", "",
-                                                    false, XlPlatform.xlWindows, "",
-                                                    true, false, 0, true, false, false);
-
-                // Excel sheet indexes start at 1, so this is the first sheet.
-                Worksheet mySheet = (Worksheet)myBook.Sheets[1];
-
                 try
                 {
+                    Workbook myBook = excel.Workbooks.Open(dlg4.FileName, 0, false, 5, "", "",
+                                                        false, XlPlatform.xlWindows, "",
+                                                        true, false, 0, true, false, false);
+
+                    // Excel sheet indexes start at 1, so this is the first sheet.
+                    Worksheet mySheet = (Worksheet)myBook.Sheets[1];
+
                     using (var worker = new DbWorker(this))
                     {
 

@@ -57,9 +57,9 @@ namespace Ambulance.BaseClasses
                     cell = rec.GetInt32(0);
                     int code = cell + 6;
                     // The yearly plan NCalls is spread evenly by month: 1200 calls over March to
-                    // May gives 1200 / 12 × 3 = 300. The month count uses only m1 and m2, so a
-                    // range that crosses a year is counted wrongly.
-                    aws.Cells[code, 2] = (rec.GetDecimal(1) / 12) * (m2 - m1 + 1);
+                    // May gives 1200 / 12 × 3 = 300. The month count is taken as year*12+month, so
+                    // November to February counts 4.
+                    aws.Cells[code, 2] = (rec.GetDecimal(1) / 12) * (y2 * 12 + m2 - (y1 * 12 + m1) + 1);
                 }
 
             }
@@ -69,10 +69,10 @@ namespace Ambulance.BaseClasses
         }
         public void MakePlanSMO(int m1, int y1, int m2, int y2)
         {
-            string SMO="";
-            int k_S=0;
-            // The chosen column name goes straight into sql3, so it stays empty for any other
-            // company code and sql3 then has no column to multiply by.
+            string SMO="0";
+            int k_S=ProgramContext.Current.Company.Code;
+            // The chosen column name goes straight into sql3; SpPodushNorm holds insured counts
+            // only for these two companies, so for any other the norm is multiplied by 0.
             if(ProgramContext.Current.Company.Code==45001)
             {
                 SMO = "kolvo_Astra";
@@ -174,16 +174,16 @@ namespace Ambulance.BaseClasses
                         "                                group by Code,pos1" + Environment.NewLine +
                         "                                order by pos1";
                 // s is the Astra and RGS norm funding, and to it is added the sum from reports
-                // with Payer 45 in the same period. The inner join with the Payer filter drops any
-                // organisation that has no such report.
-                string sql3 = "select Code,(s+SUM(r.Sum))sumV,pos1,s,SUM(r.Sum)rs" + Environment.NewLine +
+                // with Payer 45 in the same period. The Payer and period filters sit in the left
+                // join, so an organisation with no such report keeps its norm funding.
+                string sql3 = "select Code,(s+isnull(SUM(r.Sum),0))sumV,pos1,s,SUM(r.Sum)rs" + Environment.NewLine +
                         "                                from mo join (" + Environment.NewLine +
                         "                                select MOcode,(sum(PodushNorm*kolvo_Astra)+sum(PodushNorm*kolvo_RGS)) s ,sum(PodushNorm*kolvo_Astra) a,sum(PodushNorm*kolvo_RGS) r" + Environment.NewLine +
                         "                                from SpPodushNorm" + Environment.NewLine +
                         "                                where year*12+month between " + (y1 * 12 + m1) + " and " + (y2 * 12 + m2) + Environment.NewLine +
                         "                                group by MOcode) as n on MO.Code=n.MOcode " + Environment.NewLine +
                         "                                left join Reports r on r.MOCode=n.MOcode " + Environment.NewLine +
-                        "                                where (Payer=45) and (r.Year*12+r.Month between " + (y1 * 12 + m1) + " and " + (y2 * 12 + m2) + ")" + Environment.NewLine +
+                        "                                and (Payer=45) and (r.Year*12+r.Month between " + (y1 * 12 + m1) + " and " + (y2 * 12 + m2) + ")" + Environment.NewLine +
                         "                                group by Code,s,pos1" + Environment.NewLine +
                         "                                order by pos1";
                 foreach (IDataRecord rec in worker.Select(sql1,
@@ -283,10 +283,13 @@ namespace Ambulance.BaseClasses
                     cmd.CommandText = string.Format(@"select year,month,podushNorm,isnull(kolvo_Astra,0) as kolvo_Astra,isnull(kolvo_RGS,0) as kolvo_RGS,MOcode 
                                             from SpPodushNorm 
                                             where year='{0}' and month='{1}' and MOcode='{2}'", year, month,mass[i]);
-                    // Read() is called without checking its result, so a code with no row for the
-                    // period makes the reader["podushNorm"] access fail.
+                    // A code with no row for the period is left out of the file.
                     DbDataReader reader = cmd.ExecuteReader();
-                    reader.Read();
+                    if (!reader.Read())
+                    {
+                        reader.Close();
+                        continue;
+                    }
                    
                     XElement m = new XElement("PODUSH",new XElement("YEAR",year),new XElement("MONTH",month),
                                                        new XElement("NORM",reader["podushNorm"]),new XElement("CHISL_A",reader["kolvo_Astra"]),
@@ -313,13 +316,13 @@ namespace Ambulance.BaseClasses
                                                     FROM Sanctions");
                 int res = Convert.ToInt32(cmd.ExecuteScalar());
 
-                // The records are fetched by id from 1 up to the row count, so this assumes the
-                // ids run from 1 with no gaps.
+                // The records are fetched by their place in Id order, from 1 up to the row
+                // count, so gaps in the ids skip none of them.
                 for (int i = 0; i < res; i++)
                 {
                     cmd.CommandText = string.Format(@"SELECT Id,Kod,Code,nfpMultiplier,FineMultiplier,Description,Type,DSsank,DEsank
-                                                    FROM Sanctions
-                                                    WHERE id={0}", i + 1);
+                                                    FROM (SELECT *, ROW_NUMBER() OVER (ORDER BY Id) rn FROM Sanctions) s
+                                                    WHERE rn={0}", i + 1);
                     DbDataReader reader = cmd.ExecuteReader();
                     reader.Read();
 
@@ -358,8 +361,8 @@ namespace Ambulance.BaseClasses
                     for (int i = 0; i <= 25; i++)
                     {
                         // When no node in the file matches the code, year_N, month_N, norm and the
-                        // counts still hold the previous code's values; mocode does too, even
-                        // though the lookup below uses mass[i].
+                        // counts still hold the previous code's values; mocode does too, so such a
+                        // code is skipped below.
                         foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                         {
                             foreach (XmlNode nod in node.ChildNodes)
@@ -381,6 +384,8 @@ namespace Ambulance.BaseClasses
                                 }
                             }
                         }
+                        if (mocode != mass[i])
+                            continue;
                         cmd.CommandText = string.Format(@"select id from SpPodushNorm where year='{0}' and month='{1}' and MOcode='{2}'", year_N, month_N, mass[i]);
                         object res = cmd.ExecuteScalar();
                         // An update is chosen only when ExecuteScalar returns an Int32 id; a null
@@ -488,7 +493,12 @@ namespace Ambulance.BaseClasses
                                             from SpPodushNorm 
                                             where year={0} and month={1} and MOcode='{2}'", year,i,mass[j]);
                         DbDataReader reader = cmd.ExecuteReader();
-                        reader.Read();
+                        // A code with no row for the month gets no ZAP records.
+                        if (!reader.Read())
+                        {
+                            reader.Close();
+                            continue;
+                        }
 
                         // Each code gets two ZAP records from the same row: one for 45001 with
                         // kolvo_Astra and one for 45002 with kolvo_RGS, both carrying the same

@@ -21,7 +21,7 @@ namespace Ambulance.BaseClasses
         
         /// <summary>
         /// Builds the SVED_PR_GS XML report for month m of year y, with one SV_PR_GS block per
-        /// referring doctor holding group totals and a detail record for each call.
+        /// referring doctor and mcod_pric holding group totals and a detail record for each call.
         /// </summary>
         public void SVED_PR_GS(int m,int y)
         {
@@ -62,6 +62,7 @@ namespace Ambulance.BaseClasses
                 int COUNTB = Convert.ToInt32(command.ExecuteScalar());
                 
                 string[] name = new string[COUNTB];
+                int[] mcod = new int[COUNTB];
 
                 command.CommandText = string.Format(@"select COUNT(*) as count,ils_doc,mcod_pric
                                 from(
@@ -76,29 +77,34 @@ namespace Ambulance.BaseClasses
                 int iB = 0;
                 while (dr.Read())
                 {
-                    // Only ils_doc is kept; a doctor listed under two mcod_pric values appears
-                    // twice and is reported twice, since later queries filter by ils_doc alone.
+                    // A doctor listed under two mcod_pric values gets a block for each, and the
+                    // later queries filter by both ils_doc and mcod_pric.
                     name[iB] = dr[1].ToString();
+                    mcod[iB] = Convert.ToInt32(dr[2]);
                     iB++;
                 }
                 dr.Close();
 
                 for (int i = 0; i < COUNTB; i++)
                 {
-                    // Parameters are cleared before each doctor so @ils_doc is bound only once;
-                    // the same command object is reused for every following query.
+                    // Parameters are cleared before each doctor so @ils_doc and @mcod_pric are
+                    // bound only once; the same command object is reused for every following query.
                     command.Parameters.Clear();
                     DbParameter ilsDoc = command.CreateParameter();
                     ilsDoc.ParameterName = "@ils_doc";
                     ilsDoc.Value = name[i];
                     command.Parameters.Add(ilsDoc);
+                    DbParameter mcodPric = command.CreateParameter();
+                    mcodPric.ParameterName = "@mcod_pric";
+                    mcodPric.Value = mcod[i];
+                    command.Parameters.Add(mcodPric);
 
                     command.CommandText = string.Format(@"select count(*)
                                                 from(
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=0 and w>=18 and w<=54)", y, m);
                     int gospM1 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -107,7 +113,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=0 and w>=55)", y, m);
                     int gospZ1 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -116,7 +122,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=1 and w>=18 and w<=59)", y, m);
                     int gospM2 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -125,7 +131,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=1 and w>=60)", y, m);
                     int gospZ2 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -136,7 +142,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=0 and w>=18 and w<=54)", y, m);
                     int gospMrefM1 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -145,7 +151,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=0 and w>=55)", y, m);
                     int gospMrefZ1 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -154,7 +160,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=1 and w>=18 and w<=59)", y, m);
                     int gospMrefM2 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -163,7 +169,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and IDRMP=403 and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                   where (IsMale=1 and w>=60)", y, m);
                     int gospMrefZ2 = Convert.ToInt32(command.ExecuteScalar());
 
@@ -185,7 +191,7 @@ namespace Ambulance.BaseClasses
                                                 SELECT  datediff(YEAR,BirthDate,StartDate) w,pd.IsMale,pd.BirthDate,c.*
                                                   FROM Cases c join PersonalData pd on c.PatientId=pd.Id 
                                                   where YEAR(StartDate)={0} and MONTH(StartDate)={1}
-                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc) qqq
+                                                  and (SMOCode=45001 or SMOCode=45002) and (IDRMP!=407 and IDRMP!=409 and IDRMP!=410 and IDRMP!=414 and IDRMP!=416) and ils_doc=@ils_doc and mcod_pric=@mcod_pric) qqq
                                                 where ((IsMale=0 and w>=18 and w<=54) or (IsMale=0 and w>=55) or (IsMale=1 and w>=18 and w<=59) or (IsMale=1 and w>=60))", y, m);
                     dr = command.ExecuteReader();
                     int j = 0;
@@ -380,15 +386,16 @@ namespace Ambulance.BaseClasses
                     }
                     dr1.Close();
 
-                    // Each (year, month) group of unnumbered cards gets its own sequence starting
-                    // at 1, so numbers restart per facility and month.
+                    // Each (year, month) group of unnumbered cards goes on from the highest number
+                    // already given in that facility and month, or starts at 1.
                     for (int i = 0; i < year_count; i++)
                     {
                         
                         // The month is zero-padded to two digits, then year minus 2000, MOCode
-                        // minus 450000, then the sequence number k+1 are concatenated as text.
-                        // Example: March 2015, MOCode 450012, third card gives "03" + "15" + "12"
-                        // + "3" = "0315123".
+                        // minus 450000 zero-padded to three digits, then the sequence number are
+                        // concatenated as text, so the number starts at the eighth character.
+                        // Example: March 2015, MOCode 450012, third card gives "03" + "15" + "012"
+                        // + "3" = "03150123".
                         cmdcount.CommandText = string.Format(@"select count(Id) from Cases where MOCode=" + mocode[j] + @"and year(StartDate)=" + year[i] + @" and month(StartDate)=" + month[i] + @" and moID is null");
                         int month_count = Convert.ToInt32(cmdcount.ExecuteScalar());
 
@@ -410,8 +417,9 @@ namespace Ambulance.BaseClasses
                             cmdcount.CommandText = string.Format(@"update Cases set moID=(
                                                         select case when len(cast(month(m.StartDate) as varchar))=1 then (cast(0 as varchar)+cast(month(m.StartDate) as varchar)) else cast(month(m.StartDate) as varchar) end 
                                                         +cast((year(m.StartDate)-2000)as varchar)
-                                                        +cast((m.MOCode-450000)as varchar)
-                                                        +cast("+(k+1)+@" as varchar)
+                                                        +right('00'+cast((m.MOCode-450000)as varchar),3)
+                                                        +cast(1+(select isnull(max(cast(substring(n.moID,8,13) as int)),0) from Cases n
+                                                            where n.MOCode=m.MOCode and year(n.StartDate)=year(m.StartDate) and month(n.StartDate)=month(m.StartDate)) as varchar)
                                                         from Cases m 
                                                         where m.Id={0})
                                                         where mocode={1} and Id={0} and year(StartDate)={2} and month(StartDate)={3}", ID[k], mocode[j], year[i], month[i]);

@@ -231,9 +231,8 @@ namespace Ambulance.BaseClasses
                 foreach (var rc in s1)
                 {
                     var i = rc.GetInt32(0);
-                    // This sheet's rows here are offset by 6 rather than 5, and cells are written
-                    // through ws, not the used range.
-                    int q = i + 6;
+                    // Cells are written through ws, not the used range, on the MO's row 5 + pos1.
+                    int q = i + 5;
                     ws.Cells[q, 21].Value2 = rc.GetInt32(2);
                 }
             }
