@@ -22,9 +22,10 @@ namespace Ambulance.UI
 		{
 			DoctorEditingView vm = (DoctorEditingView)this.DataContext;
 			vm.Save();
-			// DialogResult is set even when Save refused a duplicate code, so the window closes
-			// either way.
-			this.DialogResult = true;
+			// A new doctor gets its Id only when Save stored it; after a refused duplicate code the
+			// window stays open. An edited doctor's window closes either way.
+			if (vm.Doctor.Id != 0)
+				this.DialogResult = true;
 		}
 	}
 

@@ -83,7 +83,10 @@ namespace Ambulance.UI
 			{
                 using (var worker = new DbWorker(App.CurrentDb))
                 {
-					using (var copy = new SqlBulkCopy((SqlConnection)worker.Connection))
+					// Emptying and refilling run in one transaction; disposing it uncommitted rolls
+					// both back.
+					using (var tran = ((SqlConnection)worker.Connection).BeginTransaction())
+					using (var copy = new SqlBulkCopy((SqlConnection)worker.Connection, SqlBulkCopyOptions.Default, tran))
 					{
 						double value = 0;
 						UpdateProgressBarDelegate updProgress = progressBar1.SetValue;
@@ -113,10 +116,11 @@ namespace Ambulance.UI
 						copy.NotifyAfter = (int)(rdr.RecordsCount / 100);
 						try
 						{
-							// The table is emptied before the copy, so a failed copy leaves polis
-							// empty or partly loaded.
-							worker.Connection.Execute("truncate table polis");
+							// The table is emptied before the copy; a failed copy leaves the old polis
+							// rows in place.
+							worker.Connection.Execute("truncate table polis", transaction: tran);
 							copy.WriteToServer(rdr);
+							tran.Commit();
 						}
 						catch (Exception ex)
 						{

@@ -155,9 +155,6 @@ namespace Ambulance.UI
                     new XAttribute("Spec", d.Spec),
                     new XAttribute("FullName", d.FullName)));
 
-            // Count is summed over all payers, so every archive carries the same grand total:
-            // reports with 10 and 5 cases both get "15".
-            int total_cases = _reportViews.Sum(r => r.Count);
             foreach (var query in _reportViews)
             {
                 var order = new Order79Writer(Year, Month, ProgramContext.Current.Company, query.Payer, 0);
@@ -186,7 +183,7 @@ namespace Ambulance.UI
                     List<Case> cases = wrk.Cases.Include<PersonalData>().Include<Doctor>().Where("ReportId=@id", new { id = query.Report.id }).ToList();
                     order.AddCases(cases);
                 }
-                order.SetComment((total_cases).ToString());
+                order.SetComment((query.Count).ToString());
                 order.SetNumber(query.Number);
                 order.AddEntry("реестр.xls", query.GenerateUselessExcelRegistrySMO(ProgramContext.Current.Company.Code), Order79Writer.ExcelDocumentSerializer);
                 order.AddEntry("doctors.xml", doctors_dump, Order79Writer.XDocumentSerializer);
@@ -199,9 +196,11 @@ namespace Ambulance.UI
 
                 using (var wrk = new AmbWorker())
                 {
-                    // This only increments; if no row exists for this agent and period, none is
-                    // created here.
-                    var query_str = @"update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year";
+                    // Keeps one counter row per agent, month and year, starting at 1.
+                    var query_str = @"if exists (select * from Interop where agent=@agent and month=@Month and year=@Year)
+                                    update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year
+                                else
+                                    insert Interop (agent,month,year,num) values (@agent,@Month,@Year,1)";
                     wrk.Connection.Execute(query_str, new { agent = order.Info.Target.Code, order.Info.Month, order.Info.Year });
                 }
             }

@@ -289,24 +289,28 @@ namespace Ambulance.UI
         }
 
         /// <summary>
-        /// SelectedItem is null when no row is selected, so the call below would throw.
+        /// SelectedItem is null when no row is selected, e.g. a double click on the header; then
+        /// nothing opens.
         /// </summary>
         private void dataGrid1_MouseDoubleClick_1(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             LPUViewModelSMO vm = (LPUViewModelSMO)dataGrid1.SelectedItem;
-            vm.OpenRegistry();
+            if (vm != null)
+                vm.OpenRegistry();
         }
 
         private void MenuItem_Click_2(object sender, RoutedEventArgs e)
         {
             LPUViewModelSMO vm = (LPUViewModelSMO)dataGrid1.SelectedItem;
-            vm.MakeOrder146();
+            if (vm != null)
+                vm.MakeOrder146();
         }
 
         private void MenuItem_Click_20(object sender, RoutedEventArgs e)
         {
             LPUViewModelSMO vm = (LPUViewModelSMO)dataGrid1.SelectedItem;
-            vm.aktMEK();
+            if (vm != null)
+                vm.aktMEK();
         }
 
         private void LoadNormForm(object sender, RoutedEventArgs e)
@@ -326,7 +330,8 @@ namespace Ambulance.UI
         private void MenuItem_Click_1(object sender, RoutedEventArgs e)
         {
             LPUViewModelSMO vm = (LPUViewModelSMO)dataGrid1.SelectedItem;
-            vm.RegistrySMO();
+            if (vm != null)
+                vm.RegistrySMO();
         }
 
         private void VersBase(object sender, RoutedEventArgs e)

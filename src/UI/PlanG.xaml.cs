@@ -106,9 +106,8 @@ namespace Ambulance.UI
                 cmd.Connection = conn;
 
                 conn.Open();
-                // Saves exactly the first 26 rows; fewer rows throw on Items[i], and rows beyond
-                // 26 are not saved.
-                for (int i = 0; i <= 25; i++)
+                // Saves every row of the grid.
+                for (int i = 0; i < dgMain.Items.Count; i++)
                 {
                     int mocode = ((ItemPG)dgMain.Items[i]).moCode;
                     decimal q = ((ItemPG)dgMain.Items[i]).ncalls;

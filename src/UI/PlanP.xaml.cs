@@ -53,7 +53,7 @@ namespace Ambulance.UI
                 if (f == 0)
                 {
                     // With no rows yet, the norm comes from the previous month and the count from
-                    // the current one; in January this asks for month 0.
+                    // the current one; year*12+month reaches last December from January.
                     cmd.CommandText = string.Format(@"select ShortName,Code,isnull(norm.PodushNorm,0),isnull(kol.{3},0)
                                                     from MO
                                                     left join(select {3},MOcode 
@@ -61,7 +61,7 @@ namespace Ambulance.UI
                                                     where year={1} and month={2}) as kol on kol.MOcode=MO.Code
                                                     left join(select podushNorm, MOcode
                                                     from SpPodushNorm 
-                                                    where year={1} and month={0}) as norm on norm.MOcode=MO.Code
+                                                    where year*12+month={1}*12+{0}) as norm on norm.MOcode=MO.Code
                                                     where pos1>=0
                                                     order by pos1", month-1, year, month,org);
                 } else

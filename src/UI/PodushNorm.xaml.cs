@@ -55,16 +55,16 @@ namespace Ambulance.UI
             string Kolvo_ = "";
             string Kolvo_Other = "";
             // The company code decides which of the two headcount columns receives the entered
-            // value; the other column is written as zero.
+            // value; the other column is zero in a new row and kept in an existing one.
             if (ProgramContext.Current.Company.Code == 45001) { Kolvo_ = "kolvo_Astra"; Kolvo_Other = "kolvo_RGS"; };
             if (ProgramContext.Current.Company.Code == 45002) { Kolvo_Other = "kolvo_Astra"; Kolvo_ = "kolvo_RGS"; };
             SqlConnection Connection = new SqlConnection(AmbDb.Current.ConnectionString);
             SqlCommand cmdAdd = new SqlCommand();
             cmdAdd.Connection = Connection;
             Connection.Open();
-            // Exactly 26 rows are read by index, so the grid must hold at least 26 items or the
-            // index throws.
-            for (int i = 0; i <= 25; i++)
+            // Every organisation row is saved; the grid's empty new-row placeholder is no ItemPN
+            // and is not counted.
+            for (int i = 0; i < dgMain.Items.OfType<ItemPN>().Count(); i++)
             {
                 int mo = ((ItemPN)dgMain.Items[i]).moCode;
                 decimal norma = ((ItemPN)dgMain.Items[i]).norm;
@@ -83,7 +83,7 @@ namespace Ambulance.UI
                 // falls through to the insert.
                 if (k is int)
                 {
-                    cmdAdd.CommandText = @"update SpPodushNorm set podushNorm=@norm," + Kolvo_ + "=@kol," + Kolvo_Other + @"=0 
+                    cmdAdd.CommandText = @"update SpPodushNorm set podushNorm=@norm," + Kolvo_ + @"=@kol 
                             where year=@year  and month=@month and MOcode=@mo";
                 }
                 else

@@ -18,9 +18,9 @@ namespace Ambulance.UI
         {
             InitializeComponent();
             this.Worker = new BackgroundWorker();
-            // Cancellation is not enabled here, so Cancel throws unless WorkerSupportsCancellation
-            // is set before it is called.
+            // Cancellation is enabled so that Cancel can ask the running work to stop.
             this.Worker.WorkerReportsProgress = true;
+            this.Worker.WorkerSupportsCancellation = true;
             this.Worker.ProgressChanged += new ProgressChangedEventHandler(Worker_ProgressChanged);
         }
         public void Process()

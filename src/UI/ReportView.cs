@@ -77,8 +77,7 @@ namespace Ambulance.UI
         {
             get
             {
-                // Null payer gives null, so SumPN and SumS throw on Payer.Code for unexported
-                // reports.
+                // Null payer gives null for unexported reports; SumPN and SumS count them as 0.
                 if (_report.Payer == null) return null;
                 if (_report.Payer == 0) return TFOMS.Zero;
                 if (_report.Payer == 45) return TFOMS.Current;
@@ -118,9 +117,9 @@ namespace Ambulance.UI
         {
             get
             {
-                // Only codes 45001 and 45002 get a per-capita allowance; every other payer yields
-                // 0.
-                if (Payer.Code == 0) return 0;
+                // Only codes 45001 and 45002 get a per-capita allowance; every other payer, or none,
+                // yields 0.
+                if (Payer == null || Payer.Code == 0) return 0;
                 if (Payer.Code == 45) return 0;
                 if (Payer.Code == 45001)
                 {
@@ -146,8 +145,9 @@ namespace Ambulance.UI
         {
             get
             {
-                // Before 2015 the registry sum is used for every payer; from 2015 the two insurers
-                // use their allowance instead.
+                // An unexported report has no payer and adds nothing. Before 2015 the registry sum
+                // is used for every payer; from 2015 the two insurers use their allowance instead.
+                if (Payer == null) return 0;
                 if (Report.Year < 2015)
                 {
                     if (Payer.Code == 0) S0 = Report.Sum;

@@ -20,13 +20,14 @@ namespace Ambulance.UI
 		}
 
 		/// <summary>
-		/// SelectedItem may be null when the double click misses a row.
+		/// SelectedItem may be null when the double click misses a row; then nothing opens.
 		/// </summary>
 		private void dataGrid2_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			DoctorsView dv = (DoctorsView)this.DataContext;
 			DoctorView doc = (DoctorView)dataGrid2.SelectedItem;
-			dv.Edit(doc);
+			if (doc != null)
+				dv.Edit(doc);
 		}
 
 		/// <summary>

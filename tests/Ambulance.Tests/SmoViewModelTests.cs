@@ -40,6 +40,19 @@ namespace Ambulance.Tests
             Assert.False(empty.IsFinished);
         }
 
+        /// <summary>J04: a report not yet sent to any payer adds nothing to the fund row's per-capita and total sums.</summary>
+        [Fact]
+        public void TfomsRowSumsSkipReportWithoutPayer()
+        {
+            var row = new LPUViewModelTFOMS(null, Station, new[]
+            {
+                new ReportView(new Report { MOCode = Station.Code, Payer = 0, Year = 2016, Sum = 100m }),
+                new ReportView(new Report { MOCode = Station.Code, Year = 2016, Sum = 40m })
+            });
+            Assert.Equal(0m, row.SumPN);
+            Assert.Equal(100m, row.SumS);
+        }
+
         /// <summary>J04/J42: an MO with no report of the month gets an empty SMO row, and opening its registry does nothing.</summary>
         [Fact]
         public void SmoRowOfAnMOWithoutReportIsEmpty()
