@@ -227,7 +227,8 @@ namespace Ambulance
         private void dataGridControl1_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             int sCode = 0;
-            if (ProgramContext.Current.Company.Code == 45001 || ProgramContext.Current.Company.Code == 45002 || ProgramContext.Current.Company.Code == 45)
+            // With several rows, or none, a row must be selected; otherwise this acts as a No.
+            if ((ProgramContext.Current.Company.Code == 45001 || ProgramContext.Current.Company.Code == 45002 || ProgramContext.Current.Company.Code == 45) && (dataGridControl1.Items.Count == 1 || dataGridControl1.SelectedIndex >= 0))
             {
                 if ((MessageBox.Show("Вы действительно хотите удалить выбранную санкцию?", this.Title, MessageBoxButton.YesNo)) == MessageBoxResult.Yes)
                 {
@@ -252,42 +253,33 @@ namespace Ambulance
                         cmd.CommandText = string.Format(@"delete sank where S_CODE={0} and ID_AKT is null and USL_OK=4", sCode);
                         cmd.ExecuteNonQuery();
                         // Each level's case column is set to NULL only when that level has no sank
-                        // rows left for this case, and only while the MEK option is checked.
+                        // rows left for this case, whichever option is checked.
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=1", IDCASE);
                         int delMEK = Convert.ToInt32(cmd.ExecuteScalar());
                         if (delMEK == 0)
                         {
                             sqlCmd = conn.CreateCommand();
-                            if (rb_mek.IsChecked == true)
-                            {
-                                sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEK=NULL
+                            sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEK=NULL
                                                    where ID={0}", IDCASE);
-                                sqlCmd.ExecuteNonQuery();
-                            }
+                            sqlCmd.ExecuteNonQuery();
                         }
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=2", IDCASE);
                         delMEK = Convert.ToInt32(cmd.ExecuteScalar());
                         if (delMEK == 0)
                         {
                             sqlCmd = conn.CreateCommand();
-                            if (rb_mek.IsChecked == true)
-                            {
-                                sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEE=NULL
+                            sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEE=NULL
                                                    where ID={0}", IDCASE);
-                                sqlCmd.ExecuteNonQuery();
-                            }
+                            sqlCmd.ExecuteNonQuery();
                         }
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=3", IDCASE);
                         delMEK = Convert.ToInt32(cmd.ExecuteScalar());
                         if (delMEK == 0)
                         {
                             sqlCmd = conn.CreateCommand();
-                            if (rb_mek.IsChecked == true)
-                            {
-                                sqlCmd.CommandText = string.Format(@"update Cases set SANK_EKMP=NULL
+                            sqlCmd.CommandText = string.Format(@"update Cases set SANK_EKMP=NULL
                                                    where ID={0}", IDCASE);
-                                sqlCmd.ExecuteNonQuery();
-                            }
+                            sqlCmd.ExecuteNonQuery();
                         }
 
                         // sp_recalc_sum runs after the delete, so the totals no longer include the
@@ -322,8 +314,7 @@ namespace Ambulance
                         }
                         cmdResult.Close();
                         // Status codes from the three flags: MEK only = 4, MEE only = 1, EKMP only
-                        // = 2, MEK+MEE = 5, MEE+EKMP = 3, MEK+EKMP = 6, none = 0. When all three
-                        // are set, no branch assigns a value, so the reset value 0 is written.
+                        // = 2, MEK+MEE = 5, MEE+EKMP = 3, MEK+EKMP = 6, all three = 7, none = 0.
                         if (MEK == true)
                         {
                             if (MEE == false && EKMP == false)
@@ -338,6 +329,7 @@ namespace Ambulance
                             {
                                 if (EKMP == true) { exp = 6; }
                             }
+                            else { exp = 7; }
                         }
 
                         if (MEE == true)
@@ -525,9 +517,7 @@ namespace Ambulance
                     EKMP = cmdResult[2] == DBNull.Value ? false : true;
                 }
                 cmdResult.Close();
-                // This uses the same status mapping as the delete handler. With all three flags
-                // set, no branch assigns a value, and exp keeps whatever value it had before this
-                // call.
+                // This uses the same status mapping as the delete handler.
                 if (MEK == true)
                 {
                     if (MEE == false && EKMP == false)
@@ -541,6 +531,10 @@ namespace Ambulance
                     else if (MEE == false && EKMP == true)
                     {
                         exp = 6;
+                    }
+                    else
+                    {
+                        exp = 7;
                     }
                 }
 

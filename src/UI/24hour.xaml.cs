@@ -270,6 +270,7 @@ namespace Ambulance.UI
             public string WaitingPeriod { get; set; }
             public DateTime StartDate { get; set; }
             public DateTime? ArrivalDate { get; set; }
+            public DateTime RepeatStartDate { get; set; }
             public DateTime? EndDate { get; set; }
             public string DiagCode { get; set; }
             public string DiagName { get; set; }
@@ -369,7 +370,8 @@ namespace Ambulance.UI
                         HistoryNumber = Convert.ToInt32(reader["HistoryNumber"]),
                         HistoryNumberEx = reader["HistoryNumber"].ToString(),
                         StartDate = Convert.ToDateTime(reader["std1"]),
-                        ArrivalDate = Convert.ToDateTime(reader["std2"]),
+                        ArrivalDate = reader["ArrivalDate"] is DBNull ? null : (DateTime?)Convert.ToDateTime(reader["ArrivalDate"]),
+                        RepeatStartDate = Convert.ToDateTime(reader["std2"]),
                         EndDate = Convert.ToDateTime(reader["EndDate"]),
                         WaitingPeriod = reader["hh"].ToString() + "ч. " + reader["min"].ToString() + "мин.",
                         Sum = Convert.ToDecimal(reader["Sum"]),
@@ -386,6 +388,7 @@ namespace Ambulance.UI
                         Male = Convert.ToBoolean(reader["IsMale"]),
                         MOCode = Convert.ToInt32(reader["MOCode"]),
                         MOName = AmbDb.Current.MO[Convert.ToInt32(reader["MOCode"])].ShortName,
+                        SMOCode = Convert.ToInt32(reader["SMOCode"]),
                         SMOName = AmbDb.Current.SMO[Convert.ToInt32(reader["SMOCode"])].ShortName,
                         CallResultId = Convert.ToInt32(reader["IDRMP"]),
                         CallResult = AmbDb.Current.CallResults[Convert.ToInt32(reader["IDRMP"])],

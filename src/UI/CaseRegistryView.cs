@@ -53,13 +53,13 @@ namespace Ambulance.UI
 				{
 					a = "00 дн.  ";
 				}
-				else if (Convert.ToInt32((_case.ArrivalDate.Value - _case.StartDate).TotalDays).ToString().Length == 1)
+				else if (((int)(_case.ArrivalDate.Value - _case.StartDate).TotalDays).ToString().Length == 1)
 				{
-					a = "0" + Convert.ToInt32(((_case.ArrivalDate.Value - _case.StartDate).TotalDays)) + " дн.  ";
+					a = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalDays) + " дн.  ";
 				}
 				else
 				{
-					a = Convert.ToInt32((_case.ArrivalDate.Value - _case.StartDate).TotalDays) + " дн.  ";
+					a = (int)(_case.ArrivalDate.Value - _case.StartDate).TotalDays + " дн.  ";
 				}
 
 				if (((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) < 1)
@@ -67,15 +67,15 @@ namespace Ambulance.UI
 					b = "00 ч.  ";
 				}
 
-				else if (Convert.ToInt32((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24).ToString().Length == 1)
+				else if (((int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24)).ToString().Length == 1)
 				{
 					if (((_case.ArrivalDate.Value - _case.StartDate).TotalMinutes % 60) > 30)
 					{
-						b = "0" + Convert.ToInt32((_case.ArrivalDate.Value.Hour - _case.StartDate.Hour) % 24) + " ч.  ";
+						b = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 					}
 					else
 					{
-						b = "0" + Convert.ToInt32(((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24)) + " ч.  ";
+						b = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 					}
 				}
 
@@ -83,11 +83,11 @@ namespace Ambulance.UI
 				{
 					if (((_case.ArrivalDate.Value - _case.StartDate).TotalMinutes % 60) > 30)
 					{
-						b = Convert.ToInt32((_case.ArrivalDate.Value.Hour - _case.StartDate.Hour) % 24) + " ч.  ";
+						b = (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 					}
 					else
 					{
-						b = Convert.ToInt32(((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24)) + " ч.  ";
+						b = (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 					}
 				}
 

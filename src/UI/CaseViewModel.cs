@@ -175,9 +175,9 @@ namespace Ambulance.UI
                     if (EditMode==EditModes.EditExisting)
                     {
                         var startDate = _case.StartDate;
-                        // The month taken from the snapshot keeps an edited record inside its
-                        // filed monthly report; the year is not compared.
-                        if (startDate.Month != ((DateTime)_originalValues["StartDate"]).Month)
+                        // The month and year taken from the snapshot keep an edited record inside
+                        // its filed monthly report.
+                        if (startDate.Month != ((DateTime)_originalValues["StartDate"]).Month || startDate.Year != ((DateTime)_originalValues["StartDate"]).Year)
                         {
                             builder.AppendLine("Невозможно поменять дату на другой месяц");
                         }
@@ -594,7 +594,7 @@ namespace Ambulance.UI
             }
             set
             {
-                _case.PersonalData.SecondName = value.Trim();
+                _case.PersonalData.SecondName = (value != null) ? value.Trim() : null;
                 _patientDataModified = true;
                 OnPropertyChanged("SecondName");
             }
@@ -825,9 +825,8 @@ namespace Ambulance.UI
                 // stored.
                 _case.PersonalData.PolSN = PolNumber != null ? PolSeria + ' ' + PolNumber : " ";
                 // The document is stored as series and number joined by "|", which the edit
-                // constructor splits; the "|" alone is written only when no policy number is
-                // given, whatever document was entered.
-                _case.PersonalData.DocSN = PolNumber == null ? "|" : DocSeria + '|' + DocNumber;
+                // constructor splits; the "|" alone is written when no document was entered.
+                _case.PersonalData.DocSN = (DocSeria == null && DocNumber == null) ? "|" : DocSeria + '|' + DocNumber;
                 if (_case.PersonalData.DocSN == null)
                 {
                     _case.PersonalData.DocId = 0;
@@ -899,20 +898,6 @@ namespace Ambulance.UI
                 }
                 else
                 {
-                    _case.InputDate = DateTime.Now;
-                    _case.IsFrozen = false;
-
-                    // The record is flagged as new only when a sanction is present and it is not
-                    // already flagged; a second call on the same object clears the flag.
-                    if (_case.SANK_MEK > 0 && _case.SANK_MEK != null && !_case.prNov)
-                    {
-                        _case.prNov = true;
-                    }
-                    else
-                    {
-                        _case.prNov = false;
-                    }
-
                     using (var c = new AmbWorker())
                     {
                         var command = c.CreateCommand();
@@ -986,6 +971,20 @@ namespace Ambulance.UI
                         return;
                     }
 
+                    _case.InputDate = DateTime.Now;
+                    _case.IsFrozen = false;
+
+                    // The record is flagged as new only when a sanction is present and it is not
+                    // already flagged; a second call on the same object clears the flag.
+                    if (_case.SANK_MEK > 0 && _case.SANK_MEK != null && !_case.prNov)
+                    {
+                        _case.prNov = true;
+                    }
+                    else
+                    {
+                        _case.prNov = false;
+                    }
+
                     // A flagged record is always filed under the report for InputDate, the current
                     // month, and its sanction is cleared so the copy starts without one.
                     if (_patientDataModified || EditMode==EditModes.AddNew || _case.prNov)
@@ -1005,7 +1004,7 @@ namespace Ambulance.UI
                         }
                     }
                     _case.PersonalData.PolSN = PolNumber != null ? PolSeria + ' ' + PolNumber : " ";
-                    _case.PersonalData.DocSN = PolNumber == null ? "|" : DocSeria + '|' + DocNumber;
+                    _case.PersonalData.DocSN = (DocSeria == null && DocNumber == null) ? "|" : DocSeria + '|' + DocNumber;
                     if (_case.PersonalData.DocSN == null)
                     {
                         _case.PersonalData.DocId = 0;

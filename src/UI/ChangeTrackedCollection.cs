@@ -33,6 +33,9 @@ namespace Ambulance.UI
 		protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
 		{
 			base.OnCollectionChanged(e);
+			// A move keeps the item in the list, so it is neither added nor removed.
+			if (e.Action == NotifyCollectionChangedAction.Move)
+				return;
 			if (e.NewItems != null)
 			{
 				foreach (T item in e.NewItems)
@@ -51,6 +54,15 @@ namespace Ambulance.UI
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// A Reset carries no OldItems, so Clear removes the items one by one to record them.
+		/// </summary>
+		protected override void ClearItems()
+		{
+			while (Count > 0)
+				RemoveAt(Count - 1);
 		}
 
 		/// <summary>

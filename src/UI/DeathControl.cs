@@ -163,6 +163,7 @@ namespace Ambulance.UI {
                    Male = Convert.ToBoolean(r["IsMale"]),
                    MOCode = Convert.ToInt32(r["MOCode"]),
                    MOName = AmbDb.Current.MO[Convert.ToInt32(r["MOCode"])].ShortName,
+                   SMOCode = Convert.ToInt32(r["SMOCode"]),
                    SMOName = AmbDb.Current.SMO[Convert.ToInt32(r["SMOCode"])].ShortName,
                    CallResultId = Convert.ToInt32(r["IDRMP"]),
                    CallResult = AmbDb.Current.CallResults[Convert.ToInt32(r["IDRMP"])],
@@ -498,7 +499,9 @@ namespace Ambulance.UI {
         /// </summary>
         public void To_KV()
         {
-
+          // With no row selected there is no card to fill, so nothing is done.
+          if (dataGridControl1.SelectedIndex < 0)
+            return;
           Microsoft.Office.Interop.Excel.Application application = new Microsoft.Office.Interop.Excel.Application();
           Microsoft.Office.Interop.Excel.Workbook workbook = application.Workbooks.Add(Environment.CurrentDirectory + "\\Templates\\карта вызова.xls");
           Microsoft.Office.Interop.Excel.Worksheet firstWorksheet = (Microsoft.Office.Interop.Excel.Worksheet)workbook.Worksheets.get_Item(1);

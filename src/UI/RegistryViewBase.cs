@@ -252,7 +252,7 @@ namespace Ambulance.UI
                     cmd.CommandText = @"select StartDate,SUM
                                                 from Cases c join PersonalData pd on pd.Id=c.PatientId join MO on MO.Code=c.MOCode
                                                 where StartDate>=@ds and StartDate<=@de 
-                                                and LastName=@lastName and FirstName=@firstName and SecondName=@secondName and ShortName=@shortName and BirthDate=@birthDate";
+                                                and LastName=@lastName and FirstName=@firstName and (SecondName=@secondName or SecondName is null and @secondName is null) and ShortName=@shortName and (BirthDate=@birthDate or BirthDate is null and @birthDate is null)";
                     AddParameter(cmd, "@ds", ds);
                     AddParameter(cmd, "@de", de);
                     AddParameter(cmd, "@lastName", lastname);
@@ -292,7 +292,7 @@ namespace Ambulance.UI
                 var cmd1=dbw.CreateCommand();
                 cmd1.CommandText=@"select ID
                                                 from SprSum
-                                                where Dstart=@ds and Dend=@de and LastName=@lastName and FirstName=@firstName and SecondName=@secondName  and BirthDate=@birthDate";
+                                                where Dstart=@ds and Dend=@de and LastName=@lastName and FirstName=@firstName and (SecondName=@secondName or SecondName is null and @secondName is null)  and (BirthDate=@birthDate or BirthDate is null and @birthDate is null)";
                 AddParameter(cmd1, "@ds", ds);
                 AddParameter(cmd1, "@de", de);
                 AddParameter(cmd1, "@lastName", lastname);
@@ -559,9 +559,8 @@ namespace Ambulance.UI
                             }
                             reader.Close();
                             // exp encodes the combination of set flags: MEE only = 1, EKMP only =
-                            // 2, MEE+EKMP = 3, MEK only = 4, MEK+MEE = 5, MEK+EKMP = 6. When all
-                            // three are set, no branch matches and exp keeps the value from the
-                            // last matching step. With none set, it stays 0.
+                            // 2, MEE+EKMP = 3, MEK only = 4, MEK+MEE = 5, MEK+EKMP = 6, all three
+                            // = 7. With none set, it stays 0.
                             if (t1 == true)
                             {
                                 if (t2 == false && t3 == false)
@@ -570,6 +569,8 @@ namespace Ambulance.UI
                                     exp = 5;
                                 if (t2 == false && t3 == true)
                                     exp = 6;
+                                if (t2 == true && t3 == true)
+                                    exp = 7;
                             }
 
                             if (t2 == true)
@@ -678,6 +679,8 @@ namespace Ambulance.UI
                                     exp = 5;
                                 if (t2 == false && t3 == true)
                                     exp = 6;
+                                if (t2 == true && t3 == true)
+                                    exp = 7;
                             }
 
                             if (t2 == true)
@@ -814,6 +817,8 @@ namespace Ambulance.UI
                                     exp = 5;
                                 if (t2 == false && t3 == true)
                                     exp = 6;
+                                if (t2 == true && t3 == true)
+                                    exp = 7;
                             }
 
                             if (t2 == true)
@@ -919,6 +924,8 @@ namespace Ambulance.UI
                                     exp = 5;
                                 if (t2 == false && t3 == true)
                                     exp = 6;
+                                if (t2 == true && t3 == true)
+                                    exp = 7;
                             }
 
                             if (t2 == true)

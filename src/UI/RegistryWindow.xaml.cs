@@ -97,8 +97,7 @@ namespace Ambulance.UI
         }
         /// <summary>
         /// Opens one dialog for the whole selection and passes all selected case ids. The date and
-        /// other fields come from the first case, but rdate ends up as the month end of the last
-        /// case in the loop.
+        /// other fields come from the first case.
         /// </summary>
         private void button00_Click(object sender, RoutedEventArgs e)
         {
@@ -129,7 +128,8 @@ namespace Ambulance.UI
                         day = "28";
                     }
                 }
-                rdate = System.Convert.ToDateTime(selected.Case.StartDate.Year + "-" + selected.Case.StartDate.Month + "-" + day);
+                if (count == 0)
+                    rdate = System.Convert.ToDateTime(selected.Case.StartDate.Year + "-" + selected.Case.StartDate.Month + "-" + day);
                 r[count] = selected.Case.Id;
                 count++;
             }

@@ -9,7 +9,8 @@ namespace Ambulance.Tests
     /// <summary>
     /// The call card of the medical organisation on the checks that need no database; the
     /// history-number check and Error query the database and are left out. The month switch of the
-    /// main window runs on a period view whose Refresh loads nothing.
+    /// main window runs on a period view whose Refresh loads nothing. The registry row's waiting
+    /// text and the change-tracked list need no database either.
     /// </summary>
     [Collection("AmbDb.Current")]
     public class MoViewModelTests
@@ -85,7 +86,7 @@ namespace Ambulance.Tests
             Assert.Contains("Дата вызова больше текущей даты", card["CallDate"]);
         }
 
-        /// <summary>J06: an edited card keeps its month, its times in order, and the policy, birth date and document formats.</summary>
+        /// <summary>J06/J08: an edited card keeps its month, its times in order, and the policy, birth date and document formats, and takes a patient without a patronymic.</summary>
         [Fact]
         public void EditedCardChecksMonthTimesAndPatientData()
         {
@@ -129,6 +130,37 @@ namespace Ambulance.Tests
             Assert.Contains("Неверная дата рождения", card["BirthDate"]);
             Assert.Contains("Серия документа не соответствует шаблону", card["DocSeria"]);
             Assert.Null(card["DocNumber"]);
+
+            // A register person without a patronymic (FindInPolis fills the card from it).
+            card.SecondName = null;
+            Assert.Null(card.SecondName);
+        }
+
+        /// <summary>J42: the registry row's waiting text counts whole hours of the wait, also past xx:30 and across midnight.</summary>
+        [Fact]
+        public void RegistryRowWaitingPeriodCountsWholeHours()
+        {
+            var start = new DateTime(2024, 3, 10, 10, 50, 0);
+            Assert.Equal("00 дн.  01 ч.  35 мин.", new CaseRegistryView(new Case { StartDate = start, ArrivalDate = start.AddMinutes(95) }).WaitingPeriod);
+            start = new DateTime(2024, 3, 10, 23, 50, 0);
+            Assert.Equal("00 дн.  01 ч.  35 мин.", new CaseRegistryView(new Case { StartDate = start, ArrivalDate = start.AddMinutes(95) }).WaitingPeriod);
+        }
+
+        /// <summary>A change-tracked list keeps a new item added when it is moved, and records the committed items that Clear removes.</summary>
+        [Fact]
+        public void ChangeTrackedListKeepsMovedAdditionAndRecordsClear()
+        {
+            var kept = new CaseRegistryView(new Case());
+            var added = new CaseRegistryView(new Case());
+            var list = new ChangeTrackedCollection<CaseRegistryView>(new[] { kept });
+            list.Add(added);
+            list.Move(1, 0);
+            Assert.Equal(new[] { added }, list.AddedItems);
+
+            list.CommitChanges();
+            list.Clear();
+            Assert.Empty(list.AddedItems);
+            Assert.Equal(2, list.RemovedItems.Count);
         }
     }
 }
