@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Collections;
 using Xceed.Wpf.DataGrid.FilterCriteria;
 using System.Windows;
+using Expression = System.Linq.Expressions.Expression;
 
 namespace Ambulance
 {
@@ -67,8 +68,10 @@ namespace Ambulance
             var Property = DeclareType.GetProperty(valuePath);
             var Getter = Property.GetGetMethod();
             // The getter delegate is built once per converter, so GetValueFromKey avoids
-            // reflection on each call; valuePath must name a public readable property of T.
-            _getValueFromKey = (Func<T, object>)Delegate.CreateDelegate(typeof(Func<T, object>), Getter);
+            // reflection on each call; valuePath must name a public readable property of T. The
+            // value is boxed in the delegate, so value-type properties bind as well.
+            var Item = Expression.Parameter(DeclareType);
+            _getValueFromKey = Expression.Lambda<Func<T, object>>(Expression.Convert(Expression.Call(Item, Getter), typeof(object)), Item).Compile();
         }
         
         public override object GetKeyFromValue(object value, ForeignKeyConfiguration configuration)

@@ -24,12 +24,12 @@ namespace Ambulance.BaseClasses
         }
 
         /// <summary>
-        /// The hash comes from the base object, so equal instances can give different hashes;
-        /// hashed collections will not find them as equal.
+        /// The hash comes from Code and OrgType, the fields Equals compares, so equal instances
+        /// hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Code.GetHashCode() ^ OrgType.GetHashCode();
         }
 
         public virtual string FormattedCode { get { return Code.ToString(); } }

@@ -28,7 +28,7 @@ namespace Ambulance.Staff {
 			CalculateBoundaries();
 			int findedCase=0;
 			using(var worker = new AmbWorker()) {
-				findedCase = worker.Connection.Query<int>(Query, new { HistoryNumber = _case.HistoryNumber, LowerDate = _lowerBoundary, UpperDate = _upperBoundary, Ad = _case.AdHistoryNumber }).FirstOrDefault();
+				findedCase = worker.Connection.Query<int>(Query, new { HistoryNumber = _case.HistoryNumber, LowerDate = _lowerBoundary, UpperDate = _upperBoundary, Ad = _case.AdHistoryNumber }).FirstOrDefault(id => id != _case.Id);
 			}
 			// Unique when no other live case matches; finding the case itself also counts as
 			// unique.

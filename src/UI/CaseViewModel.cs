@@ -82,17 +82,18 @@ namespace Ambulance.UI
             }
             if (_case.PersonalData.DocSN!=null)
             {
-                // DocSN holds "series|number", and an empty part becomes null so the pattern
-                // checks in the indexer treat it as not entered.
-                var DocNumbers = _case.PersonalData.DocSN.Split('|');
+                // DocSN holds "series|number" (a value without "|" is a number with no series),
+                // and an empty part becomes null so the pattern checks in the indexer treat it as
+                // not entered.
+                var DocNumbers = _case.PersonalData.DocSN.Contains("|") ? _case.PersonalData.DocSN.Split('|') : new[] { "", _case.PersonalData.DocSN };
                 _DocSeria =  ((DocNumbers[0] != "") ? DocNumbers[0] : null);
                 _DocNumber = ((DocNumbers[1] != "") ? DocNumbers[1] : null);
             }
             if (_case.PersonalData.PolSN != null)
             {
                 // PolSN holds "series number", so a stored single space gives a null series and an
-                // empty number.
-                var PolNumbers = _case.PersonalData.PolSN.Split(' ');
+                // empty number, and a value without a space a null series.
+                var PolNumbers = _case.PersonalData.PolSN.Contains(" ") ? _case.PersonalData.PolSN.Split(' ') : new[] { "", _case.PersonalData.PolSN };
                 _PolSeria = ((PolNumbers[0] != "") ? PolNumbers[0] : null);
                 _PolNumber = PolNumbers[1];
             }

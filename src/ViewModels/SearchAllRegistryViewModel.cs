@@ -25,8 +25,7 @@ namespace Ambulance.ViewModels
         Dictionary<string, SimpleCriterion<string, OpCode, object>> _criterions;
         /// <summary>
         /// The Death argument is never read. This overload differs from the parameterless one only
-        /// in the cast DateTo expression and in starting with the fatal-outcome filter switched on
-        /// through DeathF.
+        /// in starting with the fatal-outcome filter switched on through DeathF.
         /// </summary>
         public SearchAllRegistryViewModel(int Death)
         {
@@ -91,9 +90,8 @@ namespace Ambulance.ViewModels
             _criterions.Add("CallResultId", new SimpleCriterion<string, OpCode, object>("IDRMP", OpCodes.Equal));
             _criterions.Add("DoctorId", new SimpleCriterion<string, OpCode, object>("DoctId", OpCodes.Equal));
             _criterions.Add("DateFrom", new SimpleCriterion<string, OpCode, object>("StartDate", OpCodes.GreaterOrEqual));
-            // Here DateTo compares against the raw StartDate, so cases later than midnight on the
-            // DateTo day are excluded.
-            _criterions.Add("DateTo", new SimpleCriterion<string, OpCode, object>("StartDate", OpCodes.LessOrEqual));
+            // As above, the cast keeps cases later than midnight on the DateTo day.
+            _criterions.Add("DateTo", new SimpleCriterion<string, OpCode, object>("cast(StartDate as date)", OpCodes.LessOrEqual));
           
             _smos = AmbDb.Current.SMO.Values
                         .Where(s => SMO.IsLocalCode(s.Code))

@@ -130,5 +130,20 @@ namespace Ambulance.Tests
             Assert.Contains("Серия документа не соответствует шаблону", card["DocSeria"]);
             Assert.Null(card["DocNumber"]);
         }
+
+        /// <summary>J06: a policy stored without a space and a document without "|" open as numbers with no series.</summary>
+        [Fact]
+        public void EditedCardTakesValueWithoutSeparatorAsNumber()
+        {
+            var doctor = SetUpDirectories();
+            var card = new CaseViewModel(new Case
+            {
+                StartDate = new DateTime(2024, 3, 10, 12, 0, 0),
+                DoctId = doctor.Id,
+                Doctor = doctor,
+                PersonalData = new PersonalData { DocId = 0, PolSN = "4598765432101234", DocSN = "567890" }
+            });
+            Assert.Equal(new[] { null, "4598765432101234", null, "567890" }, new[] { card.PolSeria, card.PolNumber, card.DocSeria, card.DocNumber });
+        }
     }
 }

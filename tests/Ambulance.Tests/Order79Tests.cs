@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Xml.Linq;
 using Ambulance.BaseClasses;
 using Ambulance.BaseClasses.Interop;
@@ -30,6 +32,33 @@ namespace Ambulance.Tests
             Assert.Equal(3, info.Month);
             Assert.Equal(12, info.InteropNum);
             Assert.Throws<ArgumentException>(() => new Order79Info("реестр_март.zip"));
+        }
+
+        [Fact]
+        public void CompaniesEqualByCodeAndTypeHashAlike()
+        {
+            Assert.Contains(new MO { Code = 45001 }, new HashSet<OMSCompany> { AmbDb.Current.MO[45001] });
+            Assert.Single(new OMSCompany[] { new SMO { Code = 45002, OrgType = OrgTypes.SMO }, AmbDb.Current.SMO[45002] }.Distinct());
+        }
+
+        /// <summary>A policy stored without a space and a document without "|" are written as numbers with an empty series.</summary>
+        [Fact]
+        public void WriterTakesValueWithoutSeparatorAsNumber()
+        {
+            ProgramContext.Init(new MO { Code = 45003 });
+            // The constructor reads the database for the number, so the writer gets its two documents directly.
+            var writer = (Order79Writer)FormatterServices.GetUninitializedObject(typeof(Order79Writer));
+            var h = new XDocument(new XElement("ZL_LIST"));
+            var l = new XDocument(new XElement("PERS_LIST"));
+            typeof(Order79Writer).GetField("_hDoc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, h);
+            typeof(Order79Writer).GetField("_pDoc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, l);
+
+            writer.AddCases(new[] { new Case { Id = 71, Doctor = new Doctor(), PersonalData = new PersonalData { PolSN = "4598765432101234", DocSN = "123456" } } });
+
+            var pacient = h.Root.Element("ZAP").Element("PACIENT");
+            var pers = l.Root.Element("PERS");
+            Assert.Equal(new[] { "", "4598765432101234", "", "123456" },
+                new[] { pacient.Element("SPOLIS").Value, pacient.Element("NPOLIS").Value, pers.Element("DOCSER").Value, pers.Element("DOCNUM").Value });
         }
 
         /// <summary>An archive in the layout Order79Writer writes (its constructor needs the database for the number).</summary>

@@ -309,12 +309,11 @@ namespace Ambulance.BaseClasses.Interop {
 
 				if (tflMsg.PersonalData.DocSN != null) {
 					// Document is stored as "series|number" and the policy as "series number"; a
-					// value without the separator leaves one element and the index [1] below
-					// throws.
-					docSeries_Number = tflMsg.PersonalData.DocSN.Split('|');
+					// value without the separator is a number with an empty series.
+					docSeries_Number = tflMsg.PersonalData.DocSN.Contains("|") ? tflMsg.PersonalData.DocSN.Split('|') : new[] { "", tflMsg.PersonalData.DocSN };
 				}
 				if (tflMsg.PersonalData.PolSN != null) {
-					polisSeries_Number = tflMsg.PersonalData.PolSN.Split(' ');
+					polisSeries_Number = tflMsg.PersonalData.PolSN.Contains(" ") ? tflMsg.PersonalData.PolSN.Split(' ') : new[] { "", tflMsg.PersonalData.PolSN };
 				}
 
 				this._pDoc.Root.Add(

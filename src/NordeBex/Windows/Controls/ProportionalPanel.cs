@@ -75,6 +75,8 @@ namespace NordeBex.Windows.Controls {
 			double height = 0;
 			double maxHeight = 0;
 			double maxWidth = 0;
+			double sumHeight = 0;
+			double sumWidth = 0;
 			double totalProportion = 0;
 			foreach(UIElement child in Children) {
 				totalProportion += GetProportion(child);
@@ -94,15 +96,17 @@ namespace NordeBex.Windows.Controls {
 				Size childDesiredSize = child.DesiredSize;
 				maxHeight = Math.Max(childDesiredSize.Height, maxHeight);
 				maxWidth = Math.Max(child.DesiredSize.Width, maxWidth);
+				sumHeight += childDesiredSize.Height;
+				sumWidth += childDesiredSize.Width;
 			}
 
 			Size desiredSize = new Size();
-			// Along the stacking direction the panel asks for the whole constraint; across it, the
-			// largest child's size.
+			// Along the stacking direction the panel asks for the whole constraint (the children's
+			// total when it is infinite); across it, the largest child's size.
 			if(Orientation == Orientation.Horizontal) {
-				desiredSize = new Size(constraint.Width, maxHeight);
+				desiredSize = new Size(double.IsInfinity(constraint.Width) ? sumWidth : constraint.Width, maxHeight);
 			} if(Orientation == Orientation.Vertical) {
-				desiredSize = new Size(maxWidth, constraint.Height);
+				desiredSize = new Size(maxWidth, double.IsInfinity(constraint.Height) ? sumHeight : constraint.Height);
 			}
 			return desiredSize;
 		}

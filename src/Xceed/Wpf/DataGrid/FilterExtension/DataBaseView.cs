@@ -218,8 +218,8 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 		private void RemoveFilter(object parameter)
 		{
 			var column = (FilterableColumn)parameter;
-			column.FilterInfo1.Value = null;
-			column.FilterInfo2.Value = null;
+			column.FilterInfo1.Value = column.FilterInfo1.oldValue = null;
+			column.FilterInfo2.Value = column.FilterInfo2.oldValue = null;
 			column.ItemProperty.FilterCriterion = null;
 			AppliedFilters.Remove(column);
 			visc();
@@ -239,8 +239,8 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 		{
 			foreach (var column in Columns.OfType<FilterableColumn>())
 			{
-				column.FilterInfo1.Value = null;
-				column.FilterInfo2.Value = null;
+				column.FilterInfo1.Value = column.FilterInfo1.oldValue = null;
+				column.FilterInfo2.Value = column.FilterInfo2.oldValue = null;
 				column.ItemProperty.FilterCriterion = null;
 			}
 			AppliedFilters.Clear();
@@ -333,7 +333,7 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 					valuePath = "IntegerValue";
 				else if (filterInfo.Column.ItemProperty.DataType == typeof(string))
 					valuePath = "StringValue";
-				else if (filterInfo.Column.ItemProperty.DataType == typeof(DateTime) || filterInfo.Column.DataType == typeof(DateTime?))
+				else if (filterInfo.Column.ItemProperty.DataType == typeof(DateTime) || filterInfo.Column.ItemProperty.DataType == typeof(DateTime?))
 					valuePath = "DateTimeValue";
 				var binding = new System.Windows.Data.Binding(valuePath);
 				// Shows an empty box instead of nothing for a null value.
