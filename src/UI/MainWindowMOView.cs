@@ -113,10 +113,7 @@ namespace Ambulance.UI
                 using (var wrk = new AmbWorker())
                 {
                     // Keeps one counter row per agent, month and year, starting at 1.
-                    var query = @"if exists (select * from Interop where agent=@agent and month=@Month and year=@Year)
-                                    update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year
-                                else
-                                    insert Interop (agent,month,year,num) values (@agent,@month,@year,1)";
+                    var query = Order79Info.CountWrittenSql;
                     wrk.Connection.Execute(query, new { agent = order.Info.Target.Code, order.Info.Month, order.Info.Year });
 
                     // Cases of the exported report are frozen only after the archive is written
@@ -197,11 +194,7 @@ namespace Ambulance.UI
                 using (var wrk = new AmbWorker())
                 {
                     // Keeps one counter row per agent, month and year, starting at 1.
-                    var query_str = @"if exists (select * from Interop where agent=@agent and month=@Month and year=@Year)
-                                    update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year
-                                else
-                                    insert Interop (agent,month,year,num) values (@agent,@Month,@Year,1)";
-                    wrk.Connection.Execute(query_str, new { agent = order.Info.Target.Code, order.Info.Month, order.Info.Year });
+                    wrk.Connection.Execute(Order79Info.CountWrittenSql, new { agent = order.Info.Target.Code, order.Info.Month, order.Info.Year });
                 }
             }
 

@@ -150,10 +150,7 @@ namespace Ambulance.UI
                      // The per-agent counter for the month is increased, or started at 1, only after
                      // the archive is written, so a failure during writing leaves the number
                      // unchanged for a retry.
-                     p.Connection.Execute(@"if exists (select * from Interop where agent=@agent and month=@Month and year=@Year)
-                                    update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year
-                                else
-                                    insert Interop (agent,month,year,num) values (@agent,@Month,@Year,1)", new { agent = w.Info.Target.Code, Month = w.Info.Month, Year = w.Info.Year });
+                     p.Connection.Execute(Order79Info.CountWrittenSql, new { agent = w.Info.Target.Code, Month = w.Info.Month, Year = w.Info.Year });
                  }
              }
              MessageBox.Show("Выгрузка завершена.");

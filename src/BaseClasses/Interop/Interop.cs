@@ -125,6 +125,14 @@ namespace Ambulance.BaseClasses.Interop {
 			this.GenUnprefixed();
 		}
 
+		/// <summary>
+		/// Counts a written archive for its agent and period: raises num, or starts the row at 1.
+		/// </summary>
+		public const string CountWrittenSql = @"if exists (select * from Interop where agent=@agent and month=@Month and year=@Year)
+                                    update Interop set num=num+1 where agent=@agent and month=@Month and year=@Year
+                                else
+                                    insert Interop (agent,month,year,num) values (@agent,@month,@year,1)";
+
 		private void GenUnprefixed() {
 			const string query = "select num from Interop where agent=@agent and month=@month and year=@year";
 
