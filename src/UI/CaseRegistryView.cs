@@ -69,26 +69,12 @@ namespace Ambulance.UI
 
 				else if (((int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24)).ToString().Length == 1)
 				{
-					if (((_case.ArrivalDate.Value - _case.StartDate).TotalMinutes % 60) > 30)
-					{
-						b = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
-					}
-					else
-					{
-						b = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
-					}
+					b = "0" + (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 				}
 
 				else
 				{
-					if (((_case.ArrivalDate.Value - _case.StartDate).TotalMinutes % 60) > 30)
-					{
-						b = (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
-					}
-					else
-					{
-						b = (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
-					}
+					b = (int)((_case.ArrivalDate.Value - _case.StartDate).TotalHours % 24) + " ч.  ";
 				}
 
 				// Minutes are the remainder of a double, so fractional seconds can appear in the
