@@ -241,7 +241,7 @@ namespace Ambulance.UI
                 // in February 2024 gives 2024-2-29, and one in February 2023 gives 2023-2-28. The
                 // parse relies on Convert.ToDateTime accepting the year-month-day text.
                 DateTime dd = Convert.ToDateTime(row.StartDate.Year + "-" + row.StartDate.Month + "-" + days);
-                Exp b = new Exp(Convert.ToInt32(row.ReportId), dd, row.MOCode, row.IDCase, row.Sum,
+                Exp b = new Exp(row.ReportId, dd, row.MOCode, row.IDCase, row.Sum,
                                                         (row.LastName + " " + row.FirstName + " " + row.SecondName), row.SMOCode);
                 b.ShowDialog();
             }

@@ -170,7 +170,7 @@ namespace Ambulance.UI
 
 		public string CallType
 		{
-			get { return AmbDb.Current.HelpTypes[(int)_case.HType]; }
+			get { return AmbDb.Current.HelpTypes[_case.HType]; }
 		}
 
 		public string SMOName

@@ -754,7 +754,7 @@ namespace Ambulance.UI
                         var window = new polisWindow();
                         window.dataGrid1.ItemsSource = records;
                         var windowResult = window.ShowDialog();
-                        if ((bool?)windowResult == true)
+                        if (windowResult == true)
                         {
                             FillPersonalData((PolisRecord)window.dataGrid1.SelectedItem);
                         }

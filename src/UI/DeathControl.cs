@@ -473,7 +473,7 @@ namespace Ambulance.UI {
             {
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    Object tt = it.GetType().GetProperty(((Xceed.Wpf.DataGrid.ColumnBase)columns[i]).FieldName).GetValue(it, null);
+                    Object tt = it.GetType().GetProperty(columns[i].FieldName).GetValue(it, null);
                     if (tt != null)
                     {
                         // Columns with a foreign-key configuration export the display value looked
@@ -647,7 +647,7 @@ namespace Ambulance.UI {
             { if (DateTime.IsLeapYear(item.StartDate.Year))Chisl = "29";else Chisl = "28"; }
             // The date is built from "year-month-day" text and parsed with Convert.ToDateTime.
             DateTime d1 = Convert.ToDateTime(item.StartDate.Year + "-" + item.StartDate.Month + "-" + Chisl);
-            Exp exp = new Exp(Convert.ToInt32(item.ReportId), d1, item.MOCode, item.IDCase, item.Sum, item.LastName + " " + item.FirstName + " " + item.SecondName, item.SMOCode);
+            Exp exp = new Exp(item.ReportId, d1, item.MOCode, item.IDCase, item.Sum, item.LastName + " " + item.FirstName + " " + item.SecondName, item.SMOCode);
             exp.ShowDialog();
         }
         }

@@ -47,7 +47,7 @@ namespace Ambulance.UI
                 foreach (var cond in fi.Conditions)
                 {
                     if (cond.RValue != null)
-                        yield return (cond as ICriterion<string,OpCode,object>);
+                        yield return cond;
                 }
             }
         }

@@ -58,7 +58,7 @@ namespace Ambulance.UI
             int rows = items.Count();
             // The target range spans one header row plus one row per item, and exactly
             // columns.Count columns. Example: 3 columns and 10 items give A1:C11.
-            range = oSheet.get_Range((object)"A1", (object)(GetExcelColumnName(columns.Count)+(rows+1)));
+            range = oSheet.get_Range("A1", GetExcelColumnName(columns.Count)+(rows+1));
             // Everything is filled into a single 2D string array and written with one Value2
             // assignment, instead of one interop call per cell. Row 0 holds the headers and rows
             // 1..n hold the data.
@@ -68,7 +68,7 @@ namespace Ambulance.UI
                 if (columns[i] is FilterableColumn)
                     Array[0, i] = ((FilterableColumn) columns[i]).HeaderText;
                 else
-                    Array[0, i] = ((ColumnBase) columns[i]).Title.ToString();
+                    Array[0, i] = columns[i].Title.ToString();
             }
 
             int j = 1;
@@ -447,7 +447,7 @@ namespace Ambulance.UI
                 int modulo = (dividend - 1) % 26;
                 columnName =
                     Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
             return columnName;
         }
