@@ -196,7 +196,6 @@ namespace Ambulance.UI
                 oXL = new Microsoft.Office.Interop.Excel.Application();
                 oWB = oXL.Workbooks.Add(Environment.CurrentDirectory + "\\Templates\\справка о стоимости.xls");
                 oSheet = (Worksheet)oWB.Worksheets[1];
-                DateTime dr;
                 int rows = items.Count();
                 decimal[] sum = new decimal[rows];
                 string[] ms = new string[rows];
@@ -216,12 +215,9 @@ namespace Ambulance.UI
                
                 foreach (CaseRegistryView item in items)
                 {
-                    dr = item.StartDate;
-                    var mo = item.MOName;
-                    var su = item.Sum;
-                    s[m] = dr;
-                    ms[m] = mo;
-                    sum[m] = su;
+                    s[m] = item.StartDate;
+                    ms[m] = item.MOName;
+                    sum[m] = item.Sum;
                     m++;
                 }
                 oSheet.Cells[2, 4].Value2 ="от "+ DateTime.Now.ToString("«dd» MMMM yyyyг");
