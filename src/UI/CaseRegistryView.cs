@@ -33,7 +33,7 @@ namespace Ambulance.UI
 			{
 				if (_case.AdHistoryNumber == 0)
 					return _case.HistoryNumber.ToString();
-				return _case.HistoryNumber.ToString() + Convert.ToChar(_case.AdHistoryNumber + 1072);
+				return _case.HistoryNumber.ToString() + Convert.ToChar(_case.AdHistoryNumber + CaseViewModel.ADCHAR_RU_MIN);
 			}
 		}
 

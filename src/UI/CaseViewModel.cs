@@ -19,7 +19,7 @@ namespace Ambulance.UI
     {
         static readonly DateTime BIRTHDATE_TRESHOLD = new DateTime(1890, 1, 1); 
 
-        const char ADCHAR_RU_MIN = '\u0430';
+        internal const char ADCHAR_RU_MIN = '\u0430';
         const char ADCHAR_RU_MAX = '\u044F';
         const char ADCHAR_EN_MIN = 'a';
         const char ADCHAR_EN_MAX = 'z';
