@@ -255,8 +255,8 @@ namespace Ambulance
                         // Each level's case column is set to NULL only when that level has no sank
                         // rows left for this case, whichever option is checked.
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=1", IDCASE);
-                        int delMEK = Convert.ToInt32(cmd.ExecuteScalar());
-                        if (delMEK == 0)
+                        int remaining = Convert.ToInt32(cmd.ExecuteScalar());
+                        if (remaining == 0)
                         {
                             sqlCmd = conn.CreateCommand();
                             sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEK=NULL
@@ -264,8 +264,8 @@ namespace Ambulance
                             sqlCmd.ExecuteNonQuery();
                         }
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=2", IDCASE);
-                        delMEK = Convert.ToInt32(cmd.ExecuteScalar());
-                        if (delMEK == 0)
+                        remaining = Convert.ToInt32(cmd.ExecuteScalar());
+                        if (remaining == 0)
                         {
                             sqlCmd = conn.CreateCommand();
                             sqlCmd.CommandText = string.Format(@"update Cases set SANK_MEE=NULL
@@ -273,8 +273,8 @@ namespace Ambulance
                             sqlCmd.ExecuteNonQuery();
                         }
                         cmd.CommandText = string.Format(@"select count(*) from sank where IDCASE={0} and USL_OK=4 and S_TIP=3", IDCASE);
-                        delMEK = Convert.ToInt32(cmd.ExecuteScalar());
-                        if (delMEK == 0)
+                        remaining = Convert.ToInt32(cmd.ExecuteScalar());
+                        if (remaining == 0)
                         {
                             sqlCmd = conn.CreateCommand();
                             sqlCmd.CommandText = string.Format(@"update Cases set SANK_EKMP=NULL
@@ -444,9 +444,9 @@ namespace Ambulance
                 cmd.CommandText = string.Format(@"select count(*)
                                                     from sank
                                                     where IDCASE={0} and S_TIP={1} and S_IST={2} and USL_OK={3}", IDCASE, S_TIP, S_IST, USL_OK);
-                int del = Convert.ToInt32(cmd.ExecuteScalar());
+                int existing = Convert.ToInt32(cmd.ExecuteScalar());
                 decimal ss;
-                if (del > 0)
+                if (existing > 0)
                 {
                     ss = 0;
 

@@ -886,14 +886,14 @@ namespace Ambulance.UI
                 // Only the month numbers are compared, so the year is ignored; a gap of exactly
                 // one month allows resubmission, and January against December is accepted by the
                 // next check.
-                var P = (DateTime.Now.Month - _case.InputDate.Month == 1);
+                var nextMonth = (DateTime.Now.Month - _case.InputDate.Month == 1);
 
                 if ((DateTime.Now.Month == 1) && (_case.InputDate.Month == 12))
                 {
-                    P = true;
+                    nextMonth = true;
                 }
 
-                if (!P)
+                if (!nextMonth)
                 {
                     MessageBox.Show("Прошло больше месяца со времени проведения МЭК, вы не можете предъявить случай в следующем реестре");
                 }
@@ -938,8 +938,8 @@ namespace Ambulance.UI
                         AddParameter(command, "@Sum", _case.Sum);
                         // ExecuteScalar returns null when no row matches, and Convert.ToInt32
                         // turns that into 0, which means no earlier resubmission exists.
-                        var P1 = Convert.ToInt32(command.ExecuteScalar());
-                        if (P1 != 0)
+                        var resubmittedId = Convert.ToInt32(command.ExecuteScalar());
+                        if (resubmittedId != 0)
                         {
                             MessageBox.Show("Случай уже предъявлен в следующем реестре");
                             return;

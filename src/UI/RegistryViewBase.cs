@@ -226,18 +226,18 @@ namespace Ambulance.UI
                 int s2=0;
                 // The distinct MO names are compacted into the front of mss, and s2 holds how many
                 // there are. Each one gets its own block of rows in the statement.
-                foreach (var bad in ms.Distinct())
+                foreach (var moName in ms.Distinct())
                 {
-                    mss[s2] = bad;
+                    mss[s2] = moName;
                     s2++;
                 }
                 decimal sum1 = 0;
                 int t2 = 0;
                 // Row layout: the data rows start at row 11. Every inserted row and every MO
-                // subtotal line shifts the next position down. The offset is a1 + t2, where t2
-                // counts all case rows written so far and a1 counts the subtotal lines already
+                // subtotal line shifts the next position down. The offset is moIndex + t2, where t2
+                // counts all case rows written so far and moIndex counts the subtotal lines already
                 // placed.
-                for (int a1 = 0; a1 < s2; a1++)
+                for (int moIndex = 0; moIndex < s2; moIndex++)
                 {
                     sum1 = 0;
                     var cmd = dbw.CreateCommand();
@@ -254,7 +254,7 @@ namespace Ambulance.UI
                     AddParameter(cmd, "@lastName", lastname);
                     AddParameter(cmd, "@firstName", firstname);
                     AddParameter(cmd, "@secondName", secondname);
-                    AddParameter(cmd, "@shortName", mss[a1]);
+                    AddParameter(cmd, "@shortName", mss[moIndex]);
                     AddParameter(cmd, "@birthDate", bdate);
                     var reader = cmd.ExecuteReader();
                     while (reader.Read())
@@ -262,15 +262,15 @@ namespace Ambulance.UI
                         // The current template row is copied and inserted above itself, so its
                         // formatting is repeated for each case line. The row below it keeps moving
                         // down and ends up receiving the subtotal text.
-                        oSheet.Rows[11+a1+t2, Missing.Value].Copy();
-                        oSheet.Rows[11+a1+t2, Missing.Value].Insert();
-                        oSheet.Cells[11 + a1 + t2, 1] = mss[a1];
-                        oSheet.Cells[11 + a1 + t2, 2] = (t2 + 1) + ".";
-                        oSheet.Cells[11 + a1 + t2, 3] = "скорая помощь";
+                        oSheet.Rows[11+moIndex+t2, Missing.Value].Copy();
+                        oSheet.Rows[11+moIndex+t2, Missing.Value].Insert();
+                        oSheet.Cells[11 + moIndex + t2, 1] = mss[moIndex];
+                        oSheet.Cells[11 + moIndex + t2, 2] = (t2 + 1) + ".";
+                        oSheet.Cells[11 + moIndex + t2, 3] = "скорая помощь";
                         // Column 4 receives the raw StartDate object from the reader. Excel
                         // formats it as a date according to the template cell.
-                        oSheet.Cells[11 + a1 + t2, 4] = reader[0];
-                        oSheet.Cells[11 + a1 + t2, 5] = "вызов скорой помощи";
+                        oSheet.Cells[11 + moIndex + t2, 4] = reader[0];
+                        oSheet.Cells[11 + moIndex + t2, 5] = "вызов скорой помощи";
                         t2++;
                         sum1 = sum1 + Convert.ToDecimal(reader[1]);
 
@@ -279,7 +279,7 @@ namespace Ambulance.UI
                     // The subtotal for this MO is written into the row that follows its case
                     // lines. sum1 was reset at the start of the iteration, so the subtotal covers
                     // only this MO.
-                    oSheet.Cells[11 + a1+t2, 2] = "Стоимость оказанных медицинских услуг, по медицинской организации, составила: " + sum1;
+                    oSheet.Cells[11 + moIndex+t2, 2] = "Стоимость оказанных медицинских услуг, по медицинской организации, составила: " + sum1;
                     
                 }
                 // The statement is recorded in SprSum once per patient and period. The existing ID

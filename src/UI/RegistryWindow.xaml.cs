@@ -208,11 +208,11 @@ namespace Ambulance.UI
             using (var api = new BaseClasses.AmbWorker())
             {
                 var m = (MenuItem)sender;
-                var e11 = Convert.ToInt32(m.Tag);
+                var expId = Convert.ToInt32(m.Tag);
                 var sql = "update Cases set exp=@ExpId where Id=@Id";
                 foreach (var item in dataGridControl1.SelectedItems.OfType<CaseRegistryView>())
                 {
-                    item.ExpId = e11;
+                    item.ExpId = expId;
                     // Uses item.Case as the parameters, so it relies on the Case object exposing
                     // ExpId and Id and on setting the row's ExpId changing Case.ExpId as well.
                     api.Connection.Execute(sql, item.Case);
