@@ -113,7 +113,7 @@ namespace Ambulance.UI
 						progressBar1.Maximum = 100;
 						// For 250000 records this notifies every 2500 rows; below 100 records it
 						// yields 0, and SqlBulkCopy then raises no progress events.
-						copy.NotifyAfter = (int)(rdr.RecordsCount / 100);
+						copy.NotifyAfter = rdr.RecordsCount / 100;
 						try
 						{
 							// The table is emptied before the copy; a failed copy leaves the old polis

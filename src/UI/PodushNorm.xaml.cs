@@ -87,7 +87,7 @@ namespace Ambulance.UI
                             where year=@year  and month=@month and MOcode=@mo";
                 }
                 else
-                    cmdAdd.CommandText = @"insert into SpPodushNorm (" + (string)"year,month,podushNorm," + Kolvo_ + "," + Kolvo_Other + @",MOcode) 
+                    cmdAdd.CommandText = @"insert into SpPodushNorm (" + "year,month,podushNorm," + Kolvo_ + "," + Kolvo_Other + @",MOcode) 
                             values (@year,@month,@norm,@kol,0,@mo)";
                 cmdAdd.ExecuteNonQuery();
             }

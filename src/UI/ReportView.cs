@@ -332,10 +332,10 @@ namespace Ambulance.UI
                     row.CreateCell(7).SetCellValue(_case.DiagCode);
                     // Requires every case to have a Doctor and PersonalData loaded; a missing one
                     // throws here.
-                    row.CreateCell(8).SetCellValue((double)_case.Doctor.Spec);
+                    row.CreateCell(8).SetCellValue(_case.Doctor.Spec);
                     row.CreateCell(9).SetCellValue(_case.Sum.ToString());
                     row.CreateCell(10).SetCellValue(String.Format("{0:yyyy-MM-dd}", _case.StartDate));
-                    row.CreateCell(11).SetCellValue((double)_case.IDRMP);
+                    row.CreateCell(11).SetCellValue(_case.IDRMP);
                 }
             }
             return hssfwb;
@@ -375,10 +375,10 @@ namespace Ambulance.UI
                     row.CreateCell(5).SetCellValue(_case.PersonalData.DocSN);
                     row.CreateCell(6).SetCellValue("2");
                     row.CreateCell(7).SetCellValue(_case.DiagCode);
-                    row.CreateCell(8).SetCellValue((double)_case.Doctor.Spec);
+                    row.CreateCell(8).SetCellValue(_case.Doctor.Spec);
                     row.CreateCell(9).SetCellValue(_case.Sum.ToString());
                     row.CreateCell(10).SetCellValue(String.Format("{0:yyyy-MM-dd}", _case.StartDate));
-                    row.CreateCell(11).SetCellValue((double)_case.IDRMP);
+                    row.CreateCell(11).SetCellValue(_case.IDRMP);
                 }
 
             }
