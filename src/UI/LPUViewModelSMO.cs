@@ -26,9 +26,7 @@ namespace Ambulance.UI
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = cnn;
                 cnn.Open();
-                string query = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@Year and month=@Month and MOcode=@MOcode";
-                
-                cmd.CommandText = query;
+                cmd.CommandText = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@Year and month=@Month and MOcode=@MOcode";
                 cmd.Parameters.AddWithValue("@Year", MainWindowView.Year);
                 cmd.Parameters.AddWithValue("@Month", MainWindowView.Month);
                 // A null code is sent as DBNull, so the comparison matches no row rather than

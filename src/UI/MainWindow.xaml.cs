@@ -41,8 +41,7 @@ namespace Ambulance.UI
 		private void OptionsClick(object sender, RoutedEventArgs e)
 		{
 			var v = new Settings();
-			var b = v.ShowDialog();
-			if (b.GetValueOrDefault() && b.HasValue)
+			if (v.ShowDialog() == true)
 			{
 				App.Current.Shutdown();
 			}
@@ -52,8 +51,7 @@ namespace Ambulance.UI
 		{
 			var d = new OpenFileDialog();
 			d.Filter = "XML Files (*.xml)|*.xml";
-			var b = d.ShowDialog();
-			if (b.GetValueOrDefault() && b.HasValue)
+			if (d.ShowDialog() == true)
 			{
 				App.CurrentDb.UpdateSMO(d.FileName);
 			}
@@ -77,9 +75,7 @@ namespace Ambulance.UI
 					ce.Cancel = true;
 				}
 			};
-			var b = d.ShowDialog();
-
-			if (b.GetValueOrDefault() && b.HasValue)
+			if (d.ShowDialog() == true)
 			{
                 using (var worker = new DbWorker(App.CurrentDb))
                 {
@@ -138,8 +134,7 @@ namespace Ambulance.UI
 			var d = new OpenFileDialog();
 			d.Filter = "ZIP Files (*.zip)|*.zip";
 
-			var b = d.ShowDialog();
-			if (b.GetValueOrDefault() && b.HasValue)
+			if (d.ShowDialog() == true)
 			{
 				var rdr = new Order79Reader(d.FileName,false);
 				var info = rdr.Info;
@@ -183,8 +178,7 @@ namespace Ambulance.UI
 			}
 			var d = new SaveFileDialog();
 			d.Filter = "Database Backup (*.bak)|*.bak";
-			var res = d.ShowDialog();
-			if (res.GetValueOrDefault() && res.HasValue)
+			if (d.ShowDialog() == true)
 			{
 				using (var q = new DbWorker(AmbDb.Current))
 				{
@@ -205,8 +199,7 @@ namespace Ambulance.UI
 			}
 			var d = new OpenFileDialog();
 			d.Filter = "Database Backup (*.bak)|*.bak";
-			var res = d.ShowDialog();
-			if (res.GetValueOrDefault() && res.HasValue)
+			if (d.ShowDialog() == true)
 			{
 				using (var q = new DbWorker(AmbDb.Current))
 				{
@@ -225,9 +218,7 @@ namespace Ambulance.UI
 			var d = new OpenFileDialog();
 			d.Filter = "ZIP Files (*.zip)|*.zip";
 
-			var b = d.ShowDialog();
-
-			if (b.GetValueOrDefault() && b.HasValue)
+			if (d.ShowDialog() == true)
 			{
 				try
 				{

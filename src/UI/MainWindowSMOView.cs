@@ -48,7 +48,7 @@ namespace Ambulance.UI
                 // Only reports with Count above zero become views. A report whose Count is zero
                 // leaves its organisation with no report.
                 _reportViews = _reports.OrderBy(r => r.Payer).Where(r => r.Count > 0)
-                    .Select(r => { ReportView rv = new ReportView(r); return rv; }).ToList();
+                    .Select(r => new ReportView(r)).ToList();
 
                 // GroupJoin keeps every medical organisation, including those without a report,
                 // which get a null report. SingleOrDefault throws if two non-empty reports share

@@ -46,10 +46,7 @@ namespace Ambulance.UI
                 _reports = db.Connection.Query<Report>("select Id,Month,Payer,Year,State,Number,MOCode,Sum,csCount from Reports where Month=@Month and Year=@Year", this).ToList();
                 // Reports with a zero Count are dropped. Ordering by Payer first keeps each
                 // organisation's reports in payer order, because GroupJoin keeps the inner order.
-                _reportViews = _reports.OrderBy(r => r.Payer).Where(r => r.Count > 0).Select(r => {
-                    var view = new ReportView(r);
-                    return view;
-                }).ToList();
+                _reportViews = _reports.OrderBy(r => r.Payer).Where(r => r.Count > 0).Select(r => new ReportView(r)).ToList();
                 // GroupJoin also keeps organisations with no reports, each with an empty report
                 // list.
                 _lpuViews = AmbDb.Current.MO.Values.GroupJoin(_reportViews, m => m.Code, r => r.Report.MOCode, (mo, rv) =>

@@ -68,8 +68,7 @@ namespace Ambulance.UI
             }
             w.DataContext = this;
             
-            var r = w.ShowDialog();
-            return (r == true);
+            return w.ShowDialog() == true;
         }
     }
    
