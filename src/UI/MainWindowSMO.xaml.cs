@@ -137,7 +137,7 @@ namespace Ambulance.UI
                         // ExecuteScalar returns null when no report matches, and
                         // Convert.ToInt32(null) gives 0, so a missing report counts as unlocked.
                         int state = Convert.ToInt32(cmd.ExecuteScalar());
-                        if (state == 3)
+                        if (state == (int)ReportState.Closed)
                         {
                             MessageBox.Show("Отчет заблокирован");
                             return;
@@ -353,9 +353,9 @@ namespace Ambulance.UI
                     DateTime udt = Convert.ToDateTime(readerSql[1]);
                     dt = udt.ToString("dd MMMM yyyy");
                 }
-                // The program version is a fixed number in the message and is not read from the
+                // The program version is the constant App.AppVersion and is not read from the
                 // assembly.
-                MessageBox.Show("Версия программы: " + 40 + "; Версия базы: " + version + " от " + dt);
+                MessageBox.Show("Версия программы: " + App.AppVersion + "; Версия базы: " + version + " от " + dt);
             }
         }
     }
