@@ -152,14 +152,14 @@ namespace Ambulance.UI
                     new XAttribute("Spec", d.Spec),
                     new XAttribute("FullName", d.FullName)));
 
-            foreach (var query in _reportViews)
+            foreach (var view in _reportViews)
             {
-                var order = new Order79Writer(Year, Month, ProgramContext.Current.Company, query.Payer, 0);
+                var order = new Order79Writer(Year, Month, ProgramContext.Current.Company, view.Payer, 0);
                 
                 String base_dir = "Выгрузка - реестры";
                 // Payer codes 0 and 45 get fixed folder names. Others use the payer's short name
                 // with double quotes, which Windows forbids in paths, replaced by spaces.
-                switch (query.Report.Payer)
+                switch (view.Report.Payer)
                 {
                     case 0:
                         base_dir += "\\ТФ ОМС неидент";
@@ -168,7 +168,7 @@ namespace Ambulance.UI
                         base_dir += "\\ТФ ОМС иног";
                         break;
                     default:
-                        base_dir += "\\" + query.Payer.ShortName.Replace('"', ' ');
+                        base_dir += "\\" + view.Payer.ShortName.Replace('"', ' ');
                         break;
                 }
 
@@ -177,17 +177,17 @@ namespace Ambulance.UI
 
                 using (var wrk = new AmbWorker())
                 {
-                    List<Case> cases = wrk.Cases.Include<PersonalData>().Include<Doctor>().Where("ReportId=@id", new { id = query.Report.id }).ToList();
+                    List<Case> cases = wrk.Cases.Include<PersonalData>().Include<Doctor>().Where("ReportId=@id", new { id = view.Report.id }).ToList();
                     order.AddCases(cases);
                 }
-                order.SetComment((query.Count).ToString());
-                order.SetNumber(query.Number);
-                order.AddEntry("реестр.xls", query.GenerateUselessExcelRegistrySMO(ProgramContext.Current.Company.Code), Order79Writer.ExcelDocumentSerializer);
+                order.SetComment((view.Count).ToString());
+                order.SetNumber(view.Number);
+                order.AddEntry("реестр.xls", view.GenerateUselessExcelRegistrySMO(ProgramContext.Current.Company.Code), Order79Writer.ExcelDocumentSerializer);
                 order.AddEntry("doctors.xml", doctors_dump, Order79Writer.XDocumentSerializer);
 
                 // The invoice sheet is added only for payer codes 45001 and 45002.
-                if (query.Payer.Code == 45001 || query.Payer.Code == 45002)
-                    order.AddEntry("счет.xls", query.schet(), Order79Writer.ExcelDocumentSerializer);
+                if (view.Payer.Code == 45001 || view.Payer.Code == 45002)
+                    order.AddEntry("счет.xls", view.schet(), Order79Writer.ExcelDocumentSerializer);
 
                 order.Write(File.Create(base_dir + "\\" + order.Info.GetMainFileName() + ".zip"));
 
