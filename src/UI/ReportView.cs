@@ -197,17 +197,17 @@ namespace Ambulance.UI
         public void SpPodushNorm()
         {
             SqlConnection norm = new SqlConnection(AmbDb.Current.ConnectionString);
-            SqlCommand kek = new SqlCommand();
-            kek.Connection = norm;
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = norm;
             norm.Open();
-            kek.CommandText = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@year and month=@month and MOcode=@mocode";
-            kek.Parameters.AddWithValue("@year", _report.Year);
-            kek.Parameters.AddWithValue("@month", _report.Month);
-            kek.Parameters.AddWithValue("@mocode", _report.MOCode);
+            cmd.CommandText = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@year and month=@month and MOcode=@mocode";
+            cmd.Parameters.AddWithValue("@year", _report.Year);
+            cmd.Parameters.AddWithValue("@month", _report.Month);
+            cmd.Parameters.AddWithValue("@mocode", _report.MOCode);
             decimal norma = 0;
             decimal kolvo_Astra = 0;
             decimal kolvo_RGS = 0;
-            SqlDataReader myrder = kek.ExecuteReader();
+            SqlDataReader myrder = cmd.ExecuteReader();
             // If several rows match, the last row wins; if none match, all values stay 0, so both
             // allowances become 0.
             while (myrder.Read())
@@ -251,18 +251,18 @@ namespace Ambulance.UI
 
             #region Норматив
             SqlConnection norm = new SqlConnection(AmbDb.Current.ConnectionString);
-            SqlCommand kek = new SqlCommand();
-            kek.Connection = norm;
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = norm;
             norm.Open();
-            kek.CommandText = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@year and month=@month and MOcode=@mocode";
-            kek.Parameters.AddWithValue("@year", _report.Year);
-            kek.Parameters.AddWithValue("@month", _report.Month);
+            cmd.CommandText = "select podushNorm,kolvo_Astra,kolvo_RGS from SpPodushNorm where year=@year and month=@month and MOcode=@mocode";
+            cmd.Parameters.AddWithValue("@year", _report.Year);
+            cmd.Parameters.AddWithValue("@month", _report.Month);
             // Unlike SpPodushNorm, the lookup uses the mocode argument, not the report's MOCode.
-            kek.Parameters.AddWithValue("@mocode", mocode);
+            cmd.Parameters.AddWithValue("@mocode", mocode);
             decimal normativ = 0;
             decimal kolvo_Astra = 0;
             decimal kolvo_RGS = 0;
-            SqlDataReader myrder = kek.ExecuteReader();
+            SqlDataReader myrder = cmd.ExecuteReader();
             while (myrder.Read())
             {
                 normativ = Convert.ToDecimal(myrder[0]);
