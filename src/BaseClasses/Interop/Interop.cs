@@ -17,8 +17,6 @@ namespace Ambulance.BaseClasses.Interop {
 	using NPOI.HSSF.UserModel;
 	using NPOI.SS.UserModel;
 	using NPOI.HSSF.Util;
-	using SqlQuery = System.Data.SqlClient.SqlCommand;
-	using SqlBulk = System.Data.SqlClient.SqlBulkCopy;
 
 	/// <summary>
 	/// Names an exchange file as prefix, source code, target code, "_", two-digit year, two-digit
