@@ -304,34 +304,34 @@ namespace Ambulance.BaseClasses.Interop {
 		/// Must be called before Write, since Write reads the running totals built up here.
 		/// </summary>
 		public void AddCases(IEnumerable<Case> cases) {
-			foreach (var tflMsg in cases) {
-				this._sum += tflMsg.Sum;
-				this._sumMEK += Convert.ToDecimal(tflMsg.SANK_MEK);
-				this._sumMEE += Convert.ToDecimal(tflMsg.SANK_MEE);
-				this._sumEKMP += Convert.ToDecimal(tflMsg.SANK_EKMP);
+			foreach (var c in cases) {
+				this._sum += c.Sum;
+				this._sumMEK += Convert.ToDecimal(c.SANK_MEK);
+				this._sumMEE += Convert.ToDecimal(c.SANK_MEE);
+				this._sumEKMP += Convert.ToDecimal(c.SANK_EKMP);
 
 				String[] docSeries_Number = { "", "" };
 				String[] polisSeries_Number = { "", "" };
 
-				if (tflMsg.PersonalData.DocSN != null) {
+				if (c.PersonalData.DocSN != null) {
 					// Document is stored as "series|number" and the policy as "series number"; a
 					// value without the separator is a number with an empty series.
-					docSeries_Number = tflMsg.PersonalData.DocSN.Contains("|") ? tflMsg.PersonalData.DocSN.Split('|') : new[] { "", tflMsg.PersonalData.DocSN };
+					docSeries_Number = c.PersonalData.DocSN.Contains("|") ? c.PersonalData.DocSN.Split('|') : new[] { "", c.PersonalData.DocSN };
 				}
-				if (tflMsg.PersonalData.PolSN != null) {
-					polisSeries_Number = tflMsg.PersonalData.PolSN.Contains(" ") ? tflMsg.PersonalData.PolSN.Split(' ') : new[] { "", tflMsg.PersonalData.PolSN };
+				if (c.PersonalData.PolSN != null) {
+					polisSeries_Number = c.PersonalData.PolSN.Contains(" ") ? c.PersonalData.PolSN.Split(' ') : new[] { "", c.PersonalData.PolSN };
 				}
 
 				this._pDoc.Root.Add(
 					new XElement("PERS",
-						new XElement("ID_PAC", tflMsg.Id),
-						new XElement("FAM", tflMsg.PersonalData.LastName),
-						new XElement("IM", tflMsg.PersonalData.FirstName),
-						new XElement("OT", tflMsg.PersonalData.SecondName),
-						new XElement("W", tflMsg.PersonalData.IsMale ? 1 : 2),
-						new XElement("DR", tflMsg.PersonalData.BirthDate.HasValue ? this.FormatDate(tflMsg.PersonalData.BirthDate.Value) : ""),
+						new XElement("ID_PAC", c.Id),
+						new XElement("FAM", c.PersonalData.LastName),
+						new XElement("IM", c.PersonalData.FirstName),
+						new XElement("OT", c.PersonalData.SecondName),
+						new XElement("W", c.PersonalData.IsMale ? 1 : 2),
+						new XElement("DR", c.PersonalData.BirthDate.HasValue ? this.FormatDate(c.PersonalData.BirthDate.Value) : ""),
 
-						new XElement("DOCTYPE", tflMsg.PersonalData.DocId),
+						new XElement("DOCTYPE", c.PersonalData.DocId),
 						new XElement("DOCSER", docSeries_Number[0]),
 						new XElement("DOCNUM", docSeries_Number[1])
 					)
@@ -342,48 +342,48 @@ namespace Ambulance.BaseClasses.Interop {
 
 				var zap = new XElement("ZAP",
 					new XElement("N_ZAP", ""),
-					new XElement("PR_NOV", Convert.ToInt32(tflMsg.prNov)),
+					new XElement("PR_NOV", Convert.ToInt32(c.prNov)),
 					new XElement("PACIENT",
-						new XElement("ID_PAC", tflMsg.Id),
+						new XElement("ID_PAC", c.Id),
 						new XElement("VPOLIS", ""),
 						new XElement("SPOLIS", polisSeries_Number[0]),
 						new XElement("NPOLIS", polisSeries_Number[1]),
-						new XElement("SMO", tflMsg.SMOCode.HasValue ? tflMsg.SMOCode.ToString() : ""),
+						new XElement("SMO", c.SMOCode.HasValue ? c.SMOCode.ToString() : ""),
 						new XElement("SMO_OGRN", ""),
 						new XElement("SMO_OK", "")
 					),
 					new XElement("SLUCH",
-						new XElement("IDCASE", tflMsg.Id),
+						new XElement("IDCASE", c.Id),
 						new XElement("USL_OK", 4),
 						new XElement("VIDPOM", 2),
 						new XElement("EXTR", 2), // bolnica=1/neotl=2
 						new XElement("PROFIL", 84),
-						new XElement("NHISTORY", tflMsg.HistoryNumber),
-						new XElement("DATE_1", this.FormatDate(tflMsg.StartDate)),
-						new XElement("DATE_2", tflMsg.StartDate.ToString("HH:mm:ss")),
-						new XElement("DS1", (tflMsg.DiagCode ?? "")), // код MKB-10
-						new XElement("RSLT", tflMsg.IDRMP), // IDRMP
-						new XElement("ISHOD", tflMsg.IDIZ), // IDIZ
-						new XElement("PRVS", tflMsg.Doctor.Spec),
-						new XElement("IDDOKT", tflMsg.Doctor.Code),
+						new XElement("NHISTORY", c.HistoryNumber),
+						new XElement("DATE_1", this.FormatDate(c.StartDate)),
+						new XElement("DATE_2", c.StartDate.ToString("HH:mm:ss")),
+						new XElement("DS1", (c.DiagCode ?? "")), // код MKB-10
+						new XElement("RSLT", c.IDRMP), // IDRMP
+						new XElement("ISHOD", c.IDIZ), // IDIZ
+						new XElement("PRVS", c.Doctor.Spec),
+						new XElement("IDDOKT", c.Doctor.Code),
 						new XElement("IDSP", 15),
 						new XElement("ED_COL", 1),
-						new XElement("SUMV", tflMsg.Sum),
+						new XElement("SUMV", c.Sum),
 						new XElement("OPLATA", 1), // 1,2,3,4
-						new XElement("SUMP", tflMsg.Sum),
+						new XElement("SUMP", c.Sum),
 						sankIt,
-						new XElement("HTYPE", tflMsg.HType), // id типа карты (1-амб, 2-скорая, ...)
-						new XElement("NHISTORYEX", tflMsg.AdHistoryNumber), // доп. номер истории
-						new XElement("INPUTDATE", tflMsg.InputDate.ToString("dd.MM.yyyy HH:mm:ss")), // дата ввода в БД
-						new XElement("ARRIVALDATE", tflMsg.ArrivalDate.HasValue ? tflMsg.ArrivalDate.Value.ToString("dd.MM.yyyy HH:mm:ss") : ""), // дата выезда бригады
-						new XElement("ENDDATE", tflMsg.EndDate.HasValue ? tflMsg.EndDate.Value.ToString("dd.MM.yyyy HH:mm:ss") : "")  // дата окончания вызова
+						new XElement("HTYPE", c.HType), // id типа карты (1-амб, 2-скорая, ...)
+						new XElement("NHISTORYEX", c.AdHistoryNumber), // доп. номер истории
+						new XElement("INPUTDATE", c.InputDate.ToString("dd.MM.yyyy HH:mm:ss")), // дата ввода в БД
+						new XElement("ARRIVALDATE", c.ArrivalDate.HasValue ? c.ArrivalDate.Value.ToString("dd.MM.yyyy HH:mm:ss") : ""), // дата выезда бригады
+						new XElement("ENDDATE", c.EndDate.HasValue ? c.EndDate.Value.ToString("dd.MM.yyyy HH:mm:ss") : "")  // дата окончания вызова
 					)
 				);
-				var usl = zap.Element("SLUCH");
+				var sluch = zap.Element("SLUCH");
 				this._hDoc.Root.Add(zap);
 
-				if (tflMsg.Trombolisis) {
-					usl.Add(new XElement("USL", new XElement("IDSERV", 1)));
+				if (c.Trombolisis) {
+					sluch.Add(new XElement("USL", new XElement("IDSERV", 1)));
 				}
 
 				// Penalty details are read only for these company codes.
@@ -392,10 +392,10 @@ namespace Ambulance.BaseClasses.Interop {
 					using (DbWorker sank_db = new DbWorker(sank.Current)) {
 						DbCommand sankCmd = sank_db.CreateCommand();
 
-						sankCmd.CommandText = String.Format("select S_CODE,S_SUM,S_TIP,S_OSN,S_COM,S_IST from sank where idcase={0} order by S_CODE desc", tflMsg.Id);
+						sankCmd.CommandText = String.Format("select S_CODE,S_SUM,S_TIP,S_OSN,S_COM,S_IST from sank where idcase={0} order by S_CODE desc", c.Id);
 						DbDataReader data = sankCmd.ExecuteReader();
 						while (data.Read()) {
-							var sd = usl.Element("SANK_IT");
+							var sd = sluch.Element("SANK_IT");
 							// Each row is inserted right after SANK_IT, so rows read in descending
 							// S_CODE end up ascending in the document.
 							sd.AddAfterSelf(new XElement("SANK",
@@ -413,8 +413,8 @@ namespace Ambulance.BaseClasses.Interop {
 				// When penalty details exist, the paid sum is zero and SANK_IT holds the full case
 				// sum.
 				if (hasDetail == 1) {
-					usl.Element("SUMP").SetValue(0);
-					usl.Element("SANK_IT").SetValue(tflMsg.Sum);
+					sluch.Element("SUMP").SetValue(0);
+					sluch.Element("SANK_IT").SetValue(c.Sum);
 				}
 			}
 		}
