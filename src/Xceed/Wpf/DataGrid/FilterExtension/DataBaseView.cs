@@ -54,7 +54,7 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 					Column.ExDataGridControl.AppliedFilters.Add(Column);
 				// Raises change for "vis" so the applied-filter bar shows or hides with the list
 				// count.
-				Column.ExDataGridControl.visc();
+				Column.ExDataGridControl.RaiseVisChanged();
 			}
 			else
 			{
@@ -182,9 +182,9 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 			FilterInfo1 = new FilterInfo() { Column = this, FilterType = typeof(EqualToFilterCriterion) };
 			FilterInfo2 = new FilterInfo() { Column = this, FilterType = typeof(EqualToFilterCriterion) };
 			// The title template is optional; without the resource the default title is kept.
-			var temp = System.Windows.Application.Current.TryFindResource("DefTitleTemplate");
-			if (temp != null)
-				this.TitleTemplate = (System.Windows.DataTemplate)temp;
+			var titleTemplate = System.Windows.Application.Current.TryFindResource("DefTitleTemplate");
+			if (titleTemplate != null)
+				this.TitleTemplate = (System.Windows.DataTemplate)titleTemplate;
 		}
 
 	}
@@ -222,9 +222,9 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 			column.FilterInfo2.Value = column.FilterInfo2.oldValue = null;
 			column.ItemProperty.FilterCriterion = null;
 			AppliedFilters.Remove(column);
-			visc();
+			RaiseVisChanged();
 		}
-		public void visc()
+		public void RaiseVisChanged()
 		{
 			OnNotifyPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("vis"));
 		}
@@ -244,7 +244,7 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 				column.ItemProperty.FilterCriterion = null;
 			}
 			AppliedFilters.Clear();
-			visc();
+			RaiseVisChanged();
 		}
 
 		/// <summary>
@@ -261,7 +261,7 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 				foreach (var column in this.Columns.OfType<FilterableColumn>())
 				{
 					var type = dataGridCollectionView.ItemType;
-					bool flag = true;
+					bool pathResolved = true;
 					// FieldName may be a dotted path, e.g. "Doctor.Code" resolves Doctor then Code
 					// to get the leaf type.
 					foreach (string pName in column.FieldName.Split('.'))
@@ -271,12 +271,12 @@ namespace Xceed.Wpf.DataGrid.FilterExtension
 						// unset.
 						if (prop == null)
 						{
-							flag = false;
+							pathResolved = false;
 							break;
 						}
 						type = prop.PropertyType;
 					}
-					if (flag)
+					if (pathResolved)
 					{
 						var dataGridItemProperty = new DataGridItemProperty(column.FieldName, type);
 						if (column.ForeignKeyConfiguration != null)
