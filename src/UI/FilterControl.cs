@@ -29,11 +29,6 @@ namespace Ambulance.UI
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
-            FilterControlItem cb = element as FilterControlItem;
-            if (!object.ReferenceEquals(element, item))
-            {
-
-            }
         }
     }
 
