@@ -19,11 +19,11 @@ namespace Ambulance.UI
 
         protected override DependencyObject GetContainerForItemOverride()
         {
-            FilterControlItem cb = new FilterControlItem();
+            FilterControlItem container = new FilterControlItem();
             // Copies ItemContainerStyle by hand because the container is built here instead of by
             // the base class.
-            if (this.ItemContainerStyle != null) cb.Style = this.ItemContainerStyle;
-            return cb;
+            if (this.ItemContainerStyle != null) container.Style = this.ItemContainerStyle;
+            return container;
         }
 
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
