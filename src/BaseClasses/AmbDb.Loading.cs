@@ -358,19 +358,19 @@ namespace Ambulance.BaseClasses
 
                 // The supported schema version is fixed at 40. A newer database is rejected so an
                 // older program cannot work against a changed schema.
-                if (40 < dbver)
+                if (App.AppVersion < dbver)
                 {
                     throw new Exception("Версия базы выше версии программы");
                 }
 
-                if (dbver < 40)
+                if (dbver < App.AppVersion)
                 {
                     cmd = w.CreateCommand();
                     XDocument xml_upd = XDocument.Load(filename);
                     // Only updates above the current version and up to 40 are applied, in document
                     // order. The file must list them in ascending order.
                     var rows = xml_upd.Element("root").Elements("update")
-                        .Where(xe => Convert.ToInt32(xe.Attribute("version").Value) > dbver && Convert.ToInt32(xe.Attribute("version").Value) <= 40);
+                        .Where(xe => Convert.ToInt32(xe.Attribute("version").Value) > dbver && Convert.ToInt32(xe.Attribute("version").Value) <= App.AppVersion);
 
                     foreach (XElement xe in rows)
                     {
