@@ -35,7 +35,7 @@ namespace Ambulance.BaseClasses
             Excel._Workbook owb;
             // The template path is relative to the process working directory, so launching from
             // another folder makes Workbooks.Add fail.
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             string sMonth = "";
@@ -191,7 +191,7 @@ namespace Ambulance.BaseClasses
 
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             string sMonth = "";
@@ -321,7 +321,7 @@ namespace Ambulance.BaseClasses
         {
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             // The range runs from y1*12+m1 to y2*12+m2 inclusive. For example, Nov 2015 to Feb
@@ -436,7 +436,7 @@ namespace Ambulance.BaseClasses
         {
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             // This query has no sanction or prNov filter, the same as the 2015 range variant.

@@ -428,7 +428,7 @@ namespace Ambulance.BaseClasses
             {
                 // Every case whose StartDate falls in the given month is recalculated, together
                 // with its personal data, which the tariff calculator may need.
-                var cases = ((SqlQuery<Case>)w.Cases).Include<PersonalData>().Where("year(StartDate)=@Year and month(StartDate)=@Month", new { Year = year, Month = month }).ToList();
+                var cases = w.Cases.Include<PersonalData>().Where("year(StartDate)=@Year and month(StartDate)=@Month", new { Year = year, Month = month }).ToList();
 
                 foreach(var c in cases)
                 {

@@ -66,7 +66,7 @@ namespace Ambulance.BaseClasses
             };
             // The month name comes from the current culture, so the heading's language follows the
             // machine's regional settings.
-            string s = "за " + new DateTime(y1, (int)m1, 1).ToString("MMMM yyyy").ToLower();
+            string s = "за " + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
             if (m1 != m2 || y1 != y2)
             {
                 s += "-" + new DateTime(y2, m2, 1).ToString("MMMM yyyy").ToLower() + " года";
@@ -346,7 +346,7 @@ namespace Ambulance.BaseClasses
                 {450051,22}
             };
             // Culture-dependent month names, as in the method above.
-            string s = "за " + new DateTime(y1, (int)m1, 1).ToString("MMMM yyyy").ToLower();
+            string s = "за " + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
             if (m1 != m2 || y1 != y2)
             {
                 s += "-" + new DateTime(y2, m2, 1).ToString("MMMM yyyy").ToLower() + " года";
