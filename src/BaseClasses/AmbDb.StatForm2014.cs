@@ -65,9 +65,6 @@ namespace Ambulance.BaseClasses
             worksheet.Cells[5, 1] = str;
 
 
-            var d1 = new DateTime(y1, m1, 1);
-            var d2 = new DateTime(y2, m2, 1);
-
             // Periods are compared as year*12+month so a range can cross a year boundary, e.g.
             // November 2014 to February 2015 is 24179..24182. Only whole months are covered,
             // because each day's month index is used.
@@ -232,9 +229,6 @@ namespace Ambulance.BaseClasses
             worksheet.Cells[3, 1] = "иных  видов  медицинской  помощи";
             worksheet.Cells[5, 1] = str;
 
-
-            var d1 = new DateTime(y1, m1, 1);
-            var d2 = new DateTime(y2, m2, 1);
 
             // Integer division groups SMO codes by their first digits, e.g. 45001/1000 = 45.
             // Unlike the other report, a code of 0 is treated as out-of-region here.

@@ -76,9 +76,6 @@ namespace Ambulance.BaseClasses
             sheet.Cells[3, 1] = "иных  видов  медицинской  помощи";
             sheet.Cells[5, 1] = s;
 
-            DateTime d1 = new DateTime(y1, (int)m1, 1);
-            DateTime d2 = new DateTime(y2, (int)m2, 1);
-
             // The month range is compared as year*12+month, so ranges that cross a year work. For
             // example, March 2015 becomes 24183 and February 2016 becomes 24194, and BETWEEN
             // includes both ends. Column order matters: readers use ordinal positions 1, 3, 5, 7
@@ -355,9 +352,6 @@ namespace Ambulance.BaseClasses
             sheet.Cells[2, 1] = "Раздел. VI.  Основные  показатели  деятельности  организаций  по  оказанию";
             sheet.Cells[3, 1] = "иных  видов  медицинской  помощи";
             sheet.Cells[5, 1] = s;
-
-            DateTime d1 = new DateTime(y1, (int)m1, 1);
-            DateTime d2 = new DateTime(y2, (int)m2, 1);
 
             // Same columns and ordinals as sqlText1, but the filter keeps only smocode != 0, so
             // cases of every prNov state are included.
