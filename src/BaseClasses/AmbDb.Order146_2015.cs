@@ -31,10 +31,10 @@ namespace Ambulance.BaseClasses
                 string[] eqSign = { "=", "<=" };
                 int ukCount1 = 0;
                 int ukCount2 = 0;
-                int svinam = 0;
-                int drugie = 0;
-                decimal sA = 0;
-                decimal sR = 0;
+                int erslCount1 = 0;
+                int erslCount2 = 0;
+                decimal normSum1 = 0;
+                decimal normSum2 = 0;
                 for (int i = 0; i <= 1; i++)
                 {
                     for (int j = 0; j < 3; j++)
@@ -100,14 +100,14 @@ namespace Ambulance.BaseClasses
                                 {
                                     excelWs.Cells[6 + k, 6] = r.GetInt32(0);
                                     if (j == 1 || j == 2)
-                                        svinam += r.GetInt32(0);
+                                        erslCount1 += r.GetInt32(0);
                                     
                                 }
                                 if (i == 1)
                                 {
                                     excelWs.Cells[6 + k, 7] = r.GetInt32(0);
                                     if (j == 1 || j == 2)
-                                        drugie += r.GetInt32(0);
+                                        erslCount2 += r.GetInt32(0);
                                     
                                 }
                             }
@@ -119,13 +119,13 @@ namespace Ambulance.BaseClasses
                                     if (i == 0)
                                     {
                                         excelWs.Cells[6,8] = r.GetDecimal(j-1);
-                                        sA += r.GetDecimal(j-1);
+                                        normSum1 += r.GetDecimal(j-1);
                                         
                                     }
                                     if (i == 1)
                                     {
                                         excelWs.Cells[6,9] = r.GetDecimal(j-1);
-                                        sR += r.GetDecimal(j-1);
+                                        normSum2 += r.GetDecimal(j-1);
                                         
                                     }
 
@@ -137,10 +137,10 @@ namespace Ambulance.BaseClasses
                         excelWs =(Microsoft.Office.Interop.Excel.Worksheet) excelWB.Worksheets[1];
                         excelWs.Cells[6, 4] = ukCount1;
                         excelWs.Cells[6, 5] =ukCount2;
-                        excelWs.Cells[6, 6] = svinam;
-                        excelWs.Cells[6, 7] = drugie;
-                        excelWs.Cells[6, 8] = sA;
-                        excelWs.Cells[6, 9] = sR;
+                        excelWs.Cells[6, 6] = erslCount1;
+                        excelWs.Cells[6, 7] = erslCount2;
+                        excelWs.Cells[6, 8] = normSum1;
+                        excelWs.Cells[6, 9] = normSum2;
 
                     }
                     
