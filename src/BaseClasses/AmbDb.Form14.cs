@@ -111,7 +111,7 @@ namespace Ambulance.BaseClasses
 
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -127,7 +127,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[9, 5] = rec.GetInt32(5);
                     osheet.Cells[10, 5] = rec.GetInt32(7);
                     // Column 8 is sIng, the amount for other insurers. It is written to row 18 and
-                    // also seeds PodushkaAr below.
+                    // also seeds ingSum below.
                     osheet.Cells[18, 5] = rec.GetDecimal(8);
 
                     osheet.Cells[7, 6] = rec.GetInt32(1);
@@ -138,7 +138,7 @@ namespace Ambulance.BaseClasses
 
                     // These values are kept for the per-capita split in the next loop, so the
                     // first query must be read before the second.
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -151,7 +151,7 @@ namespace Ambulance.BaseClasses
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = a + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -242,7 +242,7 @@ namespace Ambulance.BaseClasses
             // per-capita split that depends on them.
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -262,7 +262,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -272,7 +272,7 @@ namespace Ambulance.BaseClasses
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = a + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -371,7 +371,7 @@ namespace Ambulance.BaseClasses
             // rows 11-14 last.
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -391,7 +391,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -401,7 +401,7 @@ namespace Ambulance.BaseClasses
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = a + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -465,7 +465,7 @@ namespace Ambulance.BaseClasses
 
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -486,7 +486,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -495,7 +495,7 @@ namespace Ambulance.BaseClasses
                 foreach (var rec in db.Select(query2))
                 {
                     var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = a + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
