@@ -169,7 +169,7 @@ namespace Ambulance.BaseClasses
             {
                 // Indexed by sheet row, and 75 covers the largest row, 64. sm holds the
                 // out-of-region sum (column 8). terr holds total visits, staj the under-18 count
-                // and medp the 55/60-plus count. The loop at 166 reads them, so the sqlText1 loop
+                // and medp the 55/60-plus count. The sqlText11 loop reads them, so the sqlText1 loop
                 // must run first.
                 decimal[] sm = new decimal[75],
                     terr = new decimal[75],
@@ -253,7 +253,7 @@ namespace Ambulance.BaseClasses
                     sheet2.Cells[ii, 10] = rec.GetInt32(5);
                     sheet2.Cells[ii, 11] = rec.GetInt32(7);
                     sheet2.Cells[ii, 19] = rec.GetDecimal(8);
-                    // Holds the out-of-region sum for the vo case set, used by the loop at 215.
+                    // Holds the out-of-region sum for the vo case set, used by the sqlText11vo loop.
                     sm[ii] = rec.GetDecimal(8);
                     terr[ii] = rec.GetInt32(1);
                     staj[ii] = rec.GetInt32(3);
