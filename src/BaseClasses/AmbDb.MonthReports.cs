@@ -475,9 +475,9 @@ namespace Ambulance.BaseClasses
                 // Indexed by sheet row (offset+11). Size 75 covers the largest offset in armoid,
                 // 53+11=64.
                 var cst = new decimal[75];
-                var gv = new decimal[75];
-                var vizit014 = new decimal[75];
-                var vizitIno = new decimal[75];
+                var visits = new decimal[75];
+                var visits017 = new decimal[75];
+                var visits56 = new decimal[75];
 
                 // Columns 8-11 get the total, under-18, older-age and out-of-region counts. Column
                 // 19 gets the out-of-region sum. The arrays keep values per row for the cost pass
@@ -498,12 +498,12 @@ namespace Ambulance.BaseClasses
                     worksheet.Cells[xc, 19] = r.GetDecimal(8);
                     cst[xc] = r.GetDecimal(8);
 
-                    gv[xc] = r.GetInt32(1);
-                    vizit014[xc] = r.GetInt32(3);
-                    vizitIno[xc] = r.GetInt32(5);
+                    visits[xc] = r.GetInt32(1);
+                    visits017[xc] = r.GetInt32(3);
+                    visits56[xc] = r.GetInt32(5);
                 }
 
-                // Must run after the talon loop, because it reads cst, gv, vizit014 and vizitIno
+                // Must run after the talon loop, because it reads cst, visits, visits017 and visits56
                 // filled there. For an MO with no talons the arrays stay 0, so the shares are 0.
                 foreach (IDataRecord r1 in db.Select(qSelectCost, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                 {
@@ -517,8 +517,8 @@ namespace Ambulance.BaseClasses
                     // Spreads the MO total (norm cost plus out-of-region sum) across visits, then
                     // rounds to kopecks through Int64. For example, 1000 over 3 visits times 1
                     // gives 333.33.
-                    worksheet.Cells[xc, 17] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizit014[xc] * 100)) / 100);
-                    worksheet.Cells[xc, 18] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizitIno[xc] * 100)) / 100);
+                    worksheet.Cells[xc, 17] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits017[xc] * 100)) / 100);
+                    worksheet.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);
                 }
 
                 // Runs qSelectTalon a second time and writes the same counts to columns 12-15.
@@ -543,9 +543,9 @@ namespace Ambulance.BaseClasses
                 using (var db = new DbWorker(this))
                 {
                     var cst = new decimal[75];
-                    var gv = new decimal[75];
-                    var vizit014 = new decimal[75];
-                    var vizitIno = new decimal[75];
+                    var visits = new decimal[75];
+                    var visits017 = new decimal[75];
+                    var visits56 = new decimal[75];
 
                     foreach (IDataRecord r in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
                     {
@@ -560,9 +560,9 @@ namespace Ambulance.BaseClasses
                         worksheet0.Cells[xc, 19] = r.GetDecimal(8);
                         cst[xc] = r.GetDecimal(8);
 
-                        gv[xc] = r.GetInt32(1);
-                        vizit014[xc] = r.GetInt32(3);
-                        vizitIno[xc] = r.GetInt32(5);
+                        visits[xc] = r.GetInt32(1);
+                        visits017[xc] = r.GetInt32(3);
+                        visits56[xc] = r.GetInt32(5);
                     }
 
                     foreach (IDataRecord r1 in db.Select(qS2elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
@@ -574,8 +574,8 @@ namespace Ambulance.BaseClasses
                         var p31 = r1.GetDecimal(1);
                         var p32 = p31 + cst[xc];
                         worksheet0.Cells[xc, 16] = p32;
-                        worksheet0.Cells[xc, 17] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizit014[xc] * 100)) / 100);
-                        worksheet0.Cells[xc, 18] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizitIno[xc] * 100)) / 100);
+                        worksheet0.Cells[xc, 17] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits017[xc] * 100)) / 100);
+                        worksheet0.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);
                     }
 
                     foreach (IDataRecord r2 in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У

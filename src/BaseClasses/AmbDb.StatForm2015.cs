@@ -168,13 +168,13 @@ namespace Ambulance.BaseClasses
             using (DbWorker dw = new DbWorker(this))
             {
                 // Indexed by sheet row, and 75 covers the largest row, 64. sm holds the
-                // out-of-region sum (column 8). terr holds total visits, staj the under-18 count
-                // and medp the 55/60-plus count. The sqlText11 loop reads them, so the sqlText1 loop
+                // out-of-region sum (column 8). visits holds total visits, visits017 the under-18 count
+                // and visits56 the 55/60-plus count. The sqlText11 loop reads them, so the sqlText1 loop
                 // must run first.
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -191,9 +191,9 @@ namespace Ambulance.BaseClasses
                     sheet.Cells[ii, 11] = rec.GetInt32(7);
                     sheet.Cells[ii, 19] = rec.GetDecimal(8);
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -203,18 +203,18 @@ namespace Ambulance.BaseClasses
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
                     decimal t = rec.GetDecimal(1);
-                    // An organisation missing from sqlText1 has zeros in sm and terr. Its total is
+                    // An organisation missing from sqlText1 has zeros in sm and visits. Its total is
                     // then just the per-capita amount, and the shares in columns 17 and 18 are
                     // written as 0.
                     decimal tt = t + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // Splits the total by the under-18 share of visits, rounded to kopecks.
-                    // Convert.ToInt64 rounds halves to even. For example, tt=1000, terr=3, staj=1
+                    // Convert.ToInt64 rounds halves to even. For example, tt=1000, visits=3, visits017=1
                     // gives 33333.33 after multiplying by 100, which truncates to 33333 and
                     // becomes 333.33.
-                    sheet.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
+                    sheet.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
                     // Same split using the 55/60-plus share of visits.
-                    sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
@@ -239,9 +239,9 @@ namespace Ambulance.BaseClasses
             using (DbWorker dw = new DbWorker(this))
             {
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -255,9 +255,9 @@ namespace Ambulance.BaseClasses
                     sheet2.Cells[ii, 19] = rec.GetDecimal(8);
                     // Holds the out-of-region sum for the vo case set, used by the sqlText11vo loop.
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -270,8 +270,8 @@ namespace Ambulance.BaseClasses
                     decimal tt = t + sm[ii];
                     sheet2.Cells[ii, 16] = tt;
                     // Same under-18 split as sheet 1, using the vo visit counts.
-                    sheet2.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
-                    sheet2.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet2.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
+                    sheet2.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
@@ -407,9 +407,9 @@ namespace Ambulance.BaseClasses
                 // Row-indexed buffers filled by the first loop and read by the per-capita loop, so
                 // the loop order must stay as it is.
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -422,9 +422,9 @@ namespace Ambulance.BaseClasses
                     sheet.Cells[ii, 11] = rec.GetInt32(7);
                     sheet.Cells[ii, 19] = rec.GetDecimal(8);
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -437,8 +437,8 @@ namespace Ambulance.BaseClasses
                     decimal tt = t + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // The share is rounded to two places. Zero visits give 0 instead of dividing.
-                    sheet.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
-                    sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
+                    sheet.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
