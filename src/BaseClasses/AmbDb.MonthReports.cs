@@ -445,7 +445,7 @@ namespace Ambulance.BaseClasses
             else qSelectCost += " where mocode=@mocode group by mocode";
             
             //Из стат талонов с учетом отказов
-            var qS1elect = string.Format(@"  select  {0},
+            var qSelectTalon2 = string.Format(@"  select  {0},
                 count(1)Vvis,
                 sum(sum)as Vsum,
                 sum(case when  (SMOCode=45001 or SMOCode=45002) and datediff(yyyy,BirthDate,CURRENT_TIMESTAMP)<18 then 1 else 0 end) as v017, 
@@ -458,17 +458,17 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {1} and {2} and smocode!=0 and ((SANK_MEK is null and prNov=0) or prNov=1)", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
             
             if (mocode == 0)
-                qS1elect += " group by cases.mocode";
-            else qS1elect += " and cases.mocode=@mocode group by cases.mocode";
+                qSelectTalon2 += " group by cases.mocode";
+            else qSelectTalon2 += " and cases.mocode=@mocode group by cases.mocode";
             
-            var qS2elect = string.Format(@"select MOcode,SUM(sAR)
+            var qSelectCost2 = string.Format(@"select MOcode,SUM(sAR)
 		        from(SELECT mocode,PodushNorm*kolvo_Astra +kolvo_RGS*PodushNorm as sAR
 		        FROM SpPodushNorm
 		        where   year*12+month between {1} and {2} )as qqq", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
 
             if (mocode == 0)
-                qS2elect += " group by mocode";         
-            else qS2elect += " where mocode=@mocode group by mocode";
+                qSelectCost2 += " group by mocode";         
+            else qSelectCost2 += " where mocode=@mocode group by mocode";
 
             using (var db = new DbWorker(this))
             {
@@ -547,7 +547,7 @@ namespace Ambulance.BaseClasses
                     var visits017 = new decimal[75];
                     var visits56 = new decimal[75];
 
-                    foreach (IDataRecord r in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
+                    foreach (IDataRecord r in db.Select(qSelectTalon2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
                     {
                         int k = 0;
                         mocode = r.GetInt32(0);
@@ -565,7 +565,7 @@ namespace Ambulance.BaseClasses
                         visits56[xc] = r.GetInt32(5);
                     }
 
-                    foreach (IDataRecord r1 in db.Select(qS2elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
+                    foreach (IDataRecord r1 in db.Select(qSelectCost2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                     {
                         int k = 0;
                         mocode = r1.GetInt32(0);
@@ -578,7 +578,7 @@ namespace Ambulance.BaseClasses
                         worksheet0.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);
                     }
 
-                    foreach (IDataRecord r2 in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
+                    foreach (IDataRecord r2 in db.Select(qSelectTalon2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
                     {
                         int k = 0;
                         mocode = r2.GetInt32(0);
