@@ -84,7 +84,7 @@ namespace Ambulance.BaseClasses
 
         public void LoadNorm(int year, int month, int mocode)
         {
-            using (var cmd = new DbWorker(this))
+            using (var worker = new DbWorker(this))
             {
                 var xml_nm = XDocument.Load(String.Format("Norm_{0}.xml",mocode));
                 var decsym = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
@@ -100,7 +100,7 @@ namespace Ambulance.BaseClasses
                 decimal i_kolvo_RGS = Convert.ToDecimal(xml_nm.Root.Element("CHISL_R").Value);
                 int i_MOcode = Convert.ToInt32(xml_nm.Root.Element("MOCODE").Value);
 
-                var command = cmd.CreateCommand();
+                var command = worker.CreateCommand();
                 // The lookup uses the method's year, month and mocode arguments, but the insert
                 // below uses the YEAR, MONTH and MOCODE read from the file. The two must agree, or
                 // every call inserts a new row.
@@ -139,7 +139,7 @@ namespace Ambulance.BaseClasses
 
         public void LoadSanctions()
         {
-            using (var cmd = new DbWorker(this))
+            using (var worker = new DbWorker(this))
             {
                 // Выбираем всю информацию из XML
                 var xml_sanctions_all = XDocument.Load("Sanctions.xml");
@@ -197,7 +197,7 @@ namespace Ambulance.BaseClasses
                                 s_DEsank = s_DEsab;
                             }
 
-                            var command=cmd.CreateCommand();
+                            var command=worker.CreateCommand();
                             AddParameter(command, "@Kod", s_CODE);
                             AddParameter(command, "@Code", s_SNAME);
                             AddParameter(command, "@nfpMultiplier", s_nfpMULTIPLIER);
@@ -481,9 +481,9 @@ namespace Ambulance.BaseClasses
             // payer 45 (out of region), and 4 is the grand total.
             var data = new repdata[5];
 
-            using (var cmd = new DbWorker(this))
+            using (var worker = new DbWorker(this))
             {
-                DbCommand command = cmd.CreateCommand();
+                DbCommand command = worker.CreateCommand();
            
                 // The inner join means a report with no matching SpPodushNorm row for the month is
                 // left out, so LoadNorm must run first.

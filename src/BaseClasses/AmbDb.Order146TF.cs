@@ -29,9 +29,9 @@ namespace Ambulance.BaseClasses
             Workbook workBook = applicationXL.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\приказ 146 в т.ч. с МЭК.xls");
             Microsoft.Office.Interop.Excel.Worksheet workSheet;
 
-            using (var cmd1 = new DbWorker(this))
+            using (var worker = new DbWorker(this))
             {
-                var cmd = cmd1.CreateCommand();
+                var cmd = worker.CreateCommand();
 
                 //Если даты подачи нет, берём дату начала
                 cmd.CommandText = String.Format(@"update Cases set InputDate=StartDate where InputDate is null
@@ -420,9 +420,9 @@ namespace Ambulance.BaseClasses
             Workbook workBook = applicationXL.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\приказ 146 в т.ч. с МЭК 2016.xls");
             Microsoft.Office.Interop.Excel.Worksheet workSheet;
 
-            using (var cmd1 = new DbWorker(this))
+            using (var worker = new DbWorker(this))
             {
-                var cmd = cmd1.CreateCommand();
+                var cmd = worker.CreateCommand();
 
                 //Если даты подачи нет, берём дату начала
                 cmd.CommandText = String.Format(@"update Cases set InputDate=StartDate where InputDate is null
