@@ -150,8 +150,7 @@ namespace Ambulance.BaseClasses
                 // 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + ingSum;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -271,8 +270,7 @@ namespace Ambulance.BaseClasses
                 // same effect when v2 is 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + ingSum;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -400,8 +398,7 @@ namespace Ambulance.BaseClasses
                 // first query returned no row, v2 is 0 and rows 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + ingSum;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -494,8 +491,7 @@ namespace Ambulance.BaseClasses
                 // This loop depends on v2-v4 having been set by the previous loop.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + ingSum;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;

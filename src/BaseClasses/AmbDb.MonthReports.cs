@@ -511,8 +511,7 @@ namespace Ambulance.BaseClasses
                     mocode = r1.GetInt32(0);
                     while (armoid[k, 0] != mocode) { k++; }
                     int xc = armoid[k, 1] + 11;
-                    var p31 = r1.GetDecimal(1);
-                    var p32 = p31 + cst[xc];
+                    var p32 = r1.GetDecimal(1) + cst[xc];
                     worksheet.Cells[xc, 16] = p32;
                     // Spreads the MO total (norm cost plus out-of-region sum) across visits, then
                     // rounds to kopecks through Int64. For example, 1000 over 3 visits times 1
@@ -571,8 +570,7 @@ namespace Ambulance.BaseClasses
                         mocode = r1.GetInt32(0);
                         while (armoid[k, 0] != mocode) { k++; }
                         int xc = armoid[k, 1] + 11;
-                        var p31 = r1.GetDecimal(1);
-                        var p32 = p31 + cst[xc];
+                        var p32 = r1.GetDecimal(1) + cst[xc];
                         worksheet0.Cells[xc, 16] = p32;
                         worksheet0.Cells[xc, 17] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits017[xc] * 100)) / 100);
                         worksheet0.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);

@@ -202,11 +202,10 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
                     // An organisation missing from sqlText1 has zeros in sm and visits. Its total is
                     // then just the per-capita amount, and the shares in columns 17 and 18 are
                     // written as 0.
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // Splits the total by the under-18 share of visits, rounded to kopecks.
                     // Convert.ToInt64 rounds halves to even. For example, tt=1000, visits=3, visits017=1
@@ -266,8 +265,7 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet2.Cells[ii, 16] = tt;
                     // Same under-18 split as sheet 1, using the vo visit counts.
                     sheet2.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
@@ -433,8 +431,7 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // The share is rounded to two places. Zero visits give 0 instead of dividing.
                     sheet.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
