@@ -55,7 +55,7 @@ namespace Ambulance.BaseClasses
                 // year-to-date pass (tt=1), so the two passes never mix.
                 int csSmo = 0, csSmo1 = 0, countPersonStraxSMo = 0, countPersonStraxSMo1 = 0, countPersonErsl = 0, countPersonErsl1 = 0;
                 decimal csSum = 0, csSum1 = 0;
-                int csSmo9 = 0, csSmo10 = 0, countPersonStraxPayer = 0, countPersonStraxPayer1 = 0, countPersonErslPayer = 0, countPersonErslP1 = 0;//переменные для подсчета итогов
+                int csSmo9 = 0, csSmo10 = 0, countPersonStraxPayer = 0, countPersonStraxPayer1 = 0, countPersonErslPayer = 0, countPersonErslPayer1 = 0;//переменные для подсчета итогов
                 decimal csSum9 = 0, csSum10 = 0;
 
                 // tt=0 compares month with "=" and gives the month alone. tt=1 compares with "<="
@@ -356,7 +356,7 @@ namespace Ambulance.BaseClasses
                                     workSheet.Cells[7 + start1, 7] = record.GetInt32(0);//количество ЕРСЛ
                                     if (ts == 1 || ts == 2)
                                     {
-                                        countPersonErslP1 += record.GetInt32(0);//количество ЕРСЛ
+                                        countPersonErslPayer1 += record.GetInt32(0);//количество ЕРСЛ
                                     }
                                 }
                             }
@@ -391,7 +391,7 @@ namespace Ambulance.BaseClasses
                             workSheet.Cells[7, 4] = csSmo9;
                             workSheet.Cells[7, 5] = csSmo10;
                             workSheet.Cells[7, 6] = countPersonErslPayer;
-                            workSheet.Cells[7, 7] = countPersonErslP1;
+                            workSheet.Cells[7, 7] = countPersonErslPayer1;
                             workSheet.Cells[7, 8] = csSum9;
                             workSheet.Cells[7, 9] = csSum10;
                         }
