@@ -35,7 +35,7 @@ namespace Ambulance.BaseClasses
             Excel._Workbook owb;
             // The template path is relative to the process working directory, so launching from
             // another folder makes Workbooks.Add fail.
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             string sMonth = "";
@@ -111,7 +111,7 @@ namespace Ambulance.BaseClasses
 
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -127,7 +127,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[9, 5] = rec.GetInt32(5);
                     osheet.Cells[10, 5] = rec.GetInt32(7);
                     // Column 8 is sIng, the amount for other insurers. It is written to row 18 and
-                    // also seeds PodushkaAr below.
+                    // also seeds ingSum below.
                     osheet.Cells[18, 5] = rec.GetDecimal(8);
 
                     osheet.Cells[7, 6] = rec.GetInt32(1);
@@ -138,7 +138,7 @@ namespace Ambulance.BaseClasses
 
                     // These values are kept for the per-capita split in the next loop, so the
                     // first query must be read before the second.
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -150,8 +150,7 @@ namespace Ambulance.BaseClasses
                 // 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -191,7 +190,7 @@ namespace Ambulance.BaseClasses
 
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             string sMonth = "";
@@ -242,7 +241,7 @@ namespace Ambulance.BaseClasses
             // per-capita split that depends on them.
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -262,7 +261,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -271,8 +270,7 @@ namespace Ambulance.BaseClasses
                 // same effect when v2 is 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -321,7 +319,7 @@ namespace Ambulance.BaseClasses
         {
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             // The range runs from y1*12+m1 to y2*12+m2 inclusive. For example, Nov 2015 to Feb
@@ -371,7 +369,7 @@ namespace Ambulance.BaseClasses
             // rows 11-14 last.
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -391,7 +389,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -400,8 +398,7 @@ namespace Ambulance.BaseClasses
                 // first query returned no row, v2 is 0 and rows 16 and 17 get 0.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;
@@ -436,7 +433,7 @@ namespace Ambulance.BaseClasses
         {
             Excel._Application excel = new Excel.Application();
             Excel._Workbook owb;
-            owb = (Excel._Workbook)(excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls"));
+            owb = excel.Workbooks.Add(Environment.CurrentDirectory + @"\Templates\форма14.xls");
             Excel._Worksheet osheet = (Excel._Worksheet)(owb.Worksheets[1]);
 
             // This query has no sanction or prNov filter, the same as the 2015 range variant.
@@ -465,7 +462,7 @@ namespace Ambulance.BaseClasses
 
             using (var db = new DbWorker(this))
             {
-                decimal PodushkaAr = 0;
+                decimal ingSum = 0;
                 decimal v2 = 0;
                 decimal v3 = 0;
                 decimal v4 = 0;
@@ -486,7 +483,7 @@ namespace Ambulance.BaseClasses
                     osheet.Cells[10, 6] = rec.GetInt32(7);
                     osheet.Cells[18, 6] = rec.GetDecimal(8);
 
-                    PodushkaAr = rec.GetDecimal(8);
+                    ingSum = rec.GetDecimal(8);
                     v2 = rec.GetInt32(1);
                     v3 = rec.GetInt32(3);
                     v4 = rec.GetInt32(5);
@@ -494,8 +491,7 @@ namespace Ambulance.BaseClasses
                 // This loop depends on v2-v4 having been set by the previous loop.
                 foreach (var rec in db.Select(query2))
                 {
-                    var a = rec.GetDecimal(1);
-                    var u = a + PodushkaAr;
+                    var u = rec.GetDecimal(1) + ingSum;
                     osheet.Cells[15, 5] = u;
                     osheet.Cells[16, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v3 * 100)) / 100;
                     osheet.Cells[17, 5] = Convert.ToDecimal(Convert.ToInt64(v2 == 0 ? 0 : u / v2 * v4 * 100)) / 100;

@@ -445,7 +445,7 @@ namespace Ambulance.BaseClasses
             else qSelectCost += " where mocode=@mocode group by mocode";
             
             //Из стат талонов с учетом отказов
-            var qS1elect = string.Format(@"  select  {0},
+            var qSelectTalon2 = string.Format(@"  select  {0},
                 count(1)Vvis,
                 sum(sum)as Vsum,
                 sum(case when  (SMOCode=45001 or SMOCode=45002) and datediff(yyyy,BirthDate,CURRENT_TIMESTAMP)<18 then 1 else 0 end) as v017, 
@@ -458,26 +458,26 @@ namespace Ambulance.BaseClasses
                 where   year(StartDate)*12+month(StartDate) between {1} and {2} and smocode!=0 and ((SANK_MEK is null and prNov=0) or prNov=1)", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
             
             if (mocode == 0)
-                qS1elect += " group by cases.mocode";
-            else qS1elect += " and cases.mocode=@mocode group by cases.mocode";
+                qSelectTalon2 += " group by cases.mocode";
+            else qSelectTalon2 += " and cases.mocode=@mocode group by cases.mocode";
             
-            var qS2elect = string.Format(@"select MOcode,SUM(sAR)
+            var qSelectCost2 = string.Format(@"select MOcode,SUM(sAR)
 		        from(SELECT mocode,PodushNorm*kolvo_Astra +kolvo_RGS*PodushNorm as sAR
 		        FROM SpPodushNorm
 		        where   year*12+month between {1} and {2} )as qqq", mocode == 0 ? "cases.mocode" : mocode.ToString(), y1 * 12 + m1, y2 * 12 + m2);
 
             if (mocode == 0)
-                qS2elect += " group by mocode";         
-            else qS2elect += " where mocode=@mocode group by mocode";
+                qSelectCost2 += " group by mocode";         
+            else qSelectCost2 += " where mocode=@mocode group by mocode";
 
             using (var db = new DbWorker(this))
             {
                 // Indexed by sheet row (offset+11). Size 75 covers the largest offset in armoid,
                 // 53+11=64.
                 var cst = new decimal[75];
-                var gv = new decimal[75];
-                var vizit014 = new decimal[75];
-                var vizitIno = new decimal[75];
+                var visits = new decimal[75];
+                var visits017 = new decimal[75];
+                var visits56 = new decimal[75];
 
                 // Columns 8-11 get the total, under-18, older-age and out-of-region counts. Column
                 // 19 gets the out-of-region sum. The arrays keep values per row for the cost pass
@@ -498,12 +498,12 @@ namespace Ambulance.BaseClasses
                     worksheet.Cells[xc, 19] = r.GetDecimal(8);
                     cst[xc] = r.GetDecimal(8);
 
-                    gv[xc] = r.GetInt32(1);
-                    vizit014[xc] = r.GetInt32(3);
-                    vizitIno[xc] = r.GetInt32(5);
+                    visits[xc] = r.GetInt32(1);
+                    visits017[xc] = r.GetInt32(3);
+                    visits56[xc] = r.GetInt32(5);
                 }
 
-                // Must run after the talon loop, because it reads cst, gv, vizit014 and vizitIno
+                // Must run after the talon loop, because it reads cst, visits, visits017 and visits56
                 // filled there. For an MO with no talons the arrays stay 0, so the shares are 0.
                 foreach (IDataRecord r1 in db.Select(qSelectCost, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                 {
@@ -511,14 +511,13 @@ namespace Ambulance.BaseClasses
                     mocode = r1.GetInt32(0);
                     while (armoid[k, 0] != mocode) { k++; }
                     int xc = armoid[k, 1] + 11;
-                    var p31 = r1.GetDecimal(1);
-                    var p32 = p31 + cst[xc];
+                    var p32 = r1.GetDecimal(1) + cst[xc];
                     worksheet.Cells[xc, 16] = p32;
                     // Spreads the MO total (norm cost plus out-of-region sum) across visits, then
                     // rounds to kopecks through Int64. For example, 1000 over 3 visits times 1
                     // gives 333.33.
-                    worksheet.Cells[xc, 17] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizit014[xc] * 100)) / 100);
-                    worksheet.Cells[xc, 18] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizitIno[xc] * 100)) / 100);
+                    worksheet.Cells[xc, 17] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits017[xc] * 100)) / 100);
+                    worksheet.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);
                 }
 
                 // Runs qSelectTalon a second time and writes the same counts to columns 12-15.
@@ -543,11 +542,11 @@ namespace Ambulance.BaseClasses
                 using (var db = new DbWorker(this))
                 {
                     var cst = new decimal[75];
-                    var gv = new decimal[75];
-                    var vizit014 = new decimal[75];
-                    var vizitIno = new decimal[75];
+                    var visits = new decimal[75];
+                    var visits017 = new decimal[75];
+                    var visits56 = new decimal[75];
 
-                    foreach (IDataRecord r in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
+                    foreach (IDataRecord r in db.Select(qSelectTalon2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны
                     {
                         int k = 0;
                         mocode = r.GetInt32(0);
@@ -560,25 +559,24 @@ namespace Ambulance.BaseClasses
                         worksheet0.Cells[xc, 19] = r.GetDecimal(8);
                         cst[xc] = r.GetDecimal(8);
 
-                        gv[xc] = r.GetInt32(1);
-                        vizit014[xc] = r.GetInt32(3);
-                        vizitIno[xc] = r.GetInt32(5);
+                        visits[xc] = r.GetInt32(1);
+                        visits017[xc] = r.GetInt32(3);
+                        visits56[xc] = r.GetInt32(5);
                     }
 
-                    foreach (IDataRecord r1 in db.Select(qS2elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
+                    foreach (IDataRecord r1 in db.Select(qSelectCost2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Стоимость
                     {
                         int k = 0;
                         mocode = r1.GetInt32(0);
                         while (armoid[k, 0] != mocode) { k++; }
                         int xc = armoid[k, 1] + 11;
-                        var p31 = r1.GetDecimal(1);
-                        var p32 = p31 + cst[xc];
+                        var p32 = r1.GetDecimal(1) + cst[xc];
                         worksheet0.Cells[xc, 16] = p32;
-                        worksheet0.Cells[xc, 17] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizit014[xc] * 100)) / 100);
-                        worksheet0.Cells[xc, 18] = gv[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / gv[xc] * vizitIno[xc] * 100)) / 100);
+                        worksheet0.Cells[xc, 17] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits017[xc] * 100)) / 100);
+                        worksheet0.Cells[xc, 18] = visits[xc] == 0 ? 0 : (Convert.ToDecimal(Convert.ToInt64(p32 / visits[xc] * visits56[xc] * 100)) / 100);
                     }
 
-                    foreach (IDataRecord r2 in db.Select(qS1elect, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
+                    foreach (IDataRecord r2 in db.Select(qSelectTalon2, new DbParameter[] { new SqlParameter("@mocode", mocode) })) //Талоны У
                     {
                         int k = 0;
                         mocode = r2.GetInt32(0);

@@ -66,7 +66,7 @@ namespace Ambulance.BaseClasses
             };
             // The month name comes from the current culture, so the heading's language follows the
             // machine's regional settings.
-            string s = "за " + new DateTime(y1, (int)m1, 1).ToString("MMMM yyyy").ToLower();
+            string s = "за " + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
             if (m1 != m2 || y1 != y2)
             {
                 s += "-" + new DateTime(y2, m2, 1).ToString("MMMM yyyy").ToLower() + " года";
@@ -75,9 +75,6 @@ namespace Ambulance.BaseClasses
             sheet.Cells[2, 1] = "Раздел. VI.  Основные  показатели  деятельности  организаций  по  оказанию";
             sheet.Cells[3, 1] = "иных  видов  медицинской  помощи";
             sheet.Cells[5, 1] = s;
-
-            DateTime d1 = new DateTime(y1, (int)m1, 1);
-            DateTime d2 = new DateTime(y2, (int)m2, 1);
 
             // The month range is compared as year*12+month, so ranges that cross a year work. For
             // example, March 2015 becomes 24183 and February 2016 becomes 24194, and BETWEEN
@@ -171,13 +168,13 @@ namespace Ambulance.BaseClasses
             using (DbWorker dw = new DbWorker(this))
             {
                 // Indexed by sheet row, and 75 covers the largest row, 64. sm holds the
-                // out-of-region sum (column 8). terr holds total visits, staj the under-18 count
-                // and medp the 55/60-plus count. The loop at 166 reads them, so the sqlText1 loop
+                // out-of-region sum (column 8). visits holds total visits, visits017 the under-18 count
+                // and visits56 the 55/60-plus count. The sqlText11 loop reads them, so the sqlText1 loop
                 // must run first.
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -194,9 +191,9 @@ namespace Ambulance.BaseClasses
                     sheet.Cells[ii, 11] = rec.GetInt32(7);
                     sheet.Cells[ii, 19] = rec.GetDecimal(8);
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -205,19 +202,18 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
-                    // An organisation missing from sqlText1 has zeros in sm and terr. Its total is
+                    // An organisation missing from sqlText1 has zeros in sm and visits. Its total is
                     // then just the per-capita amount, and the shares in columns 17 and 18 are
                     // written as 0.
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // Splits the total by the under-18 share of visits, rounded to kopecks.
-                    // Convert.ToInt64 rounds halves to even. For example, tt=1000, terr=3, staj=1
+                    // Convert.ToInt64 rounds halves to even. For example, tt=1000, visits=3, visits017=1
                     // gives 33333.33 after multiplying by 100, which truncates to 33333 and
                     // becomes 333.33.
-                    sheet.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
+                    sheet.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
                     // Same split using the 55/60-plus share of visits.
-                    sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
@@ -242,9 +238,9 @@ namespace Ambulance.BaseClasses
             using (DbWorker dw = new DbWorker(this))
             {
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -256,11 +252,11 @@ namespace Ambulance.BaseClasses
                     sheet2.Cells[ii, 10] = rec.GetInt32(5);
                     sheet2.Cells[ii, 11] = rec.GetInt32(7);
                     sheet2.Cells[ii, 19] = rec.GetDecimal(8);
-                    // Holds the out-of-region sum for the vo case set, used by the loop at 215.
+                    // Holds the out-of-region sum for the vo case set, used by the sqlText11vo loop.
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -269,12 +265,11 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet2.Cells[ii, 16] = tt;
                     // Same under-18 split as sheet 1, using the vo visit counts.
-                    sheet2.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
-                    sheet2.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet2.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
+                    sheet2.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2vo, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
@@ -346,7 +341,7 @@ namespace Ambulance.BaseClasses
                 {450051,22}
             };
             // Culture-dependent month names, as in the method above.
-            string s = "за " + new DateTime(y1, (int)m1, 1).ToString("MMMM yyyy").ToLower();
+            string s = "за " + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
             if (m1 != m2 || y1 != y2)
             {
                 s += "-" + new DateTime(y2, m2, 1).ToString("MMMM yyyy").ToLower() + " года";
@@ -355,9 +350,6 @@ namespace Ambulance.BaseClasses
             sheet.Cells[2, 1] = "Раздел. VI.  Основные  показатели  деятельности  организаций  по  оказанию";
             sheet.Cells[3, 1] = "иных  видов  медицинской  помощи";
             sheet.Cells[5, 1] = s;
-
-            DateTime d1 = new DateTime(y1, (int)m1, 1);
-            DateTime d2 = new DateTime(y2, (int)m2, 1);
 
             // Same columns and ordinals as sqlText1, but the filter keeps only smocode != 0, so
             // cases of every prNov state are included.
@@ -413,9 +405,9 @@ namespace Ambulance.BaseClasses
                 // Row-indexed buffers filled by the first loop and read by the per-capita loop, so
                 // the loop order must stay as it is.
                 decimal[] sm = new decimal[75],
-                    terr = new decimal[75],
-                    staj = new decimal[75],
-                    medp = new decimal[75];
+                    visits = new decimal[75],
+                    visits017 = new decimal[75],
+                    visits56 = new decimal[75];
                 foreach (var rec in dw.Select(sqlText1, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
                     int i = 0;
@@ -428,9 +420,9 @@ namespace Ambulance.BaseClasses
                     sheet.Cells[ii, 11] = rec.GetInt32(7);
                     sheet.Cells[ii, 19] = rec.GetDecimal(8);
                     sm[ii] = rec.GetDecimal(8);
-                    terr[ii] = rec.GetInt32(1);
-                    staj[ii] = rec.GetInt32(3);
-                    medp[ii] = rec.GetInt32(5);
+                    visits[ii] = rec.GetInt32(1);
+                    visits017[ii] = rec.GetInt32(3);
+                    visits56[ii] = rec.GetInt32(5);
 
                 }
                 foreach (var rec in dw.Select(sqlText11, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
@@ -439,12 +431,11 @@ namespace Ambulance.BaseClasses
                     mocode = rec.GetInt32(0);
                     while (mocodearr[i, 0] != mocode) i++;
                     int ii = mocodearr[i, 1] + 11;
-                    decimal t = rec.GetDecimal(1);
-                    decimal tt = t + sm[ii];
+                    decimal tt = rec.GetDecimal(1) + sm[ii];
                     sheet.Cells[ii, 16] = tt;
                     // The share is rounded to two places. Zero visits give 0 instead of dividing.
-                    sheet.Cells[ii, 17] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * staj[ii] * 100)) / 100;
-                    sheet.Cells[ii, 18] = terr[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / terr[ii] * medp[ii] * 100)) / 100;
+                    sheet.Cells[ii, 17] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits017[ii] * 100)) / 100;
+                    sheet.Cells[ii, 18] = visits[ii] == 0 ? 0 : Convert.ToDecimal(Convert.ToInt64(tt / visits[ii] * visits56[ii] * 100)) / 100;
                 }
                 foreach (var rec in dw.Select(sqlText2, new DbParameter[] { new SqlParameter("@mocode", mocode) }))
                 {
