@@ -330,7 +330,7 @@ namespace Ambulance.BaseClasses
         /// Assigns moID to every call card without one, per facility and calendar month of
         /// StartDate.
         /// </summary>
-        public void X31()
+        public void NumberCallCards()
         {
             using (DbWorker dbw = new DbWorker(this))
             {

@@ -274,7 +274,7 @@ namespace Ambulance.UI
 
 		public void X31()
 		{
-			AmbDb.Current.X31();
+			AmbDb.Current.NumberCallCards();
 		}
 
 
