@@ -280,7 +280,7 @@ namespace Ambulance.BaseClasses
         }
 
 
-        public void X3()
+        public void FillZpTemplateSample()
         {
 
 

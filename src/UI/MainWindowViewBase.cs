@@ -269,7 +269,7 @@ namespace Ambulance.UI
 
 		public void X3()
 		{
-			AmbDb.Current.X3();
+			AmbDb.Current.FillZpTemplateSample();
 		}
 
 		public void X31()
