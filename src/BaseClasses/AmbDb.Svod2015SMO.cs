@@ -227,8 +227,7 @@ namespace Ambulance.BaseClasses
 
                 // Counts distinct patient-days per MO, excluding the four listed IDRMP results and
                 // cases with SMOCode 0; this period filter uses StartDate, not the report month.
-                var s1 = dbSNapr.Select(munsSMO);
-                foreach (var rc in s1)
+                foreach (var rc in dbSNapr.Select(munsSMO))
                 {
                     var i = rc.GetInt32(0);
                     // Cells are written through ws, not the used range, on the MO's row 5 + pos1.

@@ -26,8 +26,7 @@ namespace Ambulance.BaseClasses
             // range.Cells is relative to the top-left cell of UsedRange, while ws.Cells is
             // relative to A1. The two agree only if the template's used area starts at A1.
             Microsoft.Office.Interop.Excel.Range range = ws.UsedRange;
-            var s1 = "Предъявлено счетов по скорой медицинской помощи за ";
-            string so=s1 + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
+            string so="Предъявлено счетов по скорой медицинской помощи за " + new DateTime(y1, m1, 1).ToString("MMMM yyyy").ToLower();
             // A single month ends with "года."; a range joins both month names with a hyphen.
             if (m1 != m2 || y1 != y2)
                 so = so + "-" + new DateTime(y2, m2, 1).ToString("MMMM yyyy").ToLower() + " года";
