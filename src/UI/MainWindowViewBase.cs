@@ -269,12 +269,12 @@ namespace Ambulance.UI
 
 		public void X3()
 		{
-			AmbDb.Current.X3();
+			AmbDb.Current.FillZpTemplateSample();
 		}
 
 		public void X31()
 		{
-			AmbDb.Current.X31();
+			AmbDb.Current.NumberCallCards();
 		}
 
 
