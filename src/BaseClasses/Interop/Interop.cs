@@ -27,8 +27,8 @@ namespace Ambulance.BaseClasses.Interop {
 		private static char[] _namePrefixes = { 'H', 'L' };
 		private static Dictionary<OrgTypes, char> _orgPrefixes;
 		/// <summary>
-		/// Groups: 1 source, 2 target, 3 year, 4 month, 5 sequence number; e.g. HM000001S00002_2403
-		/// 7 would need no space, so "HM000001S00002_24037" gives year 2024, month 03, number 7.
+		/// Groups: 1 source, 2 target, 3 year, 4 month, 5 sequence number; e.g.
+		/// "HM000001S00002_24037" gives year 2024, month 03, number 7.
 		/// </summary>
 		private static Regex pattern = new Regex(@"H(M\d{6}|S\d{5}|T\d{2})(M\d{6}|S\d{5}|T\d{2})_(\d{2})(\d{2})(\d+)");
 
