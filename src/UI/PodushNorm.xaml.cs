@@ -64,7 +64,8 @@ namespace Ambulance.UI
             Connection.Open();
             // Every organisation row is saved; the grid's empty new-row placeholder is no ItemPN
             // and is not counted.
-            for (int i = 0; i < dgMain.Items.OfType<ItemPN>().Count(); i++)
+            int rows = dgMain.Items.OfType<ItemPN>().Count();
+            for (int i = 0; i < rows; i++)
             {
                 int mo = ((ItemPN)dgMain.Items[i]).moCode;
                 decimal norma = ((ItemPN)dgMain.Items[i]).norm;
